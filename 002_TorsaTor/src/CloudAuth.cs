@@ -10,7 +10,7 @@ namespace TorsaTor
     public static class CloudAuth
     {
         public const string API_KEY = "YOUR_FIREBASE_API_KEY";
-        const string IDENTITY = "https://identitytoolkit.googleapis.com/v1";
+        static readonly string IDENTITY = System.Configuration.ConfigurationManager.AppSettings["IdentityUrl"] ?? "https://identitytoolkit.googleapis.com/v1";
 
         /// <summary>
         /// This runs before any member is first used. The |= adds TLS 1.2 and keeps the protocols
@@ -66,7 +66,7 @@ namespace TorsaTor
                 // An empty token returns a failed Result without making any request.
                 if (string.IsNullOrEmpty(refreshToken)) { r.Error = "No refresh token"; return r; }
                 string body = "grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken);
-                var req = (HttpWebRequest)WebRequest.Create("https://securetoken.googleapis.com/v1/token?key=" + API_KEY);
+                var req = (HttpWebRequest)WebRequest.Create((System.Configuration.ConfigurationManager.AppSettings["TokenUrl"] ?? "https://securetoken.googleapis.com/v1/token") + "?key=" + API_KEY);
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded";
                 req.Accept = "application/json";

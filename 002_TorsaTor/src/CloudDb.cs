@@ -10,8 +10,8 @@ namespace TorsaTor
     // caller's Firebase ID token) plus op requests posted to the backend proxy.
     public static class CloudDb
     {
-        const string RTDB = "https://YOUR_PROJECT-default-rtdb.asia-southeast1.firebasedatabase.app";
-        const string BACKEND = "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
+        static readonly string RTDB = System.Configuration.ConfigurationManager.AppSettings["RtdbUrl"] ?? "https://YOUR_PROJECT-default-rtdb.asia-southeast1.firebasedatabase.app";
+        static readonly string BACKEND = System.Configuration.ConfigurationManager.AppSettings["BackendUrl"] ?? "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
 
         // ---------- License ----------
 

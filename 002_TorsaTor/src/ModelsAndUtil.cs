@@ -71,10 +71,10 @@ namespace TorsaTor
             var c = new List<string>();
             if (!string.IsNullOrEmpty(Host)) c.Add(Host);
             foreach (var a in Alts) if (!string.IsNullOrEmpty(a)) c.Add(a);
-            c.Add(MGMT_GW);
-            c.Add(HOTSPOT_GW);
-            c.Add(VLAN_MGMT_GW);
-            c.Add(VLAN_HOTSPOT_GW);
+            c.Add(System.Configuration.ConfigurationManager.AppSettings["MgmtGw"] ?? MGMT_GW);
+            c.Add(System.Configuration.ConfigurationManager.AppSettings["HotspotGw"] ?? HOTSPOT_GW);
+            c.Add(System.Configuration.ConfigurationManager.AppSettings["VlanMgmtGw"] ?? VLAN_MGMT_GW);
+            c.Add(System.Configuration.ConfigurationManager.AppSettings["VlanHotspotGw"] ?? VLAN_HOTSPOT_GW);
 
             var uniq = new List<string>();
             foreach (var x in c) if (!uniq.Contains(x)) uniq.Add(x);

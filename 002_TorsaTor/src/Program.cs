@@ -158,7 +158,7 @@ namespace TorsaTor {
             }
             if (doOneClick || doScriptInstall) {
                 RouterConfig mc = new RouterConfig();
-                mc.Name = "Demo Router"; mc.Host = "10.255.255.1"; mc.Port = 80; mc.User = "admin";
+                mc.Name = "Demo Router"; mc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoFreshRouterHost"] ?? "10.255.255.1"; mc.Port = 80; mc.User = "admin";
                 if (doScriptInstall) Application.Run(new ScriptInstallForm(mc));
                 else Application.Run(new ProvisionForm(mc, /*forceFresh=*/true));
                 return;
@@ -172,7 +172,7 @@ namespace TorsaTor {
                 RouterConfig rc = (rs != null && rs.Count > 0) ? rs[0] : new RouterConfig();
                 // With no saved router, or one without a host, fixed demo values are used so the
                 // form still has something to show.
-                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
+                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoRouterHost"] ?? "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
                 // Opening a settings page passes 3 instead of the device number from "home".
                 HomeForm hf = new HomeForm(rc, setPage != null ? 3 : homeDevice);
                 // The setting opens on Shown, after the form has a handle and is visible.
@@ -183,7 +183,7 @@ namespace TorsaTor {
             if (doEmbed) {     // ⚙ → embedded editor
                 List<RouterConfig> rs = RouterStore.Load();
                 RouterConfig rc = (rs != null && rs.Count > 0) ? rs[0] : new RouterConfig();
-                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
+                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoRouterHost"] ?? "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
                 RouterListForm rl = new RouterListForm();
                 // Embedding waits for Shown so the list form exists on screen before the editor is
                 // placed in it.
@@ -194,7 +194,7 @@ namespace TorsaTor {
             if (doScan) { Application.Run(new ScanDialog()); return; }
             if (doAccess) {
                 RouterConfig rc = new RouterConfig();
-                rc.Name = "RB2011UiAS-2HnD"; rc.Host = "192.168.11.122"; rc.Port = 80; rc.User = "admin";
+                rc.Name = "RB2011UiAS-2HnD"; rc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoRouterHost"] ?? "192.168.11.122"; rc.Port = 80; rc.User = "admin";
                 Application.Run(new AccessModeDialog(rc, true));   // firstTime
                 return;
             }
@@ -232,7 +232,7 @@ namespace TorsaTor {
             if (sdPage != null) {
                 List<RouterConfig> rs = RouterStore.Load();
                 RouterConfig rc = (rs != null && rs.Count > 0) ? rs[0] : new RouterConfig();
-                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
+                if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoRouterHost"] ?? "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
                 Form dlg;
                 switch (sdPage) {
                     case "wifi":   dlg = new WifiForm(rc); break;

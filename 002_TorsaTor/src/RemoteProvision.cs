@@ -46,7 +46,7 @@ namespace TorsaTor {
 					if (h.Length > 0) { return h; }
 				}
 			} catch { }
-			return HUB_HOST_DEFAULT;
+			return System.Configuration.ConfigurationManager.AppSettings["HubHost"] ?? HUB_HOST_DEFAULT;
 		}
 
 		// Enable remote access; returns the route. Throws on failure (no account, no

@@ -113,7 +113,7 @@ namespace TorsaTor
     private static System.Collections.Generic.List<IPAddress> BroadcastTargets()
     {
       System.Collections.Generic.List<IPAddress> targets = new System.Collections.Generic.List<IPAddress>();
-      try { targets.Add(IPAddress.Parse("255.255.255.255")); } catch { }
+      try { targets.Add(IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["ScanBroadcast"] ?? "255.255.255.255")); } catch { }
 
       try
       {

@@ -246,7 +246,7 @@ namespace TorsaTor
 
         // Background mirror of an edit (or a new router) to the cloud. onDone receives the row as
         // stored locally afterwards, carrying the cloud id and agent token when they changed.
-        public static void Mirror(RouterConfig r, bool isNew, Action<RouterConfig> onDone)
+        public static void Mirror(RouterConfig r, bool isNew, Action<RouterConfig> onDone = null)
         {
             ThreadPool.QueueUserWorkItem(delegate
             {
