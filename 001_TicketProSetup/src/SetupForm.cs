@@ -141,9 +141,9 @@ namespace TicketProSetup
         /// <summary>
         /// Sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (0x2) after releasing the mouse capture
         /// makes Windows treat the press as a title-bar drag, so the borderless window can be moved
-        /// from any panel that hooks this handler.
+        /// from any panel that hooks this handler. Without user32 (Mono) the window just stays put.
         /// </summary>
-        void DragForm(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, 0x2, 0); } }
+        void DragForm(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { try { ReleaseCapture(); SendMessage(Handle, 0xA1, 0x2, 0); } catch { } } }
 
         // ---------------------------------------------------------------
         // Build UI

@@ -10,7 +10,7 @@ namespace TorsaTor
     // caller's Firebase ID token) plus op requests posted to the backend proxy.
     public static class CloudDb
     {
-        static readonly string RTDB = System.Configuration.ConfigurationManager.AppSettings["RtdbUrl"] ?? "https://YOUR_PROJECT-default-rtdb.asia-southeast1.firebasedatabase.app";
+        internal static readonly string RTDB = System.Configuration.ConfigurationManager.AppSettings["RtdbUrl"] ?? "https://YOUR_PROJECT-default-rtdb.asia-southeast1.firebasedatabase.app";
         static readonly string BACKEND = System.Configuration.ConfigurationManager.AppSettings["BackendUrl"] ?? "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
 
         // ---------- License ----------
@@ -543,7 +543,7 @@ namespace TorsaTor
             object root = null;
             try { root = Json.Parse(body); } catch { }
             if (root == null) return "";
-            return Json.S(root, "agentToken");
+            return Json.S(Json.Get(root, "value"), "agentToken");
         }
 
         // ---------- Income (read paths only) ----------

@@ -374,6 +374,8 @@ namespace TorsaTor {
                 rl.FormClosed += delegate {
                     if (rl.SignedOut) {
                         _routersOpen = false;
+                        // An automatic sign-in hid this form with Opacity 0; it comes back visible.
+                        Opacity = 1; ShowInTaskbar = true;
                         Show();
                         SetMode(false);
                         ShowError("");

@@ -157,7 +157,9 @@ namespace TorsaTor {
         }
 
         private RouterConfig Collect() {
-            RouterConfig r = new RouterConfig();
+            // An edit starts from a copy of the router, so the fields this form has no input for
+            // (FtpPort, AgentToken, Ddns, the remote ports) carry over unchanged.
+            RouterConfig r = Result != null ? Result.Clone() : new RouterConfig();
             // An edit keeps the existing Id. When Result has no Id, each call makes a new GUID, so
             // two calls on a new router give different Ids.
             r.Id = (Result != null && !string.IsNullOrEmpty(Result.Id)) ? Result.Id : Guid.NewGuid().ToString();
@@ -177,8 +179,6 @@ namespace TorsaTor {
                 string trimmed = a.Trim();
                 if (trimmed.Length > 0) r.Alts.Add(trimmed);
             }
-            // These fields have no input on this form, so they carry over from Result unchanged.
-            if (Result != null) { r.Sn = Result.Sn; r.UseRemote = Result.UseRemote; r.RemoteHost = Result.RemoteHost; r.RemoteRestPort = Result.RemoteRestPort; }
             // A router being built keeps the method fixed in the constructor, not any later value
             // of the field.
             r.SetupMethod = (Result != null) ? Result.SetupMethod : setupMethod;

@@ -1,0 +1,18 @@
+using System;
+using System.Windows.Forms;
+
+namespace TicketProSetup {
+ static class Program {
+  /// <summary>
+  /// The uninstaller is this same exe copied into the install folder, and the registry's
+  /// UninstallString starts it with --uninstall; any other start runs the setup wizard.
+  /// </summary>
+  [STAThread]
+  static void Main(string[] args){
+   Application.EnableVisualStyles();
+   Application.SetCompatibleTextRenderingDefault(false);
+   if(Array.IndexOf(args,"--uninstall")>=0) Application.Run(new UninstallForm());
+   else Application.Run(new SetupForm());
+  }
+ }
+}
