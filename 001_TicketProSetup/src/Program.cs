@@ -1,6 +1,9 @@
 using System;
 using System.Windows.Forms;
 
+// The tests drive the internal forms and helpers.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace TicketProSetup {
  static class Program {
   /// <summary>

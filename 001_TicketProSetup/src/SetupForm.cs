@@ -198,9 +198,9 @@ namespace TicketProSetup
         {
             float left = PAD, contentW = 508;
 
-            // Update mode builds only the summary card on page1. txtDir, the checkboxes and their
+            // Update mode builds only the summary card on page1 and page4's painting. txtDir, the checkboxes and their
             // pages stay null, which is why later code checks them before use.
-            if (updateMode) { BuildUpdatePage(); return; }
+            if (updateMode) { BuildUpdatePage(); page4.Paint += PaintFinish; return; }
 
             // Page 1 - EULA
             cardEula = new Card(); cardEula.Radius = 14;
