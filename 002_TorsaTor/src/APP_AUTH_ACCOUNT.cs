@@ -220,7 +220,9 @@ namespace TorsaTor
             l.ForeColor = c;
             l.BackColor = Color.Transparent;
             l.AutoSize = false;
-            l.SetBounds(x, y, w, h);
+            // Never shorter than one line of its font: Mono draws nothing in a label shorter than
+            // that, which hid the captions and the licence and limit values.
+            l.SetBounds(x, y, w, Math.Max(h, f.Height + 1));
             l.TextAlign = ContentAlignment.MiddleLeft;
             return l;
         }

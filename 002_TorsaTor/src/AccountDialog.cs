@@ -68,7 +68,7 @@ namespace TorsaTor
             // License row
             var licLbl = new Label
             {
-                Text = "License", AutoSize = false,
+                Text = "License", AutoSize = true,
                 Font = Theme.FB(11f), ForeColor = Theme.Text,
             };
             licLbl.SetBounds(pad, y, ClientSize.Width - Theme.Sp(40), Theme.Sp(18));
@@ -78,8 +78,8 @@ namespace TorsaTor
                 Font = Theme.F(11f), ForeColor = Theme.Text2,
                 TextAlign = ContentAlignment.MiddleRight,
             };
-            // The value label has the same bounds as its caption and sits over it, right-aligned,
-            // so both share one row.
+            // The value label spans the caption's row, right-aligned, below it in z-order (added
+            // later); the captions size to their text so they no longer cover the values.
             lblLicValue.SetBounds(pad, y, ClientSize.Width - Theme.Sp(40), Theme.Sp(18));
             content.Controls.Add(licLbl);
             content.Controls.Add(lblLicValue);
@@ -88,7 +88,7 @@ namespace TorsaTor
             // Router limit row
             var limLbl = new Label
             {
-                Text = "Router limit", AutoSize = false,
+                Text = "Router limit", AutoSize = true,
                 Font = Theme.FB(11f), ForeColor = Theme.Text,
             };
             limLbl.SetBounds(pad, y, ClientSize.Width - Theme.Sp(40), Theme.Sp(18));

@@ -137,10 +137,11 @@ namespace TorsaTor
                 BackColor = Color.Transparent,
             };
             edKey = new LabeledInput(KEY_LABEL, KEY_HINT, password: false);
+            // 11 pt fits the Sp(18) row Reflow gives it; at 12 pt Mono draws no line at all.
             lblError = new Label
             {
                 AutoSize = false,
-                Font = Theme.F(12f),
+                Font = Theme.F(11f),
                 ForeColor = Theme.Red,
                 BackColor = Color.Transparent,
                 Visible = false,

@@ -258,7 +258,12 @@ namespace TorsaTor {
                     // Any unrecognised page name falls back to AccountDialog instead of failing.
                     default: dlg = new AccountDialog(); break;
                 }
+                // A sign-out on an account page ends at the sign-in screen, as from the router list.
+                bool sdOut = false;
+                AccountForm sdAcc = dlg as AccountForm;
+                if (sdAcc != null) sdAcc.SignOutRequested += delegate { sdOut = true; sdAcc.Close(); };
                 Application.Run(dlg);
+                if (sdOut || (dlg is AccountDialog && ((AccountDialog)dlg).SignedOut)) Application.Run(new LoginForm());
                 return;
             }
             // "signup" opens the form in sign-up mode and never auto-signs in.

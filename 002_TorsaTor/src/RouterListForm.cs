@@ -546,7 +546,9 @@ namespace TorsaTor {
             embeddedHome.MaximizeBox = false;
             embeddedHome.ShowIcon = false;
             embeddedHome.Dock = DockStyle.Fill;
-            embeddedHome.ExitRequested += (s, e) => CloseHomeEmbedded();
+            // A sign-out from the dashboard's account page also exits it: then this window closes
+            // as signed out, so the caller shows the sign-in screen instead of an empty list.
+            embeddedHome.ExitRequested += (s, e) => { CloseHomeEmbedded(); if (!AccountStore.IsSignedIn()) { SignedOut = true; Close(); } };
             shellHost.Controls.Add(embeddedHome);
             shellHost.Visible = true;
             shellHost.BringToFront();
