@@ -287,6 +287,7 @@ namespace TorsaTor
             scanY = 0;
             btnRescan.Enabled = false;
             btnRescan.Text = "Scanning…";
+            Panel list = scanList;
             // The scan runs on a pool thread so the window stays responsive; an exception from the
             // scanner is swallowed and reported as an empty result, which shows the "No router
             // answered" message instead of an error.
@@ -296,10 +297,11 @@ namespace TorsaTor
                 try { found = RouterScanner.Scan(9000); } catch { }
                 Ui(delegate
                 {
-                    // The scan can finish after the user has left the scan step or closed the
-                    // window; dropping the result here keeps it from writing into controls of a
-                    // page that is no longer shown.
-                    if (closed || current != "scan")
+                    // The scan can finish after the user has left the scan step, closed the
+                    // window or started another scan (FitToFrame rebuilds the page at once);
+                    // dropping the result here keeps it from writing into controls of a page that
+                    // is no longer shown, or twice into the same list.
+                    if (closed || current != "scan" || list != scanList)
                     {
                         return;
                     }
@@ -939,9 +941,9 @@ namespace TorsaTor
                     {
                         doneBtn.Enabled = true;
                     }
-                    // The run page is replaced by the done page straight away, so the ring colour
-                    // and status text set just above are only visible for a moment.
-                    ShowDone(cfg, res.Success ? "One Click Install complete" : "One Click Install stopped", res.AdminCode);
+                    // A success goes on to the done page; a failure stays on this page, whose
+                    // status line and log say why, with its Done button now enabled.
+                    if (res.Success) ShowDone(cfg, "One Click Install complete", res.AdminCode);
                 });
             });
         }

@@ -311,13 +311,15 @@ namespace TorsaTor {
             Row row = new Row();
             row.R = r;
 
+            // A right-click raises Click as well; it is left to the quick menu below.
+            EventHandler open = (s, e) => { MouseEventArgs me = e as MouseEventArgs; if (me == null || me.Button == MouseButtons.Left) OpenRouter(r); };
             row.Card = new NstpCard();
             row.Card.Cursor = Cursors.Hand;
-            row.Card.Click += (s, e) => OpenRouter(r);
+            row.Card.Click += open;
 
             row.Icon = new IconBadge(Icons.Glyph.Router, Theme.BlueLight, Theme.Blue);
             row.Icon.Cursor = Cursors.Hand;
-            row.Icon.Click += (s, e) => OpenRouter(r);
+            row.Icon.Click += open;
 
             row.Name = new Label();
             row.Name.Text = r.Name;
@@ -327,7 +329,7 @@ namespace TorsaTor {
             row.Name.BackColor = Color.Transparent;
             row.Name.AutoEllipsis = true;
             row.Name.Cursor = Cursors.Hand;
-            row.Name.Click += (s, e) => OpenRouter(r);
+            row.Name.Click += open;
         
             row.Host = new Label();
             row.Host.Text = r.Host + ":" + r.Port;
@@ -337,7 +339,7 @@ namespace TorsaTor {
             row.Host.BackColor = Color.Transparent;
             row.Host.AutoEllipsis = true;
             row.Host.Cursor = Cursors.Hand;
-            row.Host.Click += (s, e) => OpenRouter(r);
+            row.Host.Click += open;
 
             row.Status = new StatusChip();
 
@@ -359,7 +361,7 @@ namespace TorsaTor {
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Font = Theme.F(9.75f);
             menu.Items.Add("One Click Install", null, (s, e) => RunOneClick(r));
-            menu.Items.Add("Install scripts & portal", null, (s, e) => RunScriptInstall(r));
+            menu.Items.Add("Install scripts && portal", null, (s, e) => RunScriptInstall(r));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Plans", null, (s, e) => OpenPlans(r));
             menu.Items.Add("Tickets", null, (s, e) => OpenTickets(r));
@@ -434,17 +436,18 @@ namespace TorsaTor {
                 for (int i = 0; i < d.Count; i++) {
                     RouterConfig r = d[i];
                     bool up = Probe(r);
-                    probeState[r.Id] = up ? (byte)1 : (byte)2;
-                    probeAt[r.Id] = NowMs();
-                    // A newer batch has started, so this one quits. The result for the current
-                    // router is still written just before this check.
-                    if (gen != probeGen) return;
                     try {
-                        // The generation is checked again on the UI thread, because another batch
-                        // can start between queueing and running.
-                        MethodInvoker ui = delegate { if (gen == probeGen) UpdateChips(); };
+                        // The result is stored on the UI thread, where a cloud pull clears both
+                        // maps; stored from here it could straddle that clear and leave a fresh
+                        // probe time without a state, so the chip stayed "Saved". The generation
+                        // is checked there, because another batch can start between queueing and
+                        // running.
+                        MethodInvoker ui = delegate { probeState[r.Id] = up ? (byte)1 : (byte)2; probeAt[r.Id] = NowMs(); if (gen == probeGen) UpdateChips(); };
                         BeginInvoke(ui);
                     } catch { }
+                    // A newer batch has started, so this one quits once the result for the
+                    // current router is posted.
+                    if (gen != probeGen) return;
                 }
             }, due);
         }
@@ -571,9 +574,9 @@ namespace TorsaTor {
             header.Visible = true;
             body.Visible = true;
             Text = "Ticket Pro";
-            // The old active router's probe entries are dropped so it is checked again on the next
-            // RefreshList.
-            if (!string.IsNullOrEmpty(activeId)) { probeState.Remove(activeId); probeAt.Remove(activeId); }
+            // The old active router's probe entries are dropped and it stops being active, so it
+            // is checked again on the next RefreshList.
+            if (!string.IsNullOrEmpty(activeId)) { probeState.Remove(activeId); probeAt.Remove(activeId); activeId = null; }
             RefreshList();
             Reflow();
         }
@@ -671,6 +674,8 @@ namespace TorsaTor {
             // The router is saved even when the dialog was cancelled, which can keep a restored
             // UseRemote. Its probe entries are cleared so its status is rechecked.
             UpsertStore(r);
+            // Mirrored as well, or the next cloud pull brings back the address from before.
+            if (!string.IsNullOrEmpty(AccountStore.Uid())) RouterSync.Mirror(r, false);
             probeState.Remove(r.Id); probeAt.Remove(r.Id);
             RefreshList();
         }

@@ -49,7 +49,9 @@ namespace TorsaTor
 
         public static string MgmtGateway(bool vlan)
         {
-            return vlan ? VLAN_MGMT_GW : FLAT_MGMT_GW;
+            // The same settings RouterConfig.Candidates reads, so the saved host follows them.
+            return vlan ? (System.Configuration.ConfigurationManager.AppSettings["VlanMgmtGw"] ?? VLAN_MGMT_GW)
+                        : (System.Configuration.ConfigurationManager.AppSettings["MgmtGw"] ?? FLAT_MGMT_GW);
         }
 
         // ---------------- layout discovery ----------------
