@@ -1,6 +1,6 @@
 #!/usr/bin/python3
 """Stand-in for a MikroTik router on RouterOS v7, as 002_TorsaTor talks to it (MikrotikClient,
-FtpUploader, RouterScanner): the REST API at http://127.0.0.1:{8099,80}/rest/... (Basic auth,
+FtpUploader, RouterScanner): the REST API at http://127.0.0.1:{8099,80,87}/rest/... (Basic auth,
 admin/secret until the program changes it), FTP on the folder that /file lists (pyftpdlib, passive),
 and MNDP discovery answers on UDP 127.0.0.1:5678. Menus live in memory, seeded on start; files live
 in --dir. Debug: GET /__state shows everything, POST /__reset makes it a fresh device again.
@@ -557,7 +557,7 @@ def main():
     global ROOT, LOGF
     ap = argparse.ArgumentParser(description="RouterOS v7 stand-in (REST, FTP, MNDP) on 127.0.0.1")
     ap.add_argument("--dir", help="router storage = FTP root (default: a new temp dir)")
-    ap.add_argument("--ports", default="8099,80", help="REST ports, comma separated")
+    ap.add_argument("--ports", default="8099,80,87", help="REST ports, comma separated (87: where one-click setup moves www)")
     ap.add_argument("--ftp-port", type=int, default=21)
     ap.add_argument("--mndp-port", type=int, default=5678)
     ap.add_argument("--log", help="also append the request log to this file")
