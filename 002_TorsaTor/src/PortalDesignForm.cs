@@ -201,6 +201,7 @@ namespace TorsaTor
 
             cbPrices = new CheckBox();
             cbPrices.Text = "Show plan & price list on the login page";
+            cbPrices.UseMnemonic = false;
             cbPrices.Font = Theme.F(9.75f);
             cbPrices.ForeColor = Theme.Text;
             cbPrices.AutoSize = true;
@@ -229,6 +230,7 @@ namespace TorsaTor
         {
             Label l = new Label();
             l.Text = title.ToUpperInvariant();
+            l.UseMnemonic = false;
             l.Font = Theme.FB(8.5f);
             l.ForeColor = Theme.Text3;
             l.AutoSize = true;
@@ -289,6 +291,7 @@ namespace TorsaTor
         private void SyncSwatches()
         {
             swAccent.Hex = accent; swButton.Hex = buttonColor; swPage.Hex = pageColor;
+            swAccent.Invalidate(); swButton.Invalidate(); swPage.Invalidate();
         }
 
         /// <summary>
@@ -435,8 +438,9 @@ namespace TorsaTor
                     // The template is applied on top of the current unsaved edits, not the stored
                     // design, so nothing typed so far is lost beyond what the template overrides.
                     d = PortalTemplates.Apply(dlg.Chosen, Current());
-                    // accent, buttonColor and pageColor are not reassigned here, so the swatches
-                    // and the preview keep the colours already chosen.
+                    // The colour fields are kept apart from d, so they take the template's colours
+                    // here; Current() writes them back.
+                    accent = d.AccentHex(); buttonColor = d.ButtonHex(); pageColor = d.PageHex();
                     LoadIntoFields();
                     SchedulePreview(true);
                 }
@@ -617,9 +621,6 @@ namespace TorsaTor
                 Cursor = Cursors.Hand;
                 SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
                 BackColor = Color.Transparent;
-                // Repaints on click so the sample reflects Hex after the picker, which assigns Hex
-                // without invalidating.
-                Click += (s, e) => Invalidate();
             }
 
             protected override void OnPaint(PaintEventArgs e)
