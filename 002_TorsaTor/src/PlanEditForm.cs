@@ -226,6 +226,12 @@ namespace TorsaTor {
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 fName.Focus(); return;
             }
+            // An empty price is refused too; a typed 0 stays a free plan.
+            if (fPrice.Text.Trim().Length == 0) {
+                MessageBox.Show(DialogOwner(), "Please enter a price.", "Create Plan",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                fPrice.Focus(); return;
+            }
             // A plan needs some validity time; all three duration fields empty or zero is rejected
             // here.
             if (p.TotalMinutes <= 0) {

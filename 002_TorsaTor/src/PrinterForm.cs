@@ -77,7 +77,7 @@ namespace TorsaTor
             w = ClientSize.Width - Theme.Sp(40f);
             y = Theme.Sp(16f);
 
-            SBody.Controls.Add(SUi.Label("SAVED PRINTER", Theme.FB(10f), Theme.Text3, p, y, w, Theme.Sp(16f)));
+            SBody.Controls.Add(SUi.Label("SAVED PRINTER", Theme.FB(10f), Theme.Text3, p, y, w, Theme.Sp(20f)));
             y += Theme.Sp(20f);
             savedLine = SUi.Label("None", Theme.FB(12f), Theme.Text, p, y, w, Theme.Sp(22f));
             SBody.Controls.Add(savedLine);
@@ -100,7 +100,7 @@ namespace TorsaTor
             SBody.Controls.Add(close);
 
             y += Theme.Sp(52f);
-            SBody.Controls.Add(SUi.Label("BLUETOOTH PRINTERS", Theme.FB(10f), Theme.Text3, p, y, w, Theme.Sp(16f)));
+            SBody.Controls.Add(SUi.Label("BLUETOOTH PRINTERS", Theme.FB(10f), Theme.Text3, p, y, w, Theme.Sp(20f)));
             y += Theme.Sp(22f);
 
             host = new Panel();

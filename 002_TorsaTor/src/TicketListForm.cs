@@ -182,6 +182,8 @@ namespace TorsaTor
             emptyLabel.ForeColor = Theme.Text3;
             emptyLabel.AutoSize = false;
             emptyLabel.TextAlign = ContentAlignment.MiddleCenter;
+            // Tall enough for both lines; the default label height shows only part of the first.
+            emptyLabel.Height = Theme.Sp(60);
             listPanel.Controls.Add(emptyLabel);
 
             Shown += delegate
@@ -520,15 +522,18 @@ namespace TorsaTor
             int cols = (w - gap) / 2;
             bool twoCol = cols >= Theme.Sp(300);
             if (!twoCol) cols = w;
+            // Child bounds are client coordinates, which move with the scroll, so the offset of a
+            // scrolled list is added to keep every card at its place in the whole list.
+            int oy = listPanel.AutoScrollPosition.Y;
 
             if (emptyLabel != null)
             {
-                emptyLabel.Location = new Point(pad, Theme.Sp(40));
+                emptyLabel.Location = new Point(pad, Theme.Sp(40) + oy);
                 emptyLabel.Width = w;
             }
 
-            int y = Theme.Sp(4), col = 0;
-            int maxBottom = 0;
+            int y = Theme.Sp(4) + oy, col = 0;
+            int maxBottom = oy;
             for (int i = 0; i < listPanel.Controls.Count; i++)
             {
                 Control c = listPanel.Controls[i];
@@ -547,7 +552,7 @@ namespace TorsaTor
             }
             // AutoScrollMinSize is set by hand because the children are positioned manually. The
             // extra 16 px leaves room below the last card or button.
-            listPanel.AutoScrollMinSize = new Size(0, maxBottom + Theme.Sp(16));
+            listPanel.AutoScrollMinSize = new Size(0, maxBottom - oy + Theme.Sp(16));
         }
 
         void CreateTicket()
