@@ -50,6 +50,9 @@ namespace TorsaTor {
                 // up here and are caught by the caller's catch around OpenHost.
                 using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
             }
+            // A bodiless DELETE states its empty body: without it Mono now and then fails the
+            // request with "Error writing headers" when the router closes the connection.
+            else if (method == "DELETE") req.ContentLength = 0;
             return req;
         }
 
