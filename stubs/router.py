@@ -144,14 +144,15 @@ def seed():
             dict(DEFAULTS["/ip/hotspot/user/profile"], name="default", default="true"),
             dict(DEFAULTS["/ip/hotspot/user/profile"], name=p1, **{"rate-limit": "2M/5M"}),
             dict(DEFAULTS["/ip/hotspot/user/profile"], name=p2, **{"rate-limit": "5M/10M"})],
+        # A user's counters hold its finished sessions; both seeded vouchers are in their first one.
         "/ip/hotspot/user": [
-            dict(DEFAULTS["/ip/hotspot/user"], name="482915", password="482915", profile=p1, uptime="21m4s",
-                 **{"bytes-in": "48211040", "bytes-out": "3120944", "mac-address": mac[2],
+            dict(DEFAULTS["/ip/hotspot/user"], name="482915", password="482915", profile=p1,
+                 **{"mac-address": mac[2],
                     "comment": "TicketPro-pn:1Hour-dc:%s-ot:1-em:0-po:P-da:%s-ex:%s-mc:%s" % (d(-180), d(-21), d(39), mac[2])}),
             dict(DEFAULTS["/ip/hotspot/user"], name="731064", password="731064", profile=p1,
                  comment="TicketPro-pn:1Hour-dc:%s-ot:1-em:0-po:P" % d(-180)),
-            dict(DEFAULTS["/ip/hotspot/user"], name="K7P2QX9A", password="K7P2QX9A", profile=p2, uptime="3h12m",
-                 **{"bytes-in": "912003110", "bytes-out": "61204455", "limit-bytes-total": "2147483648",
+            dict(DEFAULTS["/ip/hotspot/user"], name="K7P2QX9A", password="K7P2QX9A", profile=p2,
+                 **{"limit-bytes-total": "2147483648",
                     "comment": "TicketPro-pn:1Day-dc:%s-ot:1-em:0-po:B-da:%s-ex:%s" % (d(-600), d(-300), d(1140))}),
             dict(DEFAULTS["/ip/hotspot/user"], name="HX4N9Q", password="HX4N9Q", profile="default", comment="TP-ADMIN")],
         "/ip/hotspot/active": [
