@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using TicketProSetup;
@@ -13,7 +15,9 @@ using Xunit;
 /// <summary>
 /// The installer's jobs through its own forms: the wizard is clicked up to the install step, then the
 /// two steps its timer runs (DoFiles, DoLinks) are called, since the timer needs a message loop and a
-/// failing tick would stop at a message box. Everything stays under the run's temp HOME.
+/// failing tick would stop at a message box. Everything stays under the run's temp HOME. The installer
+/// hands the launch to explorer.exe and the folder delete to cmd.exe: their stand-ins in stubs/ are put
+/// on PATH.
 /// </summary>
 public class InstallerTests : IDisposable
 {
@@ -32,6 +36,9 @@ public class InstallerTests : IDisposable
         Environment.CurrentDirectory = home;
         Registry.LocalMachine.DeleteSubKeyTree(Key, false); Registry.CurrentUser.DeleteSubKeyTree(Key, false);
         dir = Path.Combine(home, Guid.NewGuid().ToString("N").Substring(0, 6), "Ticket Pro");
+        string stubs = cwd;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
     public void Dispose() { Environment.CurrentDirectory = cwd; }
@@ -42,6 +49,7 @@ public class InstallerTests : IDisposable
         Install();
         Assert.True(File.Exists(Path.Combine(dir, "Uninstall.exe")));
         Assert.Equal("TorsaTor", AssemblyName.GetAssemblyName(Path.Combine(dir, "TorsaTor.exe")).Name);
+        Assert.Contains("<add key=\"IdentityUrl\"", File.ReadAllText(Path.Combine(dir, "TorsaTor.exe.config")));
         using (RegistryKey k = Entry())
         {
             Assert.Equal(dir, k.GetValue("InstallLocation"));
@@ -65,20 +73,41 @@ public class InstallerTests : IDisposable
         Assert.Equal("kept", File.ReadAllText(marker));
     }
 
+    [Fact]
+    public void FinishLaunchesTheInstalledProgram()
+    {
+        Install();
+        string exe = Path.Combine(dir, "TorsaTor.exe");
+        // A second run is an update, whose Finish always relaunches the app.
+        using (SetupForm f = new SetupForm()) Call(f, "Finish");
+        // It runs as "mono TorsaTor.exe"; a process that ends at once would fail the Kill below.
+        int pid = 0;
+        for (int i = 0; i < 50 && pid == 0; i++, Thread.Sleep(200))
+            foreach (string p in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+                try { if (File.ReadAllText(p + "/cmdline").Split('\0')[1] == exe) pid = int.Parse(Path.GetFileName(p)); } catch { }
+        Assert.NotEqual(0, pid);
+        Thread.Sleep(2000);
+        Process.GetProcessById(pid).Kill();
+    }
+
     [Theory, InlineData(true), InlineData(false)]
-    public void UninstallRemovesTheEntryAndTheDataFolderWhenAsked(bool data)
+    public void UninstallRemovesTheEntryTheFilesAndTheDataFolderWhenAsked(bool data)
     {
         Install();
         Directory.CreateDirectory(Brand.DataDir);
         using (UninstallForm f = new UninstallForm())
         {
             if (!data) Click(Find(f, "Also delete my account, license and saved data"));
-            // The timer's phases 0-2: prepare, shortcuts and registry, data. Phase 3 on kills processes
-            // named TorsaTor and deletes the folder the running exe (here the test runner) sits in.
-            for (int i = 0; i < 3; i++) Call(f, "Tick");
+            // The folder it deletes is the one the running exe sits in; here that is the test runner's,
+            // so it is pointed at the install folder, as the installed Uninstall.exe would find it.
+            f.GetType().GetField("dir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, dir);
+            // The timer's phases 0-4: prepare, shortcuts and registry, data, app, folder delete.
+            for (int i = 0; i < 5; i++) Call(f, "Tick");
         }
         Assert.Null(Entry());
         Assert.Equal(!data, Directory.Exists(Brand.DataDir));
+        for (int i = 0; i < 50 && Directory.Exists(dir); i++) Thread.Sleep(200);
+        Assert.False(Directory.Exists(dir));
     }
 
     void Install()

@@ -681,6 +681,10 @@ namespace TicketProSetup
                 using (FileStream fs = new FileStream(exePath, FileMode.Create, FileAccess.Write))
                     z.CopyTo(fs);
             }
+            // the app's settings file goes beside it
+            using (Stream cfg = asm.GetManifestResourceStream("app_config"))
+            using (FileStream fs = new FileStream(exePath + ".config", FileMode.Create, FileAccess.Write))
+                cfg.CopyTo(fs);
             // copy the installer itself as an offline uninstaller
             File.Copy(Application.ExecutablePath, Path.Combine(installDir, "Uninstall.exe"), true);
         }
