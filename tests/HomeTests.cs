@@ -133,6 +133,15 @@ public class HomeTests
             Assert.True(c.SetHotspotDnsName(name) >= 1);
             Assert.Equal(name, c.DnsConfig().HotspotDnsName);
             Assert.True(Json.AsArr(Json.Get(Menus(), "/ip/hotspot/profile")).TrueForAll(p => Json.S(p, "dns-name") == name));
+            // The page opens on the router's current name, without a Refresh.
+            using (DnsForm f = new DnsForm(Lab()))
+            {
+                System.Threading.Thread.Sleep(1000);   // the router answers before the window is up
+                f.Show();
+                Control field = All(f).Find(k => k is OutlinedField);
+                for (int i = 0; i < 250 && field.Text != name; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Assert.Equal(name, field.Text);
+            }
             // Profiles that already carry the name, and a blank name, change nothing.
             Assert.Equal(0, c.SetHotspotDnsName(name));
             Assert.Equal(0, c.SetHotspotDnsName("  "));
@@ -162,6 +171,14 @@ public class HomeTests
             Assert.Equal("Regular", mine[0].TypeLabel);
             Assert.Equal("Lobby AP", mine[0].Comment);
             Assert.Equal("Blocked", now.Find(b => b.MacAddress == device).TypeLabel);
+            // The page opens on the router's bindings, without an add.
+            using (IpBindingForm f = new IpBindingForm(Lab()))
+            {
+                System.Threading.Thread.Sleep(1000);
+                f.Show();
+                for (int i = 0; i < 250 && !All(f).Exists(k => k.Text.EndsWith(" binding(s)")); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Assert.Contains(All(f), k => k.Text.EndsWith(" binding(s)"));
+            }
             now.FindAll(b => b.MacAddress == typed || b.MacAddress == device).ForEach(b => c.DeleteIpBinding(b.Id));
             Assert.False(c.IpBindings().Exists(b => b.MacAddress == typed || b.MacAddress == device));
         }

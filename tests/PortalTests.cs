@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using TorsaTor;
 using Xunit;
 
@@ -46,6 +48,17 @@ public class PortalTests
         PortalDesign back = PortalDesign.Load();
         Assert.Equal(d.Brand, back.Brand); Assert.Equal("09 123", back.Phone); Assert.Equal("glass", back.Layout);
         Assert.False(back.ShowPrices); Assert.Equal("#E8912B", back.AccentHex()); Assert.Null(back.LogoPath);
+        // The colour picker is disposed once closed, so no finalizer lays it out later.
+        using (PortalDesignForm f = new PortalDesignForm(Router()))
+        {
+            Form picker = null;
+            Timer t = new Timer();
+            t.Interval = 200;
+            t.Tick += delegate { foreach (Form o in Application.OpenForms) if (o.Text == "Pick Accent") picker = o; if (picker != null) { t.Stop(); picker.Close(); } };
+            t.Start();
+            typeof(PortalDesignForm).GetMethod("PickColor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { "Accent", "#12ZZ99", (Action<string>)delegate { } });
+            Assert.True(picker.IsDisposed);
+        }
     }
 
     [Fact]

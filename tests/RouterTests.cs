@@ -140,30 +140,42 @@ public class RouterTests
         RouterConfig r = Added("Before");
         r.FtpPort = 2121; r.Ddns = "lab.example.net";
         RouterStore.Upsert(r);
-        RouterConfig edited;
-        using (RouterEditForm f = new RouterEditForm(r))
+        using (RouterListForm list = new RouterListForm())
         {
-            f.Show();
-            List<TextBox> boxes = new List<TextBox>();
-            Button save = null;
-            Each(f, delegate(Control c) { if (c is TextBox) boxes.Add((TextBox)c); if (c is Button && c.Text == "Save") save = (Button)c; });
-            boxes[0].Text = "After"; boxes[2].Text = "80";
-            save.PerformClick();
-            Assert.Equal(DialogResult.OK, f.DialogResult);
-            edited = f.Result;
+            list.Show();
+            Dictionary<string, byte> chip = (Dictionary<string, byte>)typeof(RouterListForm).GetField("probeState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+            byte st = 0;
+            for (int i = 0; i < 500 && !(chip.TryGetValue(r.Id, out st) && st == 1); i++) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.Equal(1, st);   // Online at its first address
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+            t.Interval = 200;
+            t.Tick += delegate
+            {
+                RouterEditForm f = null;
+                foreach (Form o in Application.OpenForms) if (o is RouterEditForm) f = (RouterEditForm)o;
+                if (f == null) return;
+                t.Stop();
+                List<TextBox> boxes = new List<TextBox>();
+                Button save = null;
+                Each(f, delegate(Control c) { if (c is TextBox) boxes.Add((TextBox)c); if (c is Button && c.Text == "Save") save = (Button)c; });
+                boxes[0].Text = "After"; boxes[2].Text = Closed.ToString();   // where nothing answers
+                save.PerformClick();
+            };
+            t.Start();
+            // RouterListForm.Editor: store, mirror, and the chip rechecked at the new address.
+            typeof(RouterListForm).GetMethod("OpenEditor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { r });
+            for (int i = 0; i < 250 && !(chip.TryGetValue(r.Id, out st) && st == 2); i++) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.Equal(2, st);
         }
         // Test Connection names the router from the router itself, not from the typed name.
+        RouterConfig edited = RouterStore.Load()[0].Clone(); edited.Port = 8099;
         Assert.NotEqual("After", new MikrotikClient(edited).TestConnection());
-        // RouterListForm.Editor: store, mirror, and later the pull.
-        RouterStore.Upsert(edited);
-        ManualResetEvent done = new ManualResetEvent(false);
-        RouterSync.Mirror(edited, false, delegate(RouterConfig x) { done.Set(); });
-        Assert.True(done.WaitOne(20000));
-        Assert.Equal(80, Cloud(s, r.Id).Port);
+        for (int i = 0; i < 100 && Cloud(s, r.Id).Port != Closed; i++) Thread.Sleep(200);
+        Assert.Equal(Closed, Cloud(s, r.Id).Port);
         Assert.Equal(1, RouterSync.Pull());
         RouterConfig back = RouterStore.Load()[0];
         Assert.Equal("After", back.Name);
-        Assert.Equal(80, back.Port);
+        Assert.Equal(Closed, back.Port);
         Assert.Equal(2121, back.FtpPort);
         Assert.Equal("lab.example.net", back.Ddns);
         Assert.Equal(r.AgentToken, back.AgentToken);
@@ -277,10 +289,8 @@ public class RouterTests
         List<string> lines = new List<string>();
         using (TroubleshootForm f = new TroubleshootForm(r))
         {
+            Thread.Sleep(2000);   // the router answers before the window is up
             f.Show();
-            Button recheck = null;
-            Each(f, delegate(Control c) { if (c is Button && c.Text == "Re-check") recheck = (Button)c; });
-            recheck.PerformClick();
             bool done = false;
             for (int i = 0; i < 1000 && !done; i++)
             {

@@ -292,6 +292,9 @@ public class VoucherTests
             Assert.Single(cards);
             Assert.Equal("P007", ((Ticket)cards[0].Tag).Code);
             Assert.Equal(Theme.Sp(4), cards[0].Top - list.AutoScrollPosition.Y);
+            // Widened again, the list shows at least its first page.
+            Field<DropdownField>(f, "filter").Select(0);
+            Assert.Equal("Load more (5 left)", Field<Button>(f, "moreBtn").Text);
         }
     }
 

@@ -425,8 +425,8 @@ namespace TorsaTor
 
         private void PickColor(string title, string current, Action<string> onPick)
         {
-            ColorPickerDialog dlg = new ColorPickerDialog(title, current);
-            if (dlg.ShowDialog(this) == DialogResult.OK && dlg.Chosen != null) onPick(dlg.Chosen);
+            using (ColorPickerDialog dlg = new ColorPickerDialog(title, current))
+                if (dlg.ShowDialog(this) == DialogResult.OK && dlg.Chosen != null) onPick(dlg.Chosen);
         }
 
         private void ChooseTemplate()

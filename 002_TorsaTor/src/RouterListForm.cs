@@ -620,6 +620,7 @@ namespace TorsaTor {
                 if (res != DialogResult.OK || d.Result == null) return;
                 bool isNew = (existing == null);
                 UpsertStore(d.Result);
+                probeState.Remove(d.Result.Id); probeAt.Remove(d.Result.Id);   // rechecked at its saved address
                 RefreshList(); Toast(TOAST_SAVED);
                 RouterConfig redir = d.Result;
                 if (!string.IsNullOrEmpty(AccountStore.Uid())) {

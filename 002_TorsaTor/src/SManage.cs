@@ -34,7 +34,7 @@ namespace TorsaTor {
             go.Click += delegate { ApplyName(); };
             card.Controls.Add(go);
 
-            Reload();
+            Shown += delegate { Reload(); };
         }
 
         void Reload() {
@@ -243,7 +243,7 @@ namespace TorsaTor {
             list.BackColor = Theme.Bg; list.AutoScroll = true;
             SBody.Controls.Add(list);
 
-            Reload();
+            Shown += delegate { Reload(); };
         }
 
         void Reload() {

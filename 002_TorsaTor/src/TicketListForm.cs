@@ -469,9 +469,9 @@ namespace TorsaTor
             countLabel.Text = view.Count + (view.Count == 1 ? " voucher" : " vouchers");
             emptyLabel.Visible = view.Count == 0;
 
-            // shown == 0 means a fresh list and shows the first page. Otherwise it keeps the count
-            // already expanded through "Load more", capped at what the current filter yields.
-            int n = (shown == 0 ? Math.Min(view.Count, PageSize) : Math.Min(view.Count, shown));
+            // At least the first page, or the count already expanded through "Load more", capped
+            // at what the current filter yields.
+            int n = Math.Min(view.Count, Math.Max(shown, PageSize));
             for (int i = 0; i < n; i++)
             {
                 var card = new TicketCard(view[i]);
@@ -499,8 +499,7 @@ namespace TorsaTor
                 listPanel.Controls.Add(moreBtn);
             }
             // shown is stored as the clamped count, so a later narrower search does not leave it
-            // above the list size. It is never reset to 0 here, so once a page is shown, new
-            // searches keep that count.
+            // above the list size; a wider one shows at least the first page again.
             shown = n;
             PlaceCards();
         }

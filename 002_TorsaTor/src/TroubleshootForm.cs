@@ -50,8 +50,8 @@ namespace TorsaTor
             close.Click += (s, e) => Close();
             SBody.Controls.Add(close);
 
-            // The checks start as soon as the form is built, so the list fills in without a click.
-            RunChecks();
+            // The checks start once the form is shown, so the list fills in without a click.
+            Shown += (s, e) => RunChecks();
         }
 
         private void RunChecks()
