@@ -30,8 +30,10 @@ public class InstallerTests : IDisposable
         Assert.StartsWith(Path.GetTempPath(), home + "/");
         Assert.StartsWith(home + "/", Brand.DataDir);
         Assert.Empty(Process.GetProcessesByName("TorsaTor"));
-        // As root Mono keeps HKLM in /etc/mono/registry; this moves it under HOME (read on first use).
-        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, ".mono", "machine"));
+        // As root Mono keeps HKLM in /etc/mono/registry; this moves it under HOME. Mono reads MONO_REGISTRY_PATH
+        // on the run's first registry use, which another test's form may already have made, so its field is set.
+        typeof(Registry).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("machine_store", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, Path.Combine(home, ".mono", "machine"));
         // SpecialFolder.Programs is "" on Mono, so the Start Menu shortcut path is relative to here.
         Environment.CurrentDirectory = home;
         Registry.LocalMachine.DeleteSubKeyTree(Key, false); Registry.CurrentUser.DeleteSubKeyTree(Key, false);
