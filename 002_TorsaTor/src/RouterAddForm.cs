@@ -1068,7 +1068,7 @@ namespace TorsaTor
             ck.Font = Theme.FB(40f);
             ck.ForeColor = Theme.Green;
             ck.TextAlign = ContentAlignment.MiddleCenter;
-            ck.SetBounds(0, Theme.Sp(24), card.Width, Theme.Sp(56));
+            ck.SetBounds(0, Theme.Sp(24), card.Width, Theme.Sp(64));
             card.Controls.Add(ck);
             Label t = new Label();
             t.Text = title;
