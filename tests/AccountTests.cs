@@ -60,6 +60,10 @@ public class AccountTests
         CloudAuth.Result r = CloudAuth.SignIn(email, "secret123");
         Assert.True(r.Ok, r.Error);
         AccountStore.SaveSession(r, email);
+        AccountStore.SavePassword("secret123");   // for the next start's form, never readable from the file
+        Assert.Equal("secret123", AccountStore.Password());
+        Assert.DoesNotContain(Convert.ToBase64String(Encoding.UTF8.GetBytes("secret123")), System.IO.File.ReadAllText(
+            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorsaTor", "account.json")));
         // LoginForm.EvaluateLicense: the profile is read, cached, and with no licence the
         // licence screen comes first.
         CloudDb.ProfileResult pr = CloudDb.ReadProfile(AccountStore.FreshToken(), r.LocalId);

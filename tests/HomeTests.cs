@@ -296,6 +296,10 @@ public class HomeTests
             Assert.DoesNotContain("-mc:", u.Comment);
             Assert.Empty(c.ActiveSessionsFor(code));
             Assert.Equal("Active", Ticket.FromHotspot(u).Status);
+            Ticket gone = Ticket.FromHotspot(u);
+            gone.PlanProfile = Uniq("gone");   // a plan profile the router no longer has
+            Assert.ThrowsAny<Exception>(() => c.FullResetVoucher(gone));
+            Assert.NotNull(c.FindHotspotUser(code));
             Assert.True(c.FullResetVoucher(Ticket.FromHotspot(u)));
             Assert.Equal("Not Used", Ticket.FromHotspot(c.FindHotspotUser(code)).Status);
             CloudAuth.Result a = SignUp();

@@ -262,6 +262,11 @@ public class RouterTests
         // The VlanMgmtGw setting, as RouterConfig.Candidates reads it, not the fixed gateway.
         Assert.Equal("127.0.0.1", res.UpdatedHost);
         Assert.Equal(RouterProvision.WWW_PORT, res.UpdatedPort);
+        // The flat script: from the WAN only the program's own services, and the hotspot's accept of
+        // the moved web port goes ahead of the factory drop rule as the port 80 one does.
+        string flat = RouterProvision.BuildSource(new List<string>(), new List<string>(), null);
+        Assert.DoesNotContain("in-interface-list=WAN comment", flat);
+        Assert.Contains("dst-port=" + RouterProvision.WWW_PORT + " comment=\"NSTP: hotspot mgmt 87\" place-before=$hd", flat);
     }
 
     [Fact]
@@ -281,6 +286,7 @@ public class RouterTests
         Assert.Contains(CloudDb.BackendUrl(), c.ScriptSource(MikrotikClient.EXPIRE_SCRIPT));
         Assert.Equal("00:00:30", Json.S(Json.AsArr(Json.Parse(c.Get("/system/scheduler?name=tp-expire")))[0], "interval"));
         Assert.True(c.HotspotUserByNameFast(res.AdminCode));
+        Assert.Matches("^ticketpro[0-9]{8}$", res.AdminCode);   // too many codes to guess at the login page
     }
 
     // The detail lines TroubleshootForm shows once its checks have run.

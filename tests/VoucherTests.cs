@@ -123,6 +123,27 @@ public class VoucherTests
         Assert.Null(Profile(c, listed.Profile));
     }
 
+    // A scrolled plan list that lays its cards out again (resize, refresh) keeps them where they are.
+    [Fact]
+    public void PlanListLaysItsCardsOutFromTheScrolledView()
+    {
+        using (PlanListForm f = new PlanListForm(Router()))
+        {
+            f.Embedded = true;   // no load from the router: the cards below are the list
+            f.Show();
+            List<Plan> plans = Field<List<Plan>>(f, "plans");
+            for (int i = 0; i < 16; i++) plans.Add(NewPlan("S" + i));
+            Call(f, "Render");
+            Panel list = Field<Panel>(f, "listPanel");
+            list.AutoScrollPosition = new System.Drawing.Point(0, Theme.Sp(300));
+            Control first = list.Controls[1];
+            int top = first.Top;
+            Assert.True(top < 0);
+            Call(f, "PlaceCards");
+            Assert.Equal(top, first.Top);
+        }
+    }
+
     // The plan editor refuses an empty name, then an empty price, before anything reaches the router.
     [Fact]
     public void PlanEditorRefusesAnEmptyNameOrPrice()

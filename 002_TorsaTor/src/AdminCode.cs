@@ -4,9 +4,9 @@ using System.Security.Cryptography;
 
 namespace TorsaTor
 {
-  // "ticketpro" + four random digits — these are sign-in passwords, so the
-  // suffix is only 10 000 combinations; the generator retries a few hundred
-  // times to avoid handing out a code already in use.
+  // "ticketpro" + eight random digits — these are sign-in passwords, so the
+  // suffix has 100 000 000 combinations, too many to guess at a login page; the
+  // generator retries a few hundred times to avoid handing out a code already in use.
   public static class AdminCode
   {
     public const string PREFIX = "ticketpro";
@@ -15,12 +15,11 @@ namespace TorsaTor
 
     public static string Generate(System.Collections.Generic.ICollection<string> existing)
     {
-      // With 10 000 possible suffixes, collisions grow likely as existing fills up; 500 tries
-      // bounds the loop.
+      // Collisions grow likely as existing fills up; 500 tries bounds the loop.
       for (int attempt = 0; attempt < 500; attempt++)
       {
-        // Format "0000" keeps four digits, e.g. 7 becomes ticketpro0007.
-        string code = PREFIX + NextSuffix().ToString("0000");
+        // Format "00000000" keeps eight digits, e.g. 7 becomes ticketpro00000007.
+        string code = PREFIX + NextSuffix().ToString("00000000");
         bool clash = false;
         if (existing != null)
           foreach (string e in existing)
@@ -31,7 +30,7 @@ namespace TorsaTor
       return null; // effectively out of unique codes
     }
 
-    // Uniform value in [0, 10000) from a cryptographic source.
+    // Uniform value in [0, 100000000) from a cryptographic source.
     private static int NextSuffix()
     {
       byte[] buf = new byte[4];
@@ -40,8 +39,8 @@ namespace TorsaTor
       {
         rnd.GetBytes(buf);
         v = BitConverter.ToUInt32(buf, 0);
-      } while (v >= 4294960000u); // largest multiple of 10000 below 2^32
-      return (int)(v % 10000);
+      } while (v >= 4200000000u); // largest multiple of 100000000 below 2^32
+      return (int)(v % 100000000);
     }
   }
 }

@@ -288,10 +288,12 @@ namespace TorsaTor {
         static string RawPassword() { return Json.S(Load(), "password", ""); }
         public static string Password() {
             string b = RawPassword(); if (string.IsNullOrEmpty(b)) return "";
-            try { return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b)); } catch { return ""; }
+            // Kept encrypted for this Windows user (DPAPI); a file from before that holds it in plain Base64.
+            try { return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(b), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); }
+            catch { try { return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b)); } catch { return ""; } }
         }
         public static void SavePassword(string pw) {
-            try { string b = string.IsNullOrEmpty(pw) ? "" : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(pw));
+            try { string b = string.IsNullOrEmpty(pw) ? "" : Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(pw), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
                 Write(LastEmail(), Email(), Uid(), IdToken(), RefreshToken(), ExpiresAt(), LicenseKey(), LicenseExpiresAt(), MaxRouters(), Role(), BoundSN(), b); } catch { }
         }
         public static void Clear() { try { string p = FilePath(); if (File.Exists(p)) File.Delete(p); } catch { } }

@@ -260,6 +260,7 @@ namespace TorsaTor {
                         HttpWebResponse er = e.Response as HttpWebResponse;
                         if (er != null) {
                             int code1 = (int)er.StatusCode;
+                            er.Close();
                             if (code1 == 401 || code1 == 403) return true;
                         }
                     } catch { }
@@ -284,7 +285,8 @@ namespace TorsaTor {
                     // Unlike Request, every error including 401/403 is swallowed per host. The
                     // result is only true or false and never says why.
                     if ((int)resp.StatusCode >= 200 && (int)resp.StatusCode <= 299) return true;
-                } catch { }
+                } catch (WebException e) { if (e.Response != null) e.Response.Close(); }
+                catch { }
                 finally {
                     if (resp != null) resp.Close();
                 }
@@ -1625,6 +1627,10 @@ namespace TorsaTor {
         // Re-create a voucher exactly as at creation: drop the user + its live sessions, then PUT it back with the SAME name/pass,
         // plan profile, comment and usage limits (resets the device lock + the spent clock).
         public bool FullResetVoucher(Ticket t) {
+            // The router refuses the re-create below when the plan profile is gone; that is known
+            // before anything is deleted, so the voucher is left as it is.
+            if (string.IsNullOrEmpty(IdByProp("/ip/hotspot/user/profile", "name", t.Profile)))
+                throw new Exception("Plan profile \"" + t.Profile + "\" is no longer on the router");
             // Live sessions are dropped first so no session still refers to the user once it is
             // deleted.
             RemoveActiveFor(t.Code);
@@ -1645,7 +1651,7 @@ namespace TorsaTor {
                 !string.Equals(t.Server, "all", StringComparison.OrdinalIgnoreCase))
                 b.Append(",\"server\":\"").Append(Json.Escape(t.Server)).Append("\"");
             b.Append("}");
-            // Sent as a plain PUT with no rollback. If it fails, the old user is already gone.
+            // Sent as a plain PUT with no rollback. If it still fails, the old user is already gone.
             Request("PUT", "/ip/hotspot/user", b.ToString(), 15000, 45000);
             return true;
         }

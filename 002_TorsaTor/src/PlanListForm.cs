@@ -189,6 +189,7 @@ namespace TorsaTor
                 if (!ReferenceEquals(c, emptyLabel))
                 {
                     listPanel.Controls.RemoveAt(i);
+                    c.ContextMenuStrip.Dispose();   // a card's own menu, which disposing the card leaves
                     c.Dispose();
                 }
             }
@@ -254,12 +255,14 @@ namespace TorsaTor
             int y = Theme.Sp(4);
             int col = 0;
             int bottom = 0;
+            // Locations are relative to the scrolled view: negative once the list is scrolled down.
+            int sy = listPanel.AutoScrollPosition.Y;
             for (int i = 0; i < listPanel.Controls.Count; i++)
             {
                 Control c = listPanel.Controls[i];
                 if (ReferenceEquals(c, emptyLabel)) continue;
-                c.SetBounds(pad + col * (w + gap), y, w, c.Height);
-                if (c.Bottom > bottom) bottom = c.Bottom;
+                c.SetBounds(pad + col * (w + gap), y + sy, w, c.Height);
+                if (c.Bottom - sy > bottom) bottom = c.Bottom - sy;
                 col++;
                 if (!two || col == 2)
                 {

@@ -354,7 +354,8 @@ namespace TorsaTor
         {
             TextBox target = previewFocusTarget;
             if (target == null || target.IsDisposed || !target.CanFocus) return;
-            if (web == null || web.IsDisposed || !web.Focused) return;
+            // ContainsFocus: the loaded document's own window inside the browser holds the focus.
+            if (web == null || web.IsDisposed || !web.ContainsFocus) return;
             // The selection is read before Focus() because focusing a TextBox can change its
             // selection.
             int start = target.SelectionStart;
@@ -404,14 +405,17 @@ namespace TorsaTor
             OpenFileDialog dlg = new OpenFileDialog();
             dlg.Title = bg ? "Choose background image" : "Choose logo";
             dlg.Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.bmp";
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            DialogResult picked = dlg.ShowDialog(this);
+            string file = dlg.FileName;
+            dlg.Dispose();
+            if (picked != DialogResult.OK) return;
             try
             {
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorsaTor", "portal");
                 Directory.CreateDirectory(dir);
-                string ext = Path.GetExtension(dlg.FileName);
+                string ext = Path.GetExtension(file);
                 string dest = Path.Combine(dir, (bg ? "bg-" : "logo-") + DateTime.Now.Ticks + ext);
-                File.Copy(dlg.FileName, dest, true);
+                File.Copy(file, dest, true);
                 // Fit may return a different path, so the returned path is the one stored.
                 dest = PortalImages.Fit(dest, bg);
                 if (bg) d.BgPath = dest; else d.LogoPath = dest;
@@ -826,6 +830,8 @@ namespace TorsaTor
                 // Layout is suspended while the cards are replaced, so the panel reflows once
                 // instead of once per card.
                 grid.SuspendLayout();
+                // The old cards are disposed (which takes them out of the grid); their images stay in owned.
+                for (int i = grid.Controls.Count - 1; i >= 0; i--) grid.Controls[i].Dispose();
                 grid.Controls.Clear();
                 List<PortalTemplate> items = PortalTemplates.InCategory(category);
                 int cardW = Theme.Sp(232), cardH = Theme.Sp(198);

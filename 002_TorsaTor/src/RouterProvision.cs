@@ -186,17 +186,21 @@ namespace TorsaTor
             }
         }
 
+        // From the WAN only the services this program uses: FTP (portal upload), the REST API on its
+        // moved port and Winbox. A rule from an earlier run that accepted everything is narrowed too.
         private static void WanMgmtStep(Script s)
         {
+            string only = "protocol=tcp dst-port=21," + WWW_PORT + ",8291";
             s.Step("wan mgmt",
                 ":if ([:len [/ip firewall filter find where comment=\"" + WAN_MGMT_COMMENT + "\"]] = 0) do={\n" +
                 "  :local dropRule [/ip firewall filter find where comment=\"" + DROP_RULE + "\"]\n" +
                 "  :if ([:len $dropRule] > 0) do={\n" +
-                "    /ip firewall filter add chain=input action=accept in-interface-list=WAN comment=\"" + WAN_MGMT_COMMENT + "\" place-before=$dropRule\n" +
+                "    /ip firewall filter add chain=input action=accept in-interface-list=WAN " + only + " comment=\"" + WAN_MGMT_COMMENT + "\" place-before=$dropRule\n" +
                 "  } else={\n" +
-                "    /ip firewall filter add chain=input action=accept in-interface-list=WAN comment=\"" + WAN_MGMT_COMMENT + "\"\n" +
+                "    /ip firewall filter add chain=input action=accept in-interface-list=WAN " + only + " comment=\"" + WAN_MGMT_COMMENT + "\"\n" +
                 "  }\n" +
-                "}");
+                "}\n" +
+                "/ip firewall filter set [find where comment=\"" + WAN_MGMT_COMMENT + "\"] " + only);
         }
 
         private static void FasttrackOff(Script s)
@@ -220,15 +224,15 @@ namespace TorsaTor
                 "}");
         }
 
-        private static void HsMgmtStep(Script s, string comment, string inIface)
+        private static void HsMgmtStep(Script s, string comment, string inIface, int port)
         {
-            s.Step("hotspot mgmt",
+            s.Step("hotspot mgmt " + port,
                 ":if ([:len [/ip firewall filter find where comment=\"" + comment + "\"]] = 0) do={\n" +
                 "  :local hd [/ip firewall filter find where comment=\"" + DROP_RULE + "\"]\n" +
                 "  :if ([:len $hd] > 0) do={\n" +
-                "    /ip firewall filter add chain=input action=accept in-interface=\"" + inIface + "\" protocol=tcp dst-port=80 comment=\"" + comment + "\" place-before=$hd\n" +
+                "    /ip firewall filter add chain=input action=accept in-interface=\"" + inIface + "\" protocol=tcp dst-port=" + port + " comment=\"" + comment + "\" place-before=$hd\n" +
                 "  } else={\n" +
-                "    /ip firewall filter add chain=input action=accept in-interface=\"" + inIface + "\" protocol=tcp dst-port=80 comment=\"" + comment + "\"\n" +
+                "    /ip firewall filter add chain=input action=accept in-interface=\"" + inIface + "\" protocol=tcp dst-port=" + port + " comment=\"" + comment + "\"\n" +
                 "  }\n" +
                 "}");
         }
@@ -282,8 +286,9 @@ namespace TorsaTor
             s.Step("hotspot login-by", "/ip hotspot profile set [find where name=\"ticketpro_hotspot_profile\"] login-by=cookie,http-pap,mac-cookie");
             s.Step("hotspot login-by cleanup", "/ip hotspot profile set [find where login-by~\"http-chap\"] login-by=cookie,http-pap,mac-cookie");
             s.Ensure("walled-garden", "/ip hotspot walled-garden ip find where comment=\"" + WG_COMMENT + "\"", "/ip hotspot walled-garden ip add action=accept dst-address=172.21.10.1 comment=\"" + WG_COMMENT + "\"");
-            HsMgmtStep(s, HS_MGMT_COMMENT, "Hotspot-bridge");
-            s.Ensure("hotspot mgmt 87", "/ip firewall filter find where comment=\"" + HS_MGMT87_COMMENT + "\"", "/ip firewall filter add chain=input action=accept in-interface=\"Hotspot-bridge\" protocol=tcp dst-port=" + WWW_PORT + " comment=\"" + HS_MGMT87_COMMENT + "\"");
+            HsMgmtStep(s, HS_MGMT_COMMENT, "Hotspot-bridge", 80);
+            // Hotspot-bridge is not in the LAN list, so this accept too goes ahead of the drop rule.
+            HsMgmtStep(s, HS_MGMT87_COMMENT, "Hotspot-bridge", WWW_PORT);
             s.Ensure("ttl", "/ip firewall mangle find where comment=\"" + TTL_COMMENT + "\"", "/ip firewall mangle add chain=postrouting out-interface=\"Hotspot-bridge\" action=change-ttl new-ttl=set:1 passthrough=no comment=\"" + TTL_COMMENT + "\"");
             s.Step("www port " + WWW_PORT, "/ip service set [find where name=\"www\"] port=" + WWW_PORT);
             return s.ToString();

@@ -681,6 +681,8 @@ namespace TorsaTor
                 number.ContextMenuStrip = menu;
                 plan.ContextMenuStrip = menu;
                 meta.ContextMenuStrip = menu;
+                // The fonts made above and the menu are the card's own: disposing the card frees neither.
+                Disposed += delegate { number.Font.Dispose(); plan.Font.Dispose(); meta.Font.Dispose(); menu.Font.Dispose(); menu.Dispose(); };
             }
         }
     }
