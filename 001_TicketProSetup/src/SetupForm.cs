@@ -49,6 +49,7 @@ namespace TicketProSetup
         [DllImport("user32.dll")] static extern bool ReleaseCapture();
         [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int m, int w, int l);
         [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+        [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr h);
 
         public SetupForm()
         {
@@ -134,8 +135,9 @@ namespace TicketProSetup
             base.OnResize(e);
             // The region is rebuilt on every resize so the rounded corners follow the new size;
             // the +1 on width and height keeps the right and bottom edges from being clipped by
-            // one pixel.
-            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, U.P(16), U.P(16))); } catch { }
+            // one pixel. Region.FromHrgn copies the region, so the handle is deleted afterwards; the
+            // Region setter disposes the Region it replaces.
+            try { IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, U.P(16), U.P(16)); Region = Region.FromHrgn(rgn); DeleteObject(rgn); } catch { }
         }
 
         /// <summary>
