@@ -364,11 +364,13 @@ namespace TicketProSetup
             {
                 try
                 {
-                    string p = SafeDir();
+                    // The box is read directly, not through SafeDir, whose fallback to the default
+                    // folder would hide an empty or invalid entry.
+                    string p = txtDir.Text.Trim();
                     if (string.IsNullOrEmpty(p)) { Msg.Info(this, "Install location", "Please choose an install folder."); return; }
                     // Only a path that resolves is stored in installDir; the folder itself is
                     // created later, during DoFiles.
-                    installDir = p; ShowStep(2);
+                    installDir = Path.GetFullPath(p); ShowStep(2);
                 }
                 catch { Msg.Info(this, "Install location", "That folder path is not valid."); }
             }
