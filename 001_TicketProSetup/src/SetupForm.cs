@@ -567,7 +567,8 @@ namespace TicketProSetup
 
             if (imgLogo != null) {
                 int lsz = U.P(84);
-                Rectangle lr = new Rectangle(U.P(880 - PAD) - lsz, iy + U.P(4), lsz, lsz);
+                // The page is the content width (880 - SIDEBAR), so the logo's right edge lines up with the card's.
+                Rectangle lr = new Rectangle(U.P(880 - SIDEBAR - PAD) - lsz, iy + U.P(4), lsz, lsz);
                 U.Shadow(g, lr, U.P(16), 6);
                 GraphicsState s0 = g.Save(); using (GraphicsPath lp = U.Round(lr, U.P(16))) { g.SetClip(lp); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(imgLogo, lr); } g.Restore(s0);
                 U.StrokeRound(g, Pal.Line, lr, U.P(16), 1);
