@@ -249,6 +249,7 @@ namespace TicketProSetup
                 // never unpacked straight into the folder the user picked.
                 if (d.ShowDialog(this) == DialogResult.OK)
                     txtDir.Text = Path.Combine(d.SelectedPath, "Ticket Pro");
+                d.Dispose();
             };
 
             lblFree = new Label(); lblFree.AutoSize = false; lblFree.Font = U.F(9.5f); lblFree.ForeColor = Pal.Text2;
