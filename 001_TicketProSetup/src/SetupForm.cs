@@ -49,6 +49,7 @@ namespace TicketProSetup
         [DllImport("user32.dll")] static extern bool ReleaseCapture();
         [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int m, int w, int l);
         [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+        [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr h);
 
         public SetupForm()
         {
@@ -134,8 +135,9 @@ namespace TicketProSetup
             base.OnResize(e);
             // The region is rebuilt on every resize so the rounded corners follow the new size;
             // the +1 on width and height keeps the right and bottom edges from being clipped by
-            // one pixel.
-            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, U.P(16), U.P(16))); } catch { }
+            // one pixel. Region.FromHrgn copies the region, so the handle is deleted afterwards; the
+            // Region setter disposes the Region it replaces.
+            try { IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, U.P(16), U.P(16)); Region = Region.FromHrgn(rgn); DeleteObject(rgn); } catch { }
         }
 
         /// <summary>
@@ -247,6 +249,7 @@ namespace TicketProSetup
                 // never unpacked straight into the folder the user picked.
                 if (d.ShowDialog(this) == DialogResult.OK)
                     txtDir.Text = Path.Combine(d.SelectedPath, "Ticket Pro");
+                d.Dispose();
             };
 
             lblFree = new Label(); lblFree.AutoSize = false; lblFree.Font = U.F(9.5f); lblFree.ForeColor = Pal.Text2;
@@ -362,11 +365,13 @@ namespace TicketProSetup
             {
                 try
                 {
-                    string p = SafeDir();
+                    // The box is read directly, not through SafeDir, whose fallback to the default
+                    // folder would hide an empty or invalid entry.
+                    string p = txtDir.Text.Trim();
                     if (string.IsNullOrEmpty(p)) { Msg.Info(this, "Install location", "Please choose an install folder."); return; }
                     // Only a path that resolves is stored in installDir; the folder itself is
                     // created later, during DoFiles.
-                    installDir = p; ShowStep(2);
+                    installDir = Path.GetFullPath(p); ShowStep(2);
                 }
                 catch { Msg.Info(this, "Install location", "That folder path is not valid."); }
             }
@@ -563,7 +568,8 @@ namespace TicketProSetup
 
             if (imgLogo != null) {
                 int lsz = U.P(84);
-                Rectangle lr = new Rectangle(U.P(880 - PAD) - lsz, iy + U.P(4), lsz, lsz);
+                // The page is the content width (880 - SIDEBAR), so the logo's right edge lines up with the card's.
+                Rectangle lr = new Rectangle(U.P(880 - SIDEBAR - PAD) - lsz, iy + U.P(4), lsz, lsz);
                 U.Shadow(g, lr, U.P(16), 6);
                 GraphicsState s0 = g.Save(); using (GraphicsPath lp = U.Round(lr, U.P(16))) { g.SetClip(lp); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(imgLogo, lr); } g.Restore(s0);
                 U.StrokeRound(g, Pal.Line, lr, U.P(16), 1);
