@@ -300,10 +300,11 @@ namespace TorsaTor
             string uid = AccountStore.Uid();
             Bg(delegate
             {
-                // Activate runs with no try. A thrown exception goes to Bg, which shows it on the
-                // status line. In that case Busy(false) is never called and the buttons stay
-                // disabled.
-                CloudDb.LicenseResult lr = CloudDb.Activate(AccountStore.FreshToken(), key);
+                // A thrown exception goes on to Bg, which shows it on the status line. The buttons
+                // are given back first, as the refused path below does, so the page stays usable.
+                CloudDb.LicenseResult lr;
+                try { lr = CloudDb.Activate(AccountStore.FreshToken(), key); }
+                catch { Ui(delegate { Busy(false, null); }); throw; }
                 if (lr.Ok)
                 {
                     // re-read the profile so the stored license is current
