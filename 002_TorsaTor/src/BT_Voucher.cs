@@ -301,6 +301,7 @@ namespace TorsaTor
                     {
                         cut.DashPattern = new float[] { 8f, 4f };
                         bool more = false;
+                        int first = idx;
                         while (idx < tickets.Count)
                         {
                             Ticket t = tickets[idx];
@@ -311,10 +312,11 @@ namespace TorsaTor
                             foreach (string line in design.BtNoticeLines)
                                 rowH += noteF.GetHeight(g);
 
-                            // A voucher that does not fit moves to the next page. A voucher taller
-                            // than a whole page would leave the page empty and ask for yet another
-                            // page each time.
-                            if (y + rowH > b.Bottom) { more = true; break; }
+                            // A voucher that does not fit moves to the next page. The first voucher
+                            // of a page is drawn even when it is taller than the whole page (its
+                            // lower lines fall off the page), so the job ends instead of asking for
+                            // an empty page each time.
+                            if (y + rowH > b.Bottom && idx > first) { more = true; break; }
 
                             if (showShop) DrawCenter(g, shopName, shopF, Brushes.Black, left, width, ref y);
                             DrawCenter(g, t.Code, codeF, Brushes.Black, left, width, ref y);
