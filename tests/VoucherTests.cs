@@ -159,6 +159,31 @@ public class VoucherTests
         Assert.Empty(TicketCache.Load(r.Id));
     }
 
+    // A picker (here the plan picker's DropdownField) with more items than its popup is tall: the
+    // popup scrolls to the last item and a click there picks it.
+    [Fact]
+    public void PickerPopupScrollsToAndPicksTheLastOfManyItems()
+    {
+        using (Form f = new Form())
+        {
+            DropdownField plan = new DropdownField("Choose Plan");
+            plan.Width = 300;
+            string[] names = new string[12];
+            for (int i = 0; i < names.Length; i++) names[i] = "Plan " + i;
+            plan.SetItems(names);
+            f.Controls.Add(plan);
+            f.Show();
+            Call(plan, "Open");
+            DropdownPopup p = null;
+            foreach (Form o in Application.OpenForms) if (o is DropdownPopup) p = (DropdownPopup)o;
+            for (int i = 0; i < 15; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            // What dragging its scroll bar to the end does; then a press on the bottom row.
+            p.AutoScrollPosition = new System.Drawing.Point(0, 10000);
+            Call(p, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, p.ClientSize.Height - 12, 0));
+            Assert.Equal(11, plan.SelectedIndex);
+        }
+    }
+
     // Chooses the stand-in printer as PrinterForm's row click does.
     static BluetoothPrinter.Device ChoosePrinter(PrinterForm f)
     {

@@ -37,14 +37,20 @@ namespace TorsaTor
             BackColor = Theme.White;
             DoubleBuffered = true;
             // Three items give 3*40 + 6*2 = 132 px. Eight items would give 332 px, which is capped
-            // to 320.
+            // to 320. The rows past the cap are reached by scrolling: AutoScrollMinSize holds the
+            // full list height, and painting and IndexAt follow AutoScrollPosition.
             int h = items.Length * RowH + PadV * 2;
+            AutoScrollMinSize = new Size(0, h);
+            AutoScroll = true;
             if (h > 320) h = 320;
             Height = h;
 
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             MouseMove += (s, e) => { int i = IndexAt(e.Y); if (i != _hover) { _hover = i; Invalidate(); } };
             MouseLeave += delegate { _hover = -1; Invalidate(); };
+            // A scroll moves the rows under a fixed rounded frame, so the whole popup is repainted.
+            Scroll += delegate { Invalidate(); };
+            MouseWheel += delegate { Invalidate(); };
             MouseDown += (s, e) => {
                 // Mouse-downs within 200 ms of Shown are ignored, so a press that arrives as the
                 // popup opens does not pick a row. The int subtraction still gives the right gap
@@ -63,7 +69,7 @@ namespace TorsaTor
             // Integer division truncates toward zero, so y from 0 to 5 maps to row 0. For example,
             // y = 50 gives (50-6)/40 = 1. The bottom padding maps past the last row and returns
             // -1.
-            int i = (y - PadV) / RowH;
+            int i = (y - PadV - AutoScrollPosition.Y) / RowH;
             if (i < 0 || i >= _items.Length) return -1;
             return i;
         }
@@ -76,7 +82,7 @@ namespace TorsaTor
             // The border rectangle is inset by half a pixel so the 1 px pen lands on whole pixels.
             using (var p = new Pen(Theme.Line)) Theme.DrawRounded(e.Graphics, new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 12f, p);
 
-            int y = PadV;
+            int y = PadV + AutoScrollPosition.Y;
             for (int i = 0; i < _items.Length; i++)
             {
                 var cell = new Rectangle(4, y, Width - 8, RowH);
