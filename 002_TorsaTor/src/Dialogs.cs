@@ -475,9 +475,9 @@ namespace TorsaTor
         {
             Prefs.SetPruneEnabled(chkAuto.Checked);
             // Fall back to 90 if the combo text does not parse. TryParse overwrites its out value
-            // with 0 on failure, so in that case 0 is what gets saved, not 90.
-            int days = 90;
-            int.TryParse(cmbDays.Text, out days);
+            // with 0 on failure, so the fallback is set after it.
+            int days;
+            if (!int.TryParse(cmbDays.Text, out days)) days = 90;
             Prefs.SetShelfLifeDays(days);
             Close();
         }
