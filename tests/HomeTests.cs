@@ -79,6 +79,23 @@ public class HomeTests
         Assert.Equal(tickets.Count, TicketCache.Count(r.Id));
     }
 
+    // The router's status dashboard: a first read that comes back before the window is up still
+    // fills the page.
+    [Fact]
+    public void DashboardShowsTheRoutersFiguresWhenItsWindowComesUpLate()
+    {
+        using (DashboardForm f = new DashboardForm(Lab()))
+        {
+            System.Threading.Thread.Sleep(1000);   // the router answers before the window is up
+            f.Show();
+            System.Reflection.FieldInfo res = typeof(DashboardForm).GetField("res", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            for (int i = 0; i < 250 && res.GetValue(f) == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            SystemResource shown = (SystemResource)res.GetValue(f);
+            Assert.NotNull(shown);
+            Assert.Equal(new MikrotikClient(Lab()).Resource().BoardName, shown.BoardName);
+        }
+    }
+
     // Home's drain: a record under expire/ is recorded through recordExpire, then deleted from the router.
     [Fact]
     public void DrainRecordsAnExpiredVoucherInTheCloudAndDeletesItFromTheRouter()

@@ -24,9 +24,9 @@ namespace TorsaTor
         {
             this.router = router;
             BuildUi();
-            // The first fetch starts in the constructor. Before the form has a handle, BeginInvoke
-            // can fail, which ends up in the swallowed error path.
-            RefreshData(null);
+            // The first fetch waits for Load, once the form has a handle: a fetch that finished
+            // earlier could not BeginInvoke its result and would leave loading set for good.
+            Load += delegate { RefreshData(null); };
         }
 
         private void BuildUi()
