@@ -79,6 +79,25 @@ public class HomeFormsTests
         Assert.Single(CloudDb.IncomeBetween(s.IdToken, s.LocalId, "rt-a", today, today));
     }
 
+    // IncomeForm's custom range: the date picker returns a day chosen with the arrow keys, not the
+    // day it opened on.
+    [Fact]
+    public void IncomeDatePickerReturnsADayChosenWithTheArrowKeys()
+    {
+        Type dialog = typeof(IncomeForm).Assembly.GetType("TorsaTor.IncomeDateDialog");
+        using (Form d = (Form)Activator.CreateInstance(dialog, "From", new DateTime(2026, 5, 14)))
+        {
+            d.Show();
+            MonthCalendar cal = null;
+            foreach (Control c in d.Controls) if (c is MonthCalendar) cal = (MonthCalendar)c;
+            cal.Focus();
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(cal, new object[] { new KeyEventArgs(Keys.Left) });
+            Assert.Equal(new DateTime(2026, 5, 13), cal.SelectionStart);
+            Assert.Equal(new DateTime(2026, 5, 13), (DateTime)dialog.GetField("Value").GetValue(d));
+        }
+    }
+
     [Fact]
     public void SuccessDialogKeepsTheBlankSpacerLine()
     {

@@ -424,7 +424,8 @@ namespace TorsaTor
             cal.MaxSelectionCount = 1;
             cal.SetDate(anchor);
             cal.Location = new Point(Theme.Sp(16f), Theme.Sp(12f));
-            cal.DateSelected += delegate { Value = cal.SelectionStart; };
+            // DateChanged follows the keyboard as well as the mouse; DateSelected is mouse only.
+            cal.DateChanged += delegate { Value = cal.SelectionStart; };
             Controls.Add(cal);
 
             Button ok = SUi.Btn("OK", true, Theme.Sp(146f), Theme.Sp(256f), Theme.Sp(64f), Theme.Sp(30f));
