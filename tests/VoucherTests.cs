@@ -323,6 +323,7 @@ public class VoucherTests
         {
             Field<VSlider>(f, "slBtCode").Value = 3;
             Field<TextBox>(f, "edBtNotice1").Text = "Bt " + tag;
+            Field<TextBox>(f, "edBtNotice2").Text = "";   // hides the second notice line
             Dismiss(delegate { Call(f, "DoSave"); });
         }
         VoucherDesign d = VoucherDesign.Load();
@@ -331,6 +332,7 @@ public class VoucherTests
         Assert.Equal("Note " + tag, d.A4Note1);
         Assert.Equal(3, d.BtCodeScale);
         Assert.Equal("Bt " + tag, d.BtNotice1);
+        Assert.Equal(new List<string> { "Bt " + tag }, d.BtNoticeLines);
     }
 
     // vdpdf: the program's switch writes the 24-voucher verification PDF to %TEMP%.

@@ -81,9 +81,10 @@ namespace TorsaTor {
                 d.BtShowNotice = Json.B(o, "btShowNotice", d.BtShowNotice);
                 d.BtNotice1 = Json.S(o, "btNotice1", d.BtNotice1);
                 d.BtNotice2 = Json.S(o, "btNotice2", d.BtNotice2);
-                // Blank receipt notices fall back to the A4 notice text.
-                if (string.IsNullOrEmpty(d.BtNotice1)) d.BtNotice1 = d.A4Note1;
-                if (string.IsNullOrEmpty(d.BtNotice2)) d.BtNotice2 = d.A4Note2;
+                // Receipt notices missing from the file fall back to the A4 notice text. A saved
+                // blank stays blank: it is how the user hides that line (BtNoticeLines skips it).
+                if (Json.Get(o, "btNotice1") == null) d.BtNotice1 = d.A4Note1;
+                if (Json.Get(o, "btNotice2") == null) d.BtNotice2 = d.A4Note2;
             } catch { /* defaults stand */ }
             return d;
         }
