@@ -211,6 +211,28 @@ public class RouterTests
         WaitGone(s, r.Id);                // the pull sent the delete again
     }
 
+    // A store another program holds open for a moment reads as empty; the writes made meanwhile
+    // leave it as it is rather than save it without its routers and deleted ids.
+    [Fact]
+    public void WritesLeaveARouterStoreThatCannotBeReadAsItIs()
+    {
+        RouterStore.Save(new List<RouterConfig>());
+        RouterStore.SetDeleted(new List<string> { "gone" });
+        RouterConfig kept = new RouterConfig(); kept.Name = "Kept"; kept.Host = "127.0.0.1";
+        RouterConfig added = new RouterConfig(); added.Name = "Added"; added.Host = "127.0.0.2";
+        RouterStore.Upsert(kept);
+        using (new System.IO.FileStream(RouterStore.FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Write))
+        {
+            Assert.Empty(RouterStore.Load());
+            RouterStore.Upsert(added);
+            RouterStore.Delete(kept.Id);
+            RouterStore.MarkDeleted(added.Id);
+            RouterStore.UnmarkDeleted("gone");
+        }
+        Assert.Equal(new[] { kept.Id }, RouterStore.Load().ConvertAll(x => x.Id));
+        Assert.Equal(new[] { "gone" }, RouterStore.DeletedIds());
+    }
+
     [Fact]
     public void OpenReachesTheRouterLocallyAndKeepsRemoteBehindTheLicence()
     {

@@ -264,6 +264,31 @@ public class VoucherTests
         c.DeleteHotspotUserByCode("C" + tag);
     }
 
+    // Without the database the cache is a JSON file. One that cannot be read (here partly written)
+    // reads as empty, and Add and Remove leave it as it is rather than save it without its vouchers.
+    [Fact]
+    public void CacheFileThatCannotBeReadIsLeftAsItIs()
+    {
+        RouterConfig r = Router();
+        FieldInfo ok = typeof(LocalDb).GetField("ok", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.True(LocalDb.Available);
+        ok.SetValue(null, false);
+        try
+        {
+            List<Ticket> tickets = new List<Ticket>();
+            foreach (string code in new[] { "A", "B", "C" }) { Ticket t = new Ticket(); t.Code = code + Tag(); tickets.Add(t); }
+            TicketCache.Save(r.Id, tickets.GetRange(0, 2));
+            string path = (string)Call(typeof(TicketCache), "FileFor", r.Id);
+            string partly = File.ReadAllText(path).Substring(0, 100);
+            File.WriteAllText(path, partly);
+            Assert.Empty(TicketCache.Load(r.Id));
+            TicketCache.Add(r.Id, tickets.GetRange(2, 1));
+            TicketCache.Remove(r.Id, tickets[0].Code);
+            Assert.Equal(partly, File.ReadAllText(path));
+        }
+        finally { ok.SetValue(null, true); }
+    }
+
     // The list's paging and filter: Load more adds the next page below the first, and a filter set
     // while scrolled down lists its matches from the top of the list.
     [Fact]
@@ -333,6 +358,31 @@ public class VoucherTests
         Assert.Equal(3, d.BtCodeScale);
         Assert.Equal("Bt " + tag, d.BtNotice1);
         Assert.Equal(new List<string> { "Bt " + tag }, d.BtNoticeLines);
+    }
+
+    // Shelf-life settings held open by another program at the first read show as their defaults;
+    // Save then leaves the file as it is, so the settings stored in it are back on the next start.
+    [Fact]
+    public void ShelfLifeSavedWhileThePrefsFileCannotBeReadKeepsTheStoredSettings()
+    {
+        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorsaTor", "prefs.json");
+        FieldInfo loaded = typeof(Prefs).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "{\"voucherPruneEnabled\":\"1\",\"voucherShelfLifeDays\":\"45\"}");
+        try
+        {
+            loaded.SetValue(null, false);   // a new start of the program
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Write))
+            using (VoucherLifeForm f = new VoucherLifeForm(Router()))
+            {
+                Assert.False(Field<CheckBox>(f, "chkAuto").Checked);
+                Call(f, "SaveAndClose");
+            }
+            loaded.SetValue(null, false);
+            Assert.True(Prefs.PruneEnabled());
+            Assert.Equal(45, Prefs.ShelfLifeDays());
+        }
+        finally { File.Delete(path); loaded.SetValue(null, false); }
     }
 
     // vdpdf: the program's switch writes the 24-voucher verification PDF to %TEMP%.

@@ -11,6 +11,8 @@ namespace TorsaTor
         static readonly object gate = new object();
         static Dictionary<string, string> cache;
         static bool loaded;
+        // Set when the file exists but could not be read or parsed at load.
+        static bool unreadable;
 
         static string FilePath()
         {
@@ -26,9 +28,11 @@ namespace TorsaTor
             {
                 if (loaded) return;
                 // loaded is set before reading, so a missing or unreadable file leaves an empty
-                // cache and the file is never read again.
+                // cache and the file is never read again. An unreadable one is not written over
+                // either (see Set), so its settings are there again on the next start.
                 loaded = true;
                 cache = new Dictionary<string, string>();
+                unreadable = false;
                 try
                 {
                     string path = FilePath();
@@ -39,7 +43,7 @@ namespace TorsaTor
                     foreach (KeyValuePair<string, object> kv in m)
                         cache[kv.Key] = kv.Value == null ? "" : kv.Value.ToString();
                 }
-                catch { }
+                catch { unreadable = true; }
             }
         }
 
@@ -105,7 +109,9 @@ namespace TorsaTor
             lock (gate)
             {
                 cache[key] = val == null ? "" : val.ToString();
-                Flush();
+                // The cache holds none of the settings of a file that could not be read, so
+                // writing it would erase them; the value then applies in memory only.
+                if (!unreadable) Flush();
             }
         }
 

@@ -79,7 +79,9 @@ namespace TorsaTor {
             if (LocalDb.Available) return LocalDb.Load(routerId);
             return LoadJson(routerId);
         }
-        private static List<Ticket> LoadJson(string routerId) {
+        // strict: a file that exists but cannot be read gives null rather than an empty or
+        // partial list, so Add and Remove do not save that list over the vouchers in it.
+        private static List<Ticket> LoadJson(string routerId, bool strict = false) {
             var result = new List<Ticket>();
             string path = FileFor(routerId);
             if (!File.Exists(path)) return result;
@@ -89,7 +91,7 @@ namespace TorsaTor {
                 var arr = Json.AsArr(root);
                 if (arr == null) return result;
                 for (int i = 0; i < arr.Count; i++) result.Add(FromJson(arr[i]));
-            } catch {}
+            } catch { if (strict) return null; }
             return result;
         }
         public static void Add(string routerId, List<Ticket> newTickets) {
@@ -98,14 +100,18 @@ namespace TorsaTor {
             // Keyed by code, so a new ticket replaces an archived one with the same code. The
             // output order follows the dictionary.
             var bust = new Dictionary<string, Ticket>();
-            var archive = LoadJson(routerId);
+            var archive = LoadJson(routerId, true);
+            // An unreadable file is left as it is; the new vouchers are on the router, and the
+            // next sync from it writes the cache again.
+            if (archive == null) return;
             for (int i = 0; i < archive.Count; i++) bust[archive[i].Code] = archive[i];
             for (int i = 0; i < newTickets.Count; i++) bust[newTickets[i].Code] = newTickets[i];
             SaveJson(routerId, new List<Ticket>(bust.Values));
         }
         public static void Remove(string routerId, string code) {
             if (LocalDb.Available && LocalDb.Remove(routerId, code)) return;
-            var current = LoadJson(routerId);
+            var current = LoadJson(routerId, true);
+            if (current == null) return;   // unreadable: left as it is, as in Add
             var kept = new List<Ticket>();
             // Drops every entry with this code, not just the first.
             for (int i = 0; i < current.Count; i++) { if (current[i].Code != code) kept.Add(current[i]); }

@@ -211,8 +211,10 @@ namespace TorsaTor
         public static string FilePath { get { return System.IO.Path.Combine(DirPath, "routers.json"); } }
 
         // Load returns an empty list on missing/corrupt file (never throws) so
-        // first launch and a damaged store both boot cleanly.
-        public static List<RouterConfig> Load()
+        // first launch and a damaged store both boot cleanly. The store's own writes load with
+        // strict: a file that exists but cannot be read (locked, partly written) then gives null,
+        // so they never save a list without the routers still in it.
+        public static List<RouterConfig> Load(bool strict = false)
         {
             List<RouterConfig> list = new List<RouterConfig>();
             try
@@ -257,7 +259,7 @@ namespace TorsaTor
                     list.Add(r);
                 }
             }
-            catch { }
+            catch { if (strict) return null; }
             return list;
         }
 
@@ -266,12 +268,13 @@ namespace TorsaTor
         // MarkDeleted instead.
         public static void Save(List<RouterConfig> routers)
         {
-            // The deleted-id list is re-read from disk first, so this write keeps it unchanged.
-            WriteAll(routers, DeletedIds());
+            // The deleted-id list is re-read from disk first, so this write keeps it unchanged; a
+            // file it cannot read is not written over.
+            WriteAll(routers, DeletedIds(true));
         }
 
-        // Ids of routers this install deleted.
-        public static List<string> DeletedIds()
+        // Ids of routers this install deleted. strict as in Load.
+        public static List<string> DeletedIds(bool strict = false)
         {
             List<string> ids = new List<string>();
             try
@@ -287,7 +290,7 @@ namespace TorsaTor
                     if (s.Length > 0) ids.Add(s);
                 }
             }
-            catch { }
+            catch { if (strict) return null; }
             return ids;
         }
 
@@ -296,22 +299,23 @@ namespace TorsaTor
         {
             // The routers are reloaded from disk, so unsaved in-memory changes elsewhere are not
             // written here.
-            WriteAll(Load(), ids == null ? new List<string>() : ids);
+            WriteAll(Load(true), ids == null ? new List<string>() : ids);
         }
 
         public static void MarkDeleted(string id)
         {
             if (string.IsNullOrEmpty(id)) return;
-            List<string> ids = DeletedIds();
-            // Duplicates are not added, and the file is rewritten only when the set changes.
-            if (!ids.Contains(id)) { ids.Add(id); SetDeleted(ids); }
+            List<string> ids = DeletedIds(true);
+            // Duplicates are not added, and the file is rewritten only when the set changes (and
+            // never when it could not be read).
+            if (ids != null && !ids.Contains(id)) { ids.Add(id); SetDeleted(ids); }
         }
 
         public static void UnmarkDeleted(string id)
         {
-            List<string> ids = DeletedIds();
-            // Nothing is written when the id was not in the set.
-            if (ids.Remove(id)) SetDeleted(ids);
+            List<string> ids = DeletedIds(true);
+            // Nothing is written when the id was not in the set, or the set could not be read.
+            if (ids != null && ids.Remove(id)) SetDeleted(ids);
         }
 
         /// <summary>
@@ -320,6 +324,8 @@ namespace TorsaTor
         /// </summary>
         private static void WriteAll(List<RouterConfig> routers, List<string> deleted)
         {
+            // null: a strict read of the file failed, so the file is left as it is.
+            if (routers == null || deleted == null) return;
             try
             {
                 if (!System.IO.Directory.Exists(DirPath))
@@ -377,7 +383,8 @@ namespace TorsaTor
         /// </summary>
         public static void Upsert(RouterConfig r)
         {
-            List<RouterConfig> list = Load();
+            List<RouterConfig> list = Load(true);
+            if (list == null) return;
             bool found = false;
             for (int i = 0; i < list.Count; i++)
             {
@@ -393,7 +400,8 @@ namespace TorsaTor
         /// </summary>
         public static void Delete(string id)
         {
-            List<RouterConfig> list = Load();
+            List<RouterConfig> list = Load(true);
+            if (list == null) return;
             for (int i = 0; i < list.Count; i++)
                 if (list[i].Id == id) { list.RemoveAt(i); break; }
             Save(list);
