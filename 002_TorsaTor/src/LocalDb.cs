@@ -11,7 +11,8 @@ namespace TorsaTor
     {
         static readonly object gate = new object();
         static IntPtr db = IntPtr.Zero;
-        static bool tried;
+        // volatile, so a thread taking the lock-free path in Ensure also sees db and ok, set before it.
+        static volatile bool tried;
         static bool ok;
 
         public static string DbPath
@@ -29,13 +30,13 @@ namespace TorsaTor
         static void Ensure()
         {
             // Fast path without the lock: once tried is set, Ensure returns at once. tried is set
-            // before the open, so a failed open is never retried in this process and Available
-            // stays false.
+            // only when the open has finished (finally below), so a second thread waits on the
+            // lock instead of reading ok while the open is still running; a failed open is never
+            // retried in this process and Available stays false.
             if (tried) return;
             lock (gate)
             {
                 if (tried) return;
-                tried = true;
                 try
                 {
                     string path = DbPath;
@@ -55,6 +56,7 @@ namespace TorsaTor
                     ok = true;
                 }
                 catch { ok = false; }
+                finally { tried = true; }
             }
         }
 
