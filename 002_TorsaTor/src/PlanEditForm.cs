@@ -189,9 +189,15 @@ namespace TorsaTor {
         }
 
         Plan Build() {
-            // Editing changes the passed-in plan in place, so the caller sees the new values even
-            // if the router save fails.
-            Plan p = existing != null ? existing : new Plan();
+            // Editing fills a copy of the passed-in plan, so a save that Save refuses or the router
+            // fails, then cancelled, leaves the caller's plan as it was; the callers reload their
+            // list after a save. The copy keeps what this form does not show, such as the Id that
+            // Upsert renames from.
+            Plan p = new Plan();
+            if (existing != null) {
+                p.Id = existing.Id; p.ProfileName = existing.ProfileName;
+                p.CodeLength = existing.CodeLength; p.CodeType = existing.CodeType; p.Active = existing.Active;
+            }
             p.Name = fName.Text.Trim();
             p.Price = Int(fPrice);
             p.DownloadMbps = Int(fDown);
