@@ -18,6 +18,9 @@ namespace TorsaTor
         private readonly Label summary;
         private readonly Panel list;
         private readonly Button fix;
+        // Counts check runs; only the latest run's result is drawn, so a Re-check clicked while an
+        // earlier run is still out is not overwritten by that older result.
+        private int checkRun;
 
         public TroubleshootForm(RouterConfig router) : base("Troubleshoot", "Check the connected router and fix issues", 520, 560)
         {
@@ -58,7 +61,13 @@ namespace TorsaTor
         {
             summary.ForeColor = Theme.Text2;
             summary.Text = "Checking the router…";
+            Control[] old = new Control[list.Controls.Count];
+            list.Controls.CopyTo(old, 0);
             list.Controls.Clear();
+            // Cleared rows are disposed, since leaving the collection does not free their handles;
+            // each label's font is its own (SUi.Label gets a new one), so it is disposed too.
+            foreach (Control c in old) { Font f = c is Label ? c.Font : null; c.Dispose(); if (f != null) f.Dispose(); }
+            int run = ++checkRun;
 
             Bg(() =>
             {
@@ -135,7 +144,7 @@ namespace TorsaTor
 
                 // The check list is built on the background thread and only handed to the UI
                 // thread for drawing.
-                Ui(() => Render(checks));
+                Ui(() => { if (run == checkRun) Render(checks); });
             });
         }
 
@@ -146,8 +155,9 @@ namespace TorsaTor
             detail = "";
             try
             {
-                // The tests are substring matches, so "mac-cookie" alone also satisfies the
-                // "cookie" test. CHAP from the row label is not tested here.
+                // login-by is a comma list, so each method is matched whole; a substring test
+                // would let "mac-cookie" pass for "cookie". CHAP from the row label is not tested
+                // here.
                 var profiles = Json.AsArr(Json.Parse(client.Get("/ip/hotspot/profile")));
                 // No profiles, or a reply that is not an array, counts as a failure rather than a
                 // pass.
@@ -160,7 +170,7 @@ namespace TorsaTor
                 for (int i = 0; i < profiles.Count; i++)
                 {
                     // A profile without a login-by key reads as "" and is counted as bad.
-                    string lb = Json.S(profiles[i], "login-by", "").ToLowerInvariant();
+                    List<string> lb = new List<string>(Json.S(profiles[i], "login-by", "").ToLowerInvariant().Replace(" ", "").Split(','));
                     bool all = lb.Contains("cookie") && lb.Contains("http-pap") && lb.Contains("mac-cookie");
                     if (!all) bad++;
                 }
