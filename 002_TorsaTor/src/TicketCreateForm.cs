@@ -437,7 +437,9 @@ namespace TorsaTor
             // the clipboard also holds only the shortened list.
             Button copy = SUi.Btn("Copy codes", true, pad, f.ClientSize.Height - Theme.Sp(62), Theme.Sp(170), Theme.Sp(46));
             copy.Click += delegate {
-                try { Clipboard.SetText(codes.ToString()); } catch { }
+                // A busy clipboard shows as a failure rather than as copied; the button stays
+                // clickable for another try.
+                try { Clipboard.SetText(codes.ToString()); } catch { copy.Text = "Copy failed"; return; }
                 copy.Text = "Copied  ✓";
             };
             f.Controls.Add(copy);
