@@ -205,7 +205,10 @@ namespace TorsaTor
         try { dataSock.Close(); } catch { }
         throw new FtpException("FTP data connection to " + host + ":" + dataPort + " timed out");
       }
-      dataSock.EndConnect(ar);
+      // A refused or reset data connection throws here; the socket is closed first so each retry
+      // does not leave one open.
+      try { dataSock.EndConnect(ar); }
+      catch { try { dataSock.Close(); } catch { } throw; }
       dataSock.ReceiveTimeout = dataTimeout;
       dataSock.SendTimeout = dataTimeout;
 
