@@ -178,8 +178,8 @@ namespace TorsaTor
         }
 
         /// <summary>
-        /// Each step throws away the previous page and its controls; the widget fields left from
-        /// older pages keep pointing at controls that are no longer shown.
+        /// Each step throws away (disposes) the previous page and its controls; the widget fields
+        /// left from older pages keep pointing at those disposed controls.
         /// </summary>
         private void SetStage(string which, string subtitle, string title, Panel page)
         {
@@ -189,7 +189,15 @@ namespace TorsaTor
             {
                 headerTitle = title;
             }
+            Control[] old = new Control[stage.Controls.Count];
+            stage.Controls.CopyTo(old, 0);
             stage.Controls.Clear();
+            // The cleared page is disposed, since leaving the collection does not free its
+            // handles; no page is shown twice (each Show method builds a new one).
+            foreach (Control c in old)
+            {
+                c.Dispose();
+            }
             page.Dock = DockStyle.Fill;
             stage.Controls.Add(page);
             headerPanel.Invalidate();
@@ -283,7 +291,14 @@ namespace TorsaTor
         {
             scanStatus.Text = "Scanning the network…";
             scanStatus.ForeColor = Theme.Text;
+            Control[] oldRows = new Control[scanList.Controls.Count];
+            scanList.Controls.CopyTo(oldRows, 0);
             scanList.Controls.Clear();
+            // Rows of the last scan are disposed; leaving the list does not free their handles.
+            foreach (Control c in oldRows)
+            {
+                c.Dispose();
+            }
             scanY = 0;
             btnRescan.Enabled = false;
             btnRescan.Text = "Scanning…";
