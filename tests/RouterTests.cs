@@ -82,6 +82,24 @@ public class RouterTests
     }
 
     [Fact]
+    public void PullKeepsARouterSavedHereWhileTheCloudWasUnreachable()
+    {
+        SignIn();
+        Added("Cloud");
+        // Saved while the cloud was unreachable: no cloud row, no agent token. The account's limit
+        // of one router refuses the upload, so it stays local.
+        RouterConfig offline = new RouterConfig();
+        offline.Name = "Offline"; offline.Host = "127.0.0.1"; offline.Port = 80; offline.Password = "secret";
+        RouterStore.Upsert(offline);
+        // A synced router (it holds a token) missing from the cloud was deleted on another PC.
+        RouterConfig gone = offline.Clone(); gone.Id = Guid.NewGuid().ToString(); gone.Name = "Gone"; gone.AgentToken = "t";
+        RouterStore.Upsert(gone);
+        Assert.Equal(2, RouterSync.Pull());
+        Assert.Contains(RouterStore.Load(), x => x.Id == offline.Id);
+        Assert.DoesNotContain(RouterStore.Load(), x => x.Id == gone.Id);
+    }
+
+    [Fact]
     public void AClosedLoopbackPortFallsBackOnlyTo127001()
     {
         RouterConfig r = new RouterConfig();

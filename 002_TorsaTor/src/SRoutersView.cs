@@ -115,6 +115,17 @@ namespace TorsaTor
                 if (String.IsNullOrEmpty(m.SetupMethod)) m.SetupMethod = prev.SetupMethod;
                 merged.Add(m);
             }
+            // A router saved here while the cloud was unreachable has no cloud row and no agent
+            // token yet: it is uploaded as a new router and kept, as when the cloud holds none. A
+            // router with a token missing from the cloud was deleted elsewhere and stays dropped.
+            for (int i = 0; i < local.Count; i++)
+            {
+                RouterConfig c = local[i];
+                if (!String.IsNullOrEmpty(c.AgentToken) || String.IsNullOrEmpty(c.Host) || cloud.Exists(x => x.Id == c.Id)) continue;
+                RouterConfig up = MirrorNewSync(c);
+                // When it matched a cloud row already merged above, that row stands for it.
+                if (!merged.Exists(x => x.Id == up.Id)) merged.Add(up);
+            }
             // Dedupe runs after the merge and may queue cloud deletes for the losing rows.
             merged = Dedupe(merged);
             merged.Sort(delegate(RouterConfig a, RouterConfig b)
