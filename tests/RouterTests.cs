@@ -100,6 +100,23 @@ public class RouterTests
     }
 
     [Fact]
+    public void RebuildingTheRouterListDisposesTheOldCardsAndTheirMenus()
+    {
+        SignIn();
+        Added("Cards");
+        using (RouterListForm list = new RouterListForm())
+        {
+            list.Show();
+            Control card = null;
+            for (int i = 0; i < 250 && card == null; i++) { Application.DoEvents(); Thread.Sleep(20); Each(list, delegate(Control c) { if (c is NstpCard) card = c; }); }
+            ContextMenuStrip menu = card.ContextMenuStrip;
+            typeof(RouterListForm).GetMethod("RefreshList", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, null);
+            Assert.True(card.IsDisposed);
+            Assert.True(menu.IsDisposed);
+        }
+    }
+
+    [Fact]
     public void AClosedLoopbackPortFallsBackOnlyTo127001()
     {
         RouterConfig r = new RouterConfig();

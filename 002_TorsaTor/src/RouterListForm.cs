@@ -293,8 +293,13 @@ namespace TorsaTor {
         // =================================================================
         void RefreshList() {
             List<RouterConfig> all = RouterStore.Load();
-            // tear down old rows
-            for (int i = 0; i < rows.Count; i++) body.Controls.Remove(rows[i].Card);
+            // tear down old rows: each card is disposed with its child controls, and so is the
+            // quick menu they share (no control disposes it), so rebuilds do not pile up window
+            // handles. A spinner still running on a card is stopped, as its timer outlives it.
+            for (int i = 0; i < rows.Count; i++) {
+                body.Controls.Remove(rows[i].Card);
+                rows[i].Conn.Stop(); rows[i].Card.ContextMenuStrip.Dispose(); rows[i].Card.Dispose();
+            }
             rows.Clear();
             for (int i = 0; i < all.Count; i++) {
                 Row row = BuildRow(all[i]);
