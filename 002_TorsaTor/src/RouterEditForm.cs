@@ -224,12 +224,12 @@ namespace TorsaTor {
             // cfg is passed as state, so edits made while the test runs do not affect it.
             ThreadPool.QueueUserWorkItem(delegate(object state) {
                 RouterConfig c = (RouterConfig)state;
-                bool ok = false; string msg;
+                bool ok = false; string msg; int live = -1;
                 try {
                     MikrotikClient client = new MikrotikClient(c);
                     SystemResource res = client.Resource();
                     string ident = client.IdentityName();
-                    int live = client.WebRestPort();
+                    live = client.WebRestPort();
                     string sn = "";
                     // The serial is optional: if reading it fails, sn stays empty and the S/N line
                     // is left out.
@@ -260,12 +260,10 @@ namespace TorsaTor {
                         lblTest.ForeColor = ok ? Theme.Success : Theme.Danger;
                         lblTest.Text = msg;
                         if (ok) {
-                            // Self-heal the port field to the port that actually worked.
-                            int live = -1;
-                            // Collect reads the fields again, so this probe uses any edits made
-                            // during the test. A failure leaves live at -1 and the port field
+                            // Self-heal the port field to the port that actually worked. The
+                            // live port the test read above is used, so no second network probe
+                            // blocks the UI thread here. An unknown port (-1) leaves the field
                             // unchanged.
-                            try { live = new MikrotikClient(Collect()).WebRestPort(); } catch { }
                             // The field is rewritten only when the probed port differs from what
                             // is typed, so a matching port adds no note.
                             if (live > 0 && live.ToString() != txtPort.Text.Trim()) {
