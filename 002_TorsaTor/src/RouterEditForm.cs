@@ -206,9 +206,10 @@ namespace TorsaTor {
                     }
                     txtHost.Text = r.Ip;
                     // Name and port are filled only when empty, so values the operator typed are
-                    // not overwritten.
+                    // not overwritten. The port box of a new router starts at 80, so that default
+                    // counts as empty too.
                     if (string.IsNullOrEmpty(txtName.Text)) txtName.Text = r.Identity;
-                    if (string.IsNullOrEmpty(txtPort.Text)) txtPort.Text = r.Port.ToString();
+                    if (string.IsNullOrEmpty(txtPort.Text) || txtPort.Text == "80") txtPort.Text = r.Port.ToString();
                 }
             }
         }
