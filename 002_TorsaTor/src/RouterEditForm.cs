@@ -46,6 +46,7 @@ namespace TorsaTor {
                 // Cloning lets edits in the dialog leave the caller's config untouched until Save
                 // succeeds.
                 Result = existing.Clone();
+                Result.SetupMethod = this.setupMethod;   // the method chosen above is what Collect saves
             } else {
                 // The title names the chosen method ("oneclick" or "manual"); any other value gets
                 // the plain title.
