@@ -46,6 +46,7 @@ namespace TorsaTor {
                 // Cloning lets edits in the dialog leave the caller's config untouched until Save
                 // succeeds.
                 Result = existing.Clone();
+                Result.SetupMethod = this.setupMethod;   // the method chosen above is what Collect saves
             } else {
                 // The title names the chosen method ("oneclick" or "manual"); any other value gets
                 // the plain title.
@@ -206,9 +207,10 @@ namespace TorsaTor {
                     }
                     txtHost.Text = r.Ip;
                     // Name and port are filled only when empty, so values the operator typed are
-                    // not overwritten.
+                    // not overwritten. The port box of a new router starts at 80, so that default
+                    // counts as empty too.
                     if (string.IsNullOrEmpty(txtName.Text)) txtName.Text = r.Identity;
-                    if (string.IsNullOrEmpty(txtPort.Text)) txtPort.Text = r.Port.ToString();
+                    if (string.IsNullOrEmpty(txtPort.Text) || txtPort.Text == "80") txtPort.Text = r.Port.ToString();
                 }
             }
         }
@@ -224,12 +226,12 @@ namespace TorsaTor {
             // cfg is passed as state, so edits made while the test runs do not affect it.
             ThreadPool.QueueUserWorkItem(delegate(object state) {
                 RouterConfig c = (RouterConfig)state;
-                bool ok = false; string msg;
+                bool ok = false; string msg; int live = -1;
                 try {
                     MikrotikClient client = new MikrotikClient(c);
                     SystemResource res = client.Resource();
                     string ident = client.IdentityName();
-                    int live = client.WebRestPort();
+                    live = client.WebRestPort();
                     string sn = "";
                     // The serial is optional: if reading it fails, sn stays empty and the S/N line
                     // is left out.
@@ -260,12 +262,10 @@ namespace TorsaTor {
                         lblTest.ForeColor = ok ? Theme.Success : Theme.Danger;
                         lblTest.Text = msg;
                         if (ok) {
-                            // Self-heal the port field to the port that actually worked.
-                            int live = -1;
-                            // Collect reads the fields again, so this probe uses any edits made
-                            // during the test. A failure leaves live at -1 and the port field
+                            // Self-heal the port field to the port that actually worked. The
+                            // live port the test read above is used, so no second network probe
+                            // blocks the UI thread here. An unknown port (-1) leaves the field
                             // unchanged.
-                            try { live = new MikrotikClient(Collect()).WebRestPort(); } catch { }
                             // The field is rewritten only when the probed port differs from what
                             // is typed, so a matching port adds no note.
                             if (live > 0 && live.ToString() != txtPort.Text.Trim()) {
