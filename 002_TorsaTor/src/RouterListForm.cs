@@ -746,7 +746,8 @@ namespace TorsaTor {
         }
 
         void UpsertStore(RouterConfig r) {
-            List<RouterConfig> all = RouterStore.Load();
+            List<RouterConfig> all = RouterStore.Load(true);
+            if (all == null) return;   // a store that cannot be read is not saved over, as in RouterStore.Upsert
             bool found = false;
             for (int i = 0; i < all.Count; i++) if (all[i].Id == r.Id) { all[i] = r; found = true; break; }
             if (!found) all.Add(r);
@@ -757,9 +758,10 @@ namespace TorsaTor {
             string msg = DEL_MSG.Replace("{0}", r.Name);
             if (!ConfirmDialog.Ask(this, DEL_TITLE, msg, T_DELETE, "Cancel", true)) return;
             CleanupRouterAutomation(r);
-            List<RouterConfig> all = RouterStore.Load();
-            // Only the first entry with a matching Id is removed.
-            for (int i = 0; i < all.Count; i++) if (all[i].Id == r.Id) { all.RemoveAt(i); break; }
+            List<RouterConfig> all = RouterStore.Load(true);
+            // Only the first entry with a matching Id is removed. A store that cannot be read
+            // (null) is not saved over: Save leaves it as it is.
+            if (all != null) for (int i = 0; i < all.Count; i++) if (all[i].Id == r.Id) { all.RemoveAt(i); break; }
             RouterStore.Save(all);
             // Deleting the active router clears activeId, so no chip stays "Active" for a row that
             // no longer exists.

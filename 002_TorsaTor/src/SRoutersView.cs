@@ -28,7 +28,9 @@ namespace TorsaTor
             // wipes local routers.
             if (!listed.Ok) return -1;
             var cloud = listed.Routers;
-            var local = RouterStore.Load();
+            var local = RouterStore.Load(true);
+            // A local store that cannot be read is left untouched too, rather than saved as the cloud alone.
+            if (local == null) return -1;
             // No remote rows: upload anything not yet synced, then clear the tombstones.
             if (cloud.Count == 0)
             {
