@@ -215,13 +215,13 @@ namespace TorsaTor
                 // Armed Remote Access carries a green READY capsule to the right of its bold title.
                 if (ShowBadge)
                 {
-                    using (var badgeFont = Theme.FB(10.5f))
+                    using (var badgeFont = Theme.FB(10.5f)) using (var headFont = Theme.FB(15f))
                     {
                         var sz = g.MeasureString(ACC_BADGE, badgeFont);
                         int bw = (int)sz.Width + Theme.Sp(16), bh = Theme.Sp(18);
                         // The badge starts 8 scaled px after the measured title width; the title
-                        // font is measured again here and not disposed.
-                        var badgeRc = new RectangleF(x + g.MeasureString(Head, Theme.FB(15f)).Width + Theme.Sp(8), Height / 2f - Theme.Sp(15), bw, bh);
+                        // is measured in its own font again here, disposed with the badge font.
+                        var badgeRc = new RectangleF(x + g.MeasureString(Head, headFont).Width + Theme.Sp(8), Height / 2f - Theme.Sp(15), bw, bh);
                         using (var path = Theme.Rounded(badgeRc, bh / 2f)) using (var bg = new SolidBrush(Theme.GreenSoft)) g.FillPath(bg, path);
                         using (var bt = new SolidBrush(Theme.Green)) using (var fmt = Theme.SF(StringAlignment.Center, StringAlignment.Center)) g.DrawString(ACC_BADGE, badgeFont, bt, badgeRc, fmt);
                     }
