@@ -150,6 +150,9 @@ namespace TorsaTor
                 Choice = Mode.None;
                 DialogResult = DialogResult.Cancel;
                 Close();
+                // Close on a modal dialog only takes effect once this handler returns, so the
+                // dialog is hidden now, before the license window opens.
+                Hide();
                 // Owner may be null if the dialog was shown without one; the license window then
                 // has no owner.
                 try { using (var u = new LicenseForm(true)) u.ShowDialog(Owner); } catch { }
