@@ -48,7 +48,9 @@ namespace TorsaTor
         /// </summary>
         private void Render()
         {
-            list.Controls.Clear();
+            // The old rows are disposed, since leaving the controls collection does not free
+            // their handles.
+            for (int i = list.Controls.Count - 1; i >= 0; i--) { Control c = list.Controls[i]; list.Controls.RemoveAt(i); c.Dispose(); }
             string[] files;
             // A missing or unreadable folder is shown as an empty list instead of an error.
             try { files = Directory.GetFiles(Dir(), "*.pdf"); }
