@@ -483,7 +483,8 @@ namespace TorsaTor
             path.AddBezier(r.X + w / 2, r.Bottom, r.X + w * 0.1f, r.Bottom, r.X, r.Y + h * 0.55f, r.X, r.Y + h * 0.55f);
             path.AddLine(r.X, r.Y + h * 0.55f, r.X, r.Y + h * 0.12f);
             path.CloseFigure();
-            using (var fillBrush = new SolidBrush(tint))
+            // The path is built on every paint, so it is disposed once filled.
+            using (path) using (var fillBrush = new SolidBrush(tint))
                 g.FillPath(fillBrush, path);
 
             // The stroke scales with the icon, at 9% of its width, but never goes below 1.4 px, so
