@@ -131,6 +131,8 @@ namespace TorsaTor
             msg.AutoSize = false;
             msg.SetBounds(pad, hdrH + Theme.Sp(22f), msgW, msgH);
             Controls.Add(msg);
+            // A label does not dispose the font it is given, so the dialog releases it.
+            Disposed += delegate { msgFont.Dispose(); };
 
             int actionY = H - actH - Theme.Sp(22f);
             // Danger styling only changes the fill to red. Both paths end up in SUi.Btn.
