@@ -82,7 +82,7 @@ namespace TorsaTor {
                 string d = ads[i].Desc ?? "";
                 int h2 = 0;
                 if (d.Length > 0)
-                    h2 = TextRenderer.MeasureText(d, fDesc(), new Size(iw, 0), TextFormatFlags.WordBreak).Height;
+                    using (Font fd = fDesc()) h2 = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
                 // Vertical stack under the banner: gap, title line, gap, description, gap, dots,
                 // gap, buttons, bottom padding. It must match the offsets used in OnPaint and for
                 // dotsY below.
@@ -280,10 +280,12 @@ namespace TorsaTor {
                 // The text is drawn into a tall box, but y advances by the measured wrapped
                 // height, the same measurement Layout2 uses.
                 Rectangle tr = new Rectangle(x, y, InnerW(), Theme.Sp(200));
-                TextRenderer.DrawText(g, desc, fDesc(), tr, Theme.Text2,
-                    TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-                int th = TextRenderer.MeasureText(desc, fDesc(), new Size(InnerW(), 0), TextFormatFlags.WordBreak).Height;
-                y += th + Theme.Sp(14);
+                using (Font fd = fDesc()) {
+                    TextRenderer.DrawText(g, desc, fd, tr, Theme.Text2,
+                        TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    int th = TextRenderer.MeasureText(desc, fd, new Size(InnerW(), 0), TextFormatFlags.WordBreak).Height;
+                    y += th + Theme.Sp(14);
+                }
             }
 
             // dots
