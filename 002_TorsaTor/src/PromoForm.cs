@@ -58,6 +58,11 @@ namespace TorsaTor {
                 // its first tick.
                 if (ads.Count > 1) Go(idx + 1, false); else auto.Stop();
             };
+            // The timer belongs to no container, so closing the form alone would leave it
+            // ticking and holding the closed form; it is stopped and released here.
+            FormClosed += delegate { auto.Stop(); auto.Dispose(); };
+            // The downloaded banners belong to this form only, so they are released with it.
+            FormClosed += delegate { for (int i = 0; i < cache.Length; i++) if (cache[i] != null) cache[i].Dispose(); };
         }
 
         Font fTitle() { return Theme.FB(16); }
