@@ -232,9 +232,9 @@ namespace TorsaTor
         // A4 layout controls.
         void BuildA4Form()
         {
-            // Removes every control; the form is rebuilt from d, which is how Reset refreshes the
-            // values.
-            for (int i = formHost.Controls.Count - 1; i >= 0; i--) formHost.Controls.RemoveAt(i);
+            // Removes and disposes every control; the form is rebuilt from d, which is how Reset
+            // refreshes the values.
+            for (int i = formHost.Controls.Count - 1; i >= 0; i--) { Control c = formHost.Controls[i]; formHost.Controls.RemoveAt(i); c.Dispose(); }
             int pad = Theme.Sp(12);
             int w = formW;
             int y = 0;
@@ -406,8 +406,9 @@ namespace TorsaTor
         {
             StyleTabs();
             // Each mode's controls are rebuilt from d on every switch, so no stale controls from
-            // the other mode remain.
-            formHost.Controls.Clear();
+            // the other mode remain; the removed ones are disposed, since leaving the controls
+            // collection does not free their handles.
+            for (int i = formHost.Controls.Count - 1; i >= 0; i--) { Control c = formHost.Controls[i]; formHost.Controls.RemoveAt(i); c.Dispose(); }
             if (mode == 0)
             {
                 BuildA4Form();
