@@ -250,8 +250,10 @@ namespace TorsaTor {
             // Sizes drop in 0.25pt steps; if even the last step above the floor is too wide, the
             // floor is returned and the text may overflow.
             for (float size = max; size > min; size -= 0.25f) {
-                using (Font f = mono ? MonoFont(size, k, bold) : ScriptFont(sample, size, k, bold)) {
-                    SizeF sz = g.MeasureString(sample, f, new PointF(0, 0), StringFormat.GenericTypographic);
+                // Each read of GenericTypographic returns a new StringFormat, so it is disposed too.
+                using (Font f = mono ? MonoFont(size, k, bold) : ScriptFont(sample, size, k, bold))
+                using (StringFormat mf = StringFormat.GenericTypographic) {
+                    SizeF sz = g.MeasureString(sample, f, new PointF(0, 0), mf);
                     if (sz.Width <= available) return size;
                 }
             }
