@@ -167,6 +167,11 @@ namespace TorsaTor {
     /// Stopping also hides the control. Start resets the angle, so each run begins at 0°.
     /// </summary>
     public void Stop() { timer.Stop(); Visible = false; }
+    /// <summary>
+    /// The timer is stopped and released with the control, so a spinner disposed while spinning
+    /// neither keeps ticking nor stays alive through it.
+    /// </summary>
+    protected override void Dispose(bool disposing) { if (disposing && timer != null) { try { timer.Stop(); timer.Dispose(); } catch { } } base.Dispose(disposing); }
     protected override void OnPaint(PaintEventArgs e) {
       Theme.SetAA(e.Graphics); Graphics g = e.Graphics;
       // The 3 px inset keeps the 3 px pen stroke inside the control bounds.
