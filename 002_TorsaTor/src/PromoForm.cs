@@ -58,6 +58,11 @@ namespace TorsaTor {
                 // its first tick.
                 if (ads.Count > 1) Go(idx + 1, false); else auto.Stop();
             };
+            // The timer belongs to no container, so closing the form alone would leave it
+            // ticking and holding the closed form; it is stopped and released here.
+            FormClosed += delegate { auto.Stop(); auto.Dispose(); };
+            // The downloaded banners belong to this form only, so they are released with it.
+            FormClosed += delegate { for (int i = 0; i < cache.Length; i++) if (cache[i] != null) cache[i].Dispose(); };
         }
 
         Font fTitle() { return Theme.FB(16); }
@@ -82,7 +87,7 @@ namespace TorsaTor {
                 string d = ads[i].Desc ?? "";
                 int h2 = 0;
                 if (d.Length > 0)
-                    h2 = TextRenderer.MeasureText(d, fDesc(), new Size(iw, 0), TextFormatFlags.WordBreak).Height;
+                    using (Font fd = fDesc()) h2 = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
                 // Vertical stack under the banner: gap, title line, gap, description, gap, dots,
                 // gap, buttons, bottom padding. It must match the offsets used in OnPaint and for
                 // dotsY below.
@@ -280,10 +285,12 @@ namespace TorsaTor {
                 // The text is drawn into a tall box, but y advances by the measured wrapped
                 // height, the same measurement Layout2 uses.
                 Rectangle tr = new Rectangle(x, y, InnerW(), Theme.Sp(200));
-                TextRenderer.DrawText(g, desc, fDesc(), tr, Theme.Text2,
-                    TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-                int th = TextRenderer.MeasureText(desc, fDesc(), new Size(InnerW(), 0), TextFormatFlags.WordBreak).Height;
-                y += th + Theme.Sp(14);
+                using (Font fd = fDesc()) {
+                    TextRenderer.DrawText(g, desc, fd, tr, Theme.Text2,
+                        TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    int th = TextRenderer.MeasureText(desc, fd, new Size(InnerW(), 0), TextFormatFlags.WordBreak).Height;
+                    y += th + Theme.Sp(14);
+                }
             }
 
             // dots
