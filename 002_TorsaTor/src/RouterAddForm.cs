@@ -189,15 +189,10 @@ namespace TorsaTor
             {
                 headerTitle = title;
             }
-            Control[] old = new Control[stage.Controls.Count];
-            stage.Controls.CopyTo(old, 0);
+            // The old page is disposed (which takes it out of stage), since leaving the collection
+            // does not free its handles; no page is shown twice (each Show method builds a new one).
+            for (int i = stage.Controls.Count - 1; i >= 0; i--) stage.Controls[i].Dispose();
             stage.Controls.Clear();
-            // The cleared page is disposed, since leaving the collection does not free its
-            // handles; no page is shown twice (each Show method builds a new one).
-            foreach (Control c in old)
-            {
-                c.Dispose();
-            }
             page.Dock = DockStyle.Fill;
             stage.Controls.Add(page);
             headerPanel.Invalidate();
@@ -291,14 +286,9 @@ namespace TorsaTor
         {
             scanStatus.Text = "Scanning the network…";
             scanStatus.ForeColor = Theme.Text;
-            Control[] oldRows = new Control[scanList.Controls.Count];
-            scanList.Controls.CopyTo(oldRows, 0);
+            // Rows of the last scan are disposed (which takes them out of the list).
+            for (int i = scanList.Controls.Count - 1; i >= 0; i--) scanList.Controls[i].Dispose();
             scanList.Controls.Clear();
-            // Rows of the last scan are disposed; leaving the list does not free their handles.
-            foreach (Control c in oldRows)
-            {
-                c.Dispose();
-            }
             scanY = 0;
             btnRescan.Enabled = false;
             btnRescan.Text = "Scanning…";
