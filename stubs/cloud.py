@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-"""Stand-in for the cloud 002_TorsaTor talks to (CloudAuth, CloudDb, Promo), one HTTP server on
+"""Stand-in for the cloud TorsaTor talks to (CloudAuth, CloudDb, Promo), one HTTP server on
 127.0.0.1:9100 with the base URLs the program's App.config points at:
   /v1/accounts:signUp|signInWithPassword|sendOobCode   sign-in service (Identity Toolkit shape)
   /v1/token                                            token refresh (securetoken shape)

@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-"""Stand-in for a MikroTik router on RouterOS v7, as 002_TorsaTor talks to it (MikrotikClient,
+"""Stand-in for a MikroTik router on RouterOS v7, as TorsaTor talks to it (MikrotikClient,
 FtpUploader, RouterScanner): the REST API at http://127.0.0.1:{8099,80,87}/rest/... (Basic auth,
 admin/secret until the program changes it), FTP on the folder that /file lists (pyftpdlib, passive),
 and MNDP discovery answers on UDP 127.0.0.1:5678. Menus live in memory, seeded on start; files live
