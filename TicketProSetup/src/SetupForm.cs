@@ -31,7 +31,7 @@ namespace TicketProSetup
         bool updateMode = false, sameVersion = false, busy = false;
         string installDir = Brand.DefaultDir, prevVersion = "";
 
-        DoubleBufferedPanel sidebar, head, iconBox;
+        DoubleBufferedPanel sidebar, head;
         Panel content, page1, page2, page3, page4;
         DoubleBufferedPanel progress;
         RButton btnNext, btnBack, btnCancel, btnMin, btnClose, btnBrowse;
@@ -183,8 +183,8 @@ namespace TicketProSetup
             progress = new DoubleBufferedPanel(); progress.BackColor = Pal.White; progress.Visible = false; progress.Paint += PaintProgress;
             Controls.Add(progress);
 
-            Resize += delegate { Layout2(); };
-            Layout2();
+            Resize += delegate { LayoutControls(); };
+            LayoutControls();
         }
 
         RButton MakeWinBtn(string kind)
@@ -206,7 +206,7 @@ namespace TicketProSetup
 
             // Page 1 - EULA
             cardEula = new Card(); cardEula.Radius = 14;
-            cardEula.SetBounds(U.P(left), U.P(0 + 34), U.P(contentW), U.P(268));
+            cardEula.SetBounds(U.P(left), U.P(34), U.P(contentW), U.P(268));
             page1.Controls.Add(cardEula);
             txtEula = new TextBox()
             {
@@ -224,12 +224,8 @@ namespace TicketProSetup
             page1.Controls.Add(chkAccept);
 
             // Page 2 - Location
-            // Page 3 - Shortcuts
-            // Page 4 - Finish
-
-            // Location field
             DoubleBufferedPanel dirField = new DoubleBufferedPanel(); dirField.Paint += PaintField;
-            dirField.SetBounds(U.P(left), U.P(58 - 12), U.P(contentW - 140), U.P(52));
+            dirField.SetBounds(U.P(left), U.P(46), U.P(contentW - 140), U.P(52));
             txtDir = new TextBox()
             {
                 BorderStyle = BorderStyle.None, Font = U.F(10), Text = installDir,
@@ -259,6 +255,7 @@ namespace TicketProSetup
             page2.Controls.Add(btnBrowse);
             page2.Controls.Add(lblFree);
 
+            // Page 3 - Shortcuts
             chkDesktop = new RCheck() { Text = "Create a desktop shortcut" };
             chkDesktop.Set(true); chkDesktop.Font = U.F(10.5f);
             chkDesktop.SetBounds(U.P(left), U.P(96), U.P(contentW), U.P(28));
@@ -268,25 +265,26 @@ namespace TicketProSetup
             page3.Controls.Add(chkDesktop);
             page3.Controls.Add(chkStart);
 
+            // Page 4 - Finish
             chkLaunch = new RCheck() { Text = "Launch Ticket Pro now" };
             chkLaunch.Set(true); chkLaunch.Font = U.F(10.5f);
-            // positioned by Layout2 in the lower-left of page 4
+            // positioned by LayoutControls in the lower-left of page 4
             page4.Controls.Add(chkLaunch);
             page4.Paint += PaintFinish;
         }
 
-        void Layout2()
+        void LayoutControls()
         {
             // Width and height are in logical units (880 - 300 = 580 wide) and are scaled by U.P,
             // so the layout keeps its proportions at different DPI settings.
-            int cw = U.P(880 - SIDEBAR), ch = U.P(H);
+            int cw = U.P(W - SIDEBAR), ch = U.P(H);
             sidebar.Bounds = new Rectangle(0, 0, U.P(SIDEBAR), ch);
             content.Bounds = new Rectangle(U.P(SIDEBAR), 0, cw, ch);
             head.Bounds = new Rectangle(0, 0, cw, U.P(HEADER));
 
             int pageTop = U.P(HEADER);
             foreach (Panel p in new Panel[] { page1, page2, page3, page4 })
-                p.Bounds = new Rectangle(0, pageTop, cw, U.P(BOTTOM == 92 ? (H - 92 - 82) : 404));
+                p.Bounds = new Rectangle(0, pageTop, cw, U.P(H - HEADER - BOTTOM));
 
             progress.Bounds = new Rectangle(U.P(SIDEBAR), 0, cw, ch);
 
@@ -423,7 +421,7 @@ namespace TicketProSetup
                 }
             else U.FillRound(g, Pal.Blue, ib, U.P(11));
             U.StrokeRound(g, Pal.Line, ib, U.P(11), 1);
-            int tx = U.P(BOTTOM);
+            int tx = U.P(92);
             U.Text(g, StepTitle(), U.FB(15), Pal.Text, tx, U.P(22));
             U.Text(g, StepSub(), U.F(9.5f), Pal.Text2, tx, U.P(49));
             using (Pen pen = new Pen(Pal.Line, 1)) g.DrawLine(pen, U.P(PAD), head.Height - U.P(10), head.Width - U.P(PAD), head.Height - U.P(10));
@@ -516,7 +514,7 @@ namespace TicketProSetup
                 U.F(9.5f), Pal.Text2, U.P(24), U.P(48));
 
             string[][] items = { new[] { "Installed version", prevVersion }, new[] { "New version", "Release Version " + Brand.Version }, new[] { "Location", installDir } };
-            float my = U.P(BOTTOM);
+            float my = U.P(92);
             foreach (string[] it in items)
             {
                 using (Pen pen = new Pen(Pal.Line, 1)) g.DrawLine(pen, U.P(24), (int)my - U.P(12), cardUpd.Width - U.P(24), (int)my - U.P(12));
@@ -524,7 +522,7 @@ namespace TicketProSetup
                 using (Font f = U.F(9.5f)) U.Text(g, it[1], f, Pal.Text, U.P(170), my);
                 my += U.P(40f);
             }
-            Rectangle note = new Rectangle(U.P(24), cardUpd.Height - U.P(HEADER), cardUpd.Width - U.P(48), U.P(58));
+            Rectangle note = new Rectangle(U.P(24), cardUpd.Height - U.P(82), cardUpd.Width - U.P(48), U.P(58));
             U.FillRound(g, Pal.BlueLight, note, U.P(10));
             U.Text(g, sameVersion
                 ? "The application closes automatically and is replaced with a fresh copy."
@@ -563,13 +561,13 @@ namespace TicketProSetup
             {
                 U.Text(g, r[0], U.FB(9.5f), Pal.Text2, U.P(left + 24), ry);
                 using (Font f = U.F(9.5f)) U.Text(g, r[1], f, Pal.Text, U.P(left + 130), ry);
-                ry += U.P(PAD);
+                ry += U.P(36);
             }
 
             if (imgLogo != null) {
                 int lsz = U.P(84);
-                // The page is the content width (880 - SIDEBAR), so the logo's right edge lines up with the card's.
-                Rectangle lr = new Rectangle(U.P(880 - SIDEBAR - PAD) - lsz, iy + U.P(4), lsz, lsz);
+                // The page is the content width (W - SIDEBAR), so the logo's right edge lines up with the card's.
+                Rectangle lr = new Rectangle(U.P(W - SIDEBAR - PAD) - lsz, iy + U.P(4), lsz, lsz);
                 U.Shadow(g, lr, U.P(16), 6);
                 GraphicsState s0 = g.Save(); using (GraphicsPath lp = U.Round(lr, U.P(16))) { g.SetClip(lp); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(imgLogo, lr); } g.Restore(s0);
                 U.StrokeRound(g, Pal.Line, lr, U.P(16), 1);
