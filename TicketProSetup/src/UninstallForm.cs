@@ -12,7 +12,7 @@ namespace TicketProSetup {
   const float W=620f, H=430f, TOP=88f, PAD=32f;
   int step;
   DoubleBufferedPanel top, body, prog;
-  RButton btnGo, btnCancel, btnCloseU;
+  RButton btnGo, btnCancel, btnClose;
   RCheck chkData;
   [DllImport("user32.dll")] static extern bool ReleaseCapture();
   [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int m, int w, int l);
@@ -26,12 +26,12 @@ namespace TicketProSetup {
    try{ using(var s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("nstp.ico")){ if(s!=null) Icon=new Icon(s,U.P(32),U.P(32)); }}catch{}
    top=new DoubleBufferedPanel(); top.Paint+=PaintTop; top.MouseDown+=Drag; Controls.Add(top);
    body=new DoubleBufferedPanel(); body.BackColor=Pal.White; body.MouseDown+=Drag; Controls.Add(body);
-   chkData=new RCheck(); chkData.Text="Also delete my account, license and saved data"; chkData.Set(true); chkData.Font=U.F(10f); chkData.SetBounds(U.P(32),U.P(206),U.P(556),U.P(26)); body.Controls.Add(chkData);
+   chkData=new RCheck(); chkData.Text="Also delete my account, license and saved data"; chkData.Set(true); chkData.Font=U.F(10f); chkData.SetBounds(U.P(PAD),U.P(206),U.P(556),U.P(26)); body.Controls.Add(chkData);
    btnGo=new RButton(); btnGo.Style=BtnStyle.Danger; btnGo.Text="Remove"; btnGo.Click+=delegate{ Go(); }; Controls.Add(btnGo);
    btnCancel=new RButton(); btnCancel.Style=BtnStyle.Ghost; btnCancel.Text="Cancel"; btnCancel.Click+=delegate{ Close(); }; Controls.Add(btnCancel);
    btnGo.BringToFront(); btnCancel.BringToFront();
    prog=new DoubleBufferedPanel(); prog.BackColor=Pal.White; prog.Visible=false; prog.Paint+=PaintProg; Controls.Add(prog);
-   Resize+=delegate{ Layout2(); }; Layout2(); body.Paint+=PaintBody;
+   Resize+=delegate{ LayoutControls(); }; LayoutControls(); body.Paint+=PaintBody;
   }
   /// <summary>
   /// Sends WM_NCLBUTTONDOWN with HTCAPTION so the borderless window drags like a title bar; without
@@ -44,7 +44,7 @@ namespace TicketProSetup {
   /// deleted afterwards; the Region setter disposes the Region it replaces.
   /// </summary>
   protected override void OnResize(EventArgs e){ base.OnResize(e); try{ IntPtr rgn=CreateRoundRectRgn(0,0,Width+1,Height+1,U.P(16),U.P(16)); Region=Region.FromHrgn(rgn); DeleteObject(rgn); }catch{} }
-  void Layout2(){
+  void LayoutControls(){
    int cw=ClientSize.Width, ch=ClientSize.Height;
    top.Bounds=new Rectangle(0,0,cw,U.P(TOP)); body.Bounds=new Rectangle(0,U.P(TOP),cw,ch-U.P(TOP)); prog.Bounds=new Rectangle(0,U.P(TOP),cw,ch-U.P(TOP));
    btnGo.SetBounds(cw-U.P(172), ch-U.P(76), U.P(140), U.P(46));
@@ -106,7 +106,7 @@ namespace TicketProSetup {
   }
   void KillApp(){
    try{
-    foreach(var p in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension("TorsaTor.exe")))
+    foreach(var p in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Brand.ExeName)))
      try{ p.Kill(); }catch{}
    }catch{}
   }
@@ -121,8 +121,8 @@ namespace TicketProSetup {
    }catch{}
    // Both hives are tried because the entry may have been written per machine or per user; a
    // missing key or denied access is ignored.
-   try{ Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Ticket Pro",false); }catch{}
-   try{ Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Ticket Pro",false); }catch{}
+   try{ Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+Brand.UninstallKey,false); }catch{}
+   try{ Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+Brand.UninstallKey,false); }catch{}
   }
   void RemoveData(){
    // A failed delete is told, since the completion screen would read as if the data were gone; the
@@ -149,7 +149,7 @@ namespace TicketProSetup {
   /// <summary>
   /// Close takes the Remove button's place and bounds, since both old buttons are hidden.
   /// </summary>
-  void ShowDone(){ step=2; prog.Invalidate(); btnCloseU=new RButton(); btnCloseU.Style=BtnStyle.Primary; btnCloseU.Text="Close"; btnCloseU.SetBounds(ClientSize.Width-U.P(172),ClientSize.Height-U.P(76),U.P(140),U.P(46)); btnCloseU.Click+=delegate{ Close(); }; Controls.Add(btnCloseU); btnCloseU.BringToFront(); btnGo.Visible=false; btnCancel.Visible=false; }
+  void ShowDone(){ step=2; prog.Invalidate(); btnClose=new RButton(); btnClose.Style=BtnStyle.Primary; btnClose.Text="Close"; btnClose.SetBounds(ClientSize.Width-U.P(172),ClientSize.Height-U.P(76),U.P(140),U.P(46)); btnClose.Click+=delegate{ Close(); }; Controls.Add(btnClose); btnClose.BringToFront(); btnGo.Visible=false; btnCancel.Visible=false; }
   void PaintProg(object s, PaintEventArgs e){
    Graphics g=e.Graphics; g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias; g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
    using(var b=new SolidBrush(Pal.White)) g.FillRectangle(b,prog.ClientRectangle);
@@ -163,9 +163,9 @@ namespace TicketProSetup {
     return;
    }
    var mark=U.LoadImg("brand_mark_white.png");
-   int q2=U.P(60);
-   U.FillRound(g,Pal.Red,new Rectangle(cx-q2/2,cy-q2-U.P(4),q2,q2),q2/2);
-   if(mark!=null){ g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.DrawImage(mark,cx-q2/2+U.P(6),cy-q2+U.P(2),q2-U.P(12),q2-U.P(12)); }
+   int disc=U.P(60);
+   U.FillRound(g,Pal.Red,new Rectangle(cx-disc/2,cy-disc-U.P(4),disc,disc),disc/2);
+   if(mark!=null){ g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.DrawImage(mark,cx-disc/2+U.P(6),cy-disc+U.P(2),disc-U.P(12),disc-U.P(12)); }
    U.TextW(g,"Uninstalling Ticket Pro...",U.FB(14f),Pal.Text,new Rectangle(0,cy+U.P(6),prog.Width,U.P(30)),U.Center());
    U.TextW(g,progStatus,U.F(9.5f),Pal.Text2,new Rectangle(0,cy+U.P(36),prog.Width,U.P(24)),U.Center());
    int bw=U.P(340), bh=U.P(10); var r=new Rectangle(cx-bw/2,cy+U.P(72),bw,bh);
