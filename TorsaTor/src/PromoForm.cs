@@ -182,7 +182,7 @@ namespace TorsaTor {
             base.OnMouseUp(e);
         }
 
-        void OnMouseMove2(object s, MouseEventArgs e) {
+        void UpdateHoverCursor(object s, MouseEventArgs e) {
             bool link = closeR.Contains(e.Location) || btn1R.Contains(e.Location) || btn2R.Contains(e.Location)
                         || (ads.Count > 1 && (prevR.Contains(e.Location) || nextR.Contains(e.Location)));
             Cursor = link ? Cursors.Hand : Cursors.Default;
@@ -382,7 +382,7 @@ namespace TorsaTor {
             base.OnHandleCreated(e);
             // Attached here instead of in the constructor. A recreated handle would attach the
             // handler again.
-            this.MouseMove += new MouseEventHandler(OnMouseMove2);
+            this.MouseMove += new MouseEventHandler(UpdateHoverCursor);
         }
     }
 }
