@@ -105,15 +105,15 @@ namespace TorsaTor {
             int cw = Theme.Sp(30);
             closeR = new Rectangle(bannerRect.Right - Theme.Sp(12) - cw, bannerRect.Y + Theme.Sp(12), cw, cw);
 
-            int bhOk = Theme.Sp(46);
+            int bh = Theme.Sp(46);
             // Two equal buttons with a 10 gap; at scale 1, (364 - 10) / 2 = 177 each.
             int bw = (iw - Theme.Sp(10)) / 2;
-            int bx = cardRect.Bottom - Theme.Sp(18) - bhOk;
-            btn1R = new Rectangle(cardRect.X + Theme.Sp(18), bx, bw, bhOk);
-            btn2R = new Rectangle(btn1R.Right + Theme.Sp(10), bx, bw, bhOk);
+            int btnY = cardRect.Bottom - Theme.Sp(18) - bh;
+            btn1R = new Rectangle(cardRect.X + Theme.Sp(18), btnY, bw, bh);
+            btn2R = new Rectangle(btn1R.Right + Theme.Sp(10), btnY, bw, bh);
 
             // Dots sit 16 above the button row, raised by a further 4.
-            dotsY = bx - Theme.Sp(16) - Theme.Sp(4);
+            dotsY = btnY - Theme.Sp(16) - Theme.Sp(4);
 
             // prev/next circular buttons overlaid on banner at vertical middle
             int nw = Theme.Sp(34);
