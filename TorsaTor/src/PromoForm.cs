@@ -92,7 +92,7 @@ namespace TorsaTor {
                 // gap, buttons, bottom padding. It must match the offsets used in OnPaint and for
                 // dotsY below.
                 int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + h2 + Theme.Sp(14)
-                         + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(18);
+                         + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(DPAD);
                 if (need > maxDesc) maxDesc = need;
             }
             int h = Theme.Sp(DBANNER) + maxDesc;
@@ -108,8 +108,8 @@ namespace TorsaTor {
             int bh = Theme.Sp(46);
             // Two equal buttons with a 10 gap; at scale 1, (364 - 10) / 2 = 177 each.
             int bw = (iw - Theme.Sp(10)) / 2;
-            int btnY = cardRect.Bottom - Theme.Sp(18) - bh;
-            btn1R = new Rectangle(cardRect.X + Theme.Sp(18), btnY, bw, bh);
+            int btnY = cardRect.Bottom - Theme.Sp(DPAD) - bh;
+            btn1R = new Rectangle(cardRect.X + Theme.Sp(DPAD), btnY, bw, bh);
             btn2R = new Rectangle(btn1R.Right + Theme.Sp(10), btnY, bw, bh);
 
             // Dots sit 16 above the button row, raised by a further 4.
