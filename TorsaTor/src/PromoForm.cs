@@ -309,10 +309,7 @@ namespace TorsaTor {
 
             // dual buttons: Close (secondary) / Open or Next (primary)
             DrawButton(g, btn1R, "Close", false);
-            {
-                string r = RightLabel();
-                DrawButton(g, btn2R, r, true);
-            }
+            DrawButton(g, btn2R, RightLabel(), true);
         }
 
         /// <summary>
