@@ -328,7 +328,7 @@ namespace TorsaTor {
         }
 
         void DrawButton(Graphics g, Rectangle r, string text, bool primary) {
-            Color text_ = primary ? Color.White : Theme.Slate;
+            Color textColor = primary ? Color.White : Theme.Slate;
             using (GraphicsPath p = Theme.Rounded(r, Theme.Sp(10))) {
                 if (primary) {
                     using (LinearGradientBrush b = new LinearGradientBrush(r, Theme.Blue, Theme.BlueDark, 90f))
@@ -340,7 +340,7 @@ namespace TorsaTor {
             }
             using (Font f = fBtn())
             using (StringFormat sf = Theme.SF(StringAlignment.Center, StringAlignment.Center))
-            using (SolidBrush b = new SolidBrush(text_))
+            using (SolidBrush b = new SolidBrush(textColor))
                 g.DrawString(text, f, b, r, sf);
         }
 
