@@ -81,7 +81,7 @@ namespace TorsaTor {
         void LayoutControls() {
             gutter = Theme.Sp(14);
             int w = Theme.Sp(DW);
-            int maxDesc = 0;
+            int maxNeed = 0;
             int iw = InnerW();
             for (int i = 0; i < ads.Count; i++) {
                 string d = ads[i].Desc ?? "";
@@ -93,9 +93,9 @@ namespace TorsaTor {
                 // dotsY below.
                 int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + h2 + Theme.Sp(14)
                          + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(DPAD);
-                if (need > maxDesc) maxDesc = need;
+                if (need > maxNeed) maxNeed = need;
             }
-            int h = Theme.Sp(DBANNER) + maxDesc;
+            int h = Theme.Sp(DBANNER) + maxNeed;
             ClientSize = new Size(w + gutter * 2, h + gutter * 2);
 
             cardRect = new Rectangle(gutter, gutter, w, h);
