@@ -85,13 +85,13 @@ namespace TorsaTor {
             int iw = InnerW();
             for (int i = 0; i < ads.Count; i++) {
                 string d = ads[i].Desc ?? "";
-                int h2 = 0;
+                int descH = 0;
                 if (d.Length > 0)
-                    using (Font fd = fDesc()) h2 = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
+                    using (Font fd = fDesc()) descH = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
                 // Vertical stack under the banner: gap, title line, gap, description, gap, dots,
                 // gap, buttons, bottom padding. It must match the offsets used in OnPaint and for
                 // dotsY below.
-                int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + h2 + Theme.Sp(14)
+                int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + descH + Theme.Sp(14)
                          + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(DPAD);
                 if (need > maxNeed) maxNeed = need;
             }
