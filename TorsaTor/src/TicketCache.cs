@@ -97,16 +97,16 @@ namespace TorsaTor {
         public static void Add(string routerId, List<Ticket> newTickets) {
             if (newTickets == null || newTickets.Count == 0) return;
             if (LocalDb.Available && LocalDb.Add(routerId, newTickets)) return;
-            // Keyed by code, so a new ticket replaces an archived one with the same code. The
+            // Keyed by code, so a new ticket replaces a cached one with the same code. The
             // output order follows the dictionary.
-            var bust = new Dictionary<string, Ticket>();
-            var archive = LoadJson(routerId, true);
+            var byCode = new Dictionary<string, Ticket>();
+            var current = LoadJson(routerId, true);
             // An unreadable file is left as it is; the new vouchers are on the router, and the
             // next sync from it writes the cache again.
-            if (archive == null) return;
-            for (int i = 0; i < archive.Count; i++) bust[archive[i].Code] = archive[i];
-            for (int i = 0; i < newTickets.Count; i++) bust[newTickets[i].Code] = newTickets[i];
-            SaveJson(routerId, new List<Ticket>(bust.Values));
+            if (current == null) return;
+            for (int i = 0; i < current.Count; i++) byCode[current[i].Code] = current[i];
+            for (int i = 0; i < newTickets.Count; i++) byCode[newTickets[i].Code] = newTickets[i];
+            SaveJson(routerId, new List<Ticket>(byCode.Values));
         }
         public static void Remove(string routerId, string code) {
             if (LocalDb.Available && LocalDb.Remove(routerId, code)) return;
