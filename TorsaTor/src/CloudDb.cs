@@ -180,8 +180,7 @@ namespace TorsaTor
 
                 // A body that is not JSON makes Parse throw. The outer catch turns that into
                 // false. Only an explicit "ok": true counts as success.
-                object o = Json.Parse(body);
-                return Json.B(o, "ok", false);
+                return Json.B(Json.Parse(body), "ok", false);
             }
             catch { return false; }
         }
