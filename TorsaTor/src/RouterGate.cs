@@ -56,7 +56,7 @@ namespace TorsaTor
 
         public static bool Busy(string key)
         {
-            lock (gate) { Slot s = For(key); return s.Busy; }
+            lock (gate) { return For(key).Busy; }
         }
 
         // Convenience for synchronous work: begin → run → end (end is unconditional). Returns false,
