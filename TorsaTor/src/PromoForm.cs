@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace TorsaTor {
     /// <summary>
-    /// Borderless carousel of promo slides. All geometry is computed once in Layout2 and reused by
+    /// Borderless carousel of promo slides. All geometry is computed once in LayoutControls and reused by
     /// painting and hit-testing, so the two always agree.
     /// </summary>
     public class PromoForm : Form {
@@ -46,7 +46,7 @@ namespace TorsaTor {
             DoubleBuffered = true;
             KeyPreview = true;
 
-            Layout2();
+            LayoutControls();
 
             // The first image is requested only once the form is shown, because BeginInvoke from
             // the loader thread needs a window handle.
@@ -78,24 +78,24 @@ namespace TorsaTor {
         /// Sizes the card for the tallest description of all slides, so the window keeps one height
         /// while slides change.
         /// </summary>
-        void Layout2() {
+        void LayoutControls() {
             gutter = Theme.Sp(14);
             int w = Theme.Sp(DW);
-            int maxDesc = 0;
+            int maxNeed = 0;
             int iw = InnerW();
             for (int i = 0; i < ads.Count; i++) {
                 string d = ads[i].Desc ?? "";
-                int h2 = 0;
+                int descH = 0;
                 if (d.Length > 0)
-                    using (Font fd = fDesc()) h2 = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
+                    using (Font fd = fDesc()) descH = TextRenderer.MeasureText(d, fd, new Size(iw, 0), TextFormatFlags.WordBreak).Height;
                 // Vertical stack under the banner: gap, title line, gap, description, gap, dots,
                 // gap, buttons, bottom padding. It must match the offsets used in OnPaint and for
                 // dotsY below.
-                int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + h2 + Theme.Sp(14)
-                         + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(18);
-                if (need > maxDesc) maxDesc = need;
+                int need = Theme.Sp(6) + Theme.Sp(22) + Theme.Sp(8) + descH + Theme.Sp(14)
+                         + Theme.Sp(16) + Theme.Sp(12) + Theme.Sp(46) + Theme.Sp(DPAD);
+                if (need > maxNeed) maxNeed = need;
             }
-            int h = Theme.Sp(DBANNER) + maxDesc;
+            int h = Theme.Sp(DBANNER) + maxNeed;
             ClientSize = new Size(w + gutter * 2, h + gutter * 2);
 
             cardRect = new Rectangle(gutter, gutter, w, h);
@@ -105,15 +105,15 @@ namespace TorsaTor {
             int cw = Theme.Sp(30);
             closeR = new Rectangle(bannerRect.Right - Theme.Sp(12) - cw, bannerRect.Y + Theme.Sp(12), cw, cw);
 
-            int bhOk = Theme.Sp(46);
+            int bh = Theme.Sp(46);
             // Two equal buttons with a 10 gap; at scale 1, (364 - 10) / 2 = 177 each.
             int bw = (iw - Theme.Sp(10)) / 2;
-            int bx = cardRect.Bottom - Theme.Sp(18) - bhOk;
-            btn1R = new Rectangle(cardRect.X + Theme.Sp(18), bx, bw, bhOk);
-            btn2R = new Rectangle(btn1R.Right + Theme.Sp(10), bx, bw, bhOk);
+            int btnY = cardRect.Bottom - Theme.Sp(DPAD) - bh;
+            btn1R = new Rectangle(cardRect.X + Theme.Sp(DPAD), btnY, bw, bh);
+            btn2R = new Rectangle(btn1R.Right + Theme.Sp(10), btnY, bw, bh);
 
             // Dots sit 16 above the button row, raised by a further 4.
-            dotsY = bx - Theme.Sp(16) - Theme.Sp(4);
+            dotsY = btnY - Theme.Sp(16) - Theme.Sp(4);
 
             // prev/next circular buttons overlaid on banner at vertical middle
             int nw = Theme.Sp(34);
@@ -182,7 +182,7 @@ namespace TorsaTor {
             base.OnMouseUp(e);
         }
 
-        void OnMouseMove2(object s, MouseEventArgs e) {
+        void UpdateHoverCursor(object s, MouseEventArgs e) {
             bool link = closeR.Contains(e.Location) || btn1R.Contains(e.Location) || btn2R.Contains(e.Location)
                         || (ads.Count > 1 && (prevR.Contains(e.Location) || nextR.Contains(e.Location)));
             Cursor = link ? Cursors.Hand : Cursors.Default;
@@ -276,14 +276,14 @@ namespace TorsaTor {
                     g.DrawString(title, f, b, x, y);
             }
             // The title advances y by a fixed amount even when it is empty, so the layout stays
-            // the same as in Layout2.
+            // the same as in LayoutControls.
             y += Theme.Sp(22) + Theme.Sp(8);
 
             // description (natural height)
             string desc = ad.Desc ?? "";
             if (desc.Length > 0) {
                 // The text is drawn into a tall box, but y advances by the measured wrapped
-                // height, the same measurement Layout2 uses.
+                // height, the same measurement LayoutControls uses.
                 Rectangle tr = new Rectangle(x, y, InnerW(), Theme.Sp(200));
                 using (Font fd = fDesc()) {
                     TextRenderer.DrawText(g, desc, fd, tr, Theme.Text2,
@@ -309,10 +309,7 @@ namespace TorsaTor {
 
             // dual buttons: Close (secondary) / Open or Next (primary)
             DrawButton(g, btn1R, "Close", false);
-            {
-                string r = RightLabel();
-                DrawButton(g, btn2R, r, true);
-            }
+            DrawButton(g, btn2R, RightLabel(), true);
         }
 
         /// <summary>
@@ -331,7 +328,7 @@ namespace TorsaTor {
         }
 
         void DrawButton(Graphics g, Rectangle r, string text, bool primary) {
-            Color text_ = primary ? Color.White : Theme.Slate;
+            Color textColor = primary ? Color.White : Theme.Slate;
             using (GraphicsPath p = Theme.Rounded(r, Theme.Sp(10))) {
                 if (primary) {
                     using (LinearGradientBrush b = new LinearGradientBrush(r, Theme.Blue, Theme.BlueDark, 90f))
@@ -343,7 +340,7 @@ namespace TorsaTor {
             }
             using (Font f = fBtn())
             using (StringFormat sf = Theme.SF(StringAlignment.Center, StringAlignment.Center))
-            using (SolidBrush b = new SolidBrush(text_))
+            using (SolidBrush b = new SolidBrush(textColor))
                 g.DrawString(text, f, b, r, sf);
         }
 
@@ -382,7 +379,7 @@ namespace TorsaTor {
             base.OnHandleCreated(e);
             // Attached here instead of in the constructor. A recreated handle would attach the
             // handler again.
-            this.MouseMove += new MouseEventHandler(OnMouseMove2);
+            this.MouseMove += new MouseEventHandler(UpdateHoverCursor);
         }
     }
 }
