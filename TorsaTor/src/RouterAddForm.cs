@@ -1110,16 +1110,11 @@ namespace TorsaTor
 
         private void Ui(Action a)
         {
-            MethodInvoker mi = null;
             try
             {
                 if (IsHandleCreated && !IsDisposed)
                 {
-                    if (mi == null)
-                    {
-                        mi = delegate { a(); };
-                    }
-                    BeginInvoke(mi);
+                    BeginInvoke((MethodInvoker)delegate { a(); });
                 }
             }
             catch { }
