@@ -271,21 +271,21 @@ namespace TorsaTor {
             row.Status.SetBounds(cardW - pad - statusW, pad + Theme.Sp(12), statusW, Theme.Sp(18));
 
             int btnY = pad + Theme.Sp(42) + Theme.Sp(12);
-            int btnHtm = Theme.Sp(42);
+            int btnH = Theme.Sp(42);
             int deleteX = cardW - pad - Theme.Sp(42);
             int editX   = deleteX - Theme.Sp(10) - Theme.Sp(42);
-            row.Delete.SetBounds(deleteX, btnY, Theme.Sp(42), btnHtm);
-            row.Edit.SetBounds(editX, btnY, Theme.Sp(42), btnHtm);
+            row.Delete.SetBounds(deleteX, btnY, Theme.Sp(42), btnH);
+            row.Edit.SetBounds(editX, btnY, Theme.Sp(42), btnH);
 
             int openRight = editX - Theme.Sp(10);
             if (row.Busy) {
                 row.Conn.Visible = true;
                 // The 26-unit spinner is centred vertically in the button band and sits 8 units
                 // left of Edit, and Open's right edge moves left to make room for it.
-                row.Conn.SetBounds(editX - Theme.Sp(8) - Theme.Sp(26), btnY + (btnHtm - Theme.Sp(26)) / 2, Theme.Sp(26), Theme.Sp(26));
+                row.Conn.SetBounds(editX - Theme.Sp(8) - Theme.Sp(26), btnY + (btnH - Theme.Sp(26)) / 2, Theme.Sp(26), Theme.Sp(26));
                 openRight = editX - Theme.Sp(8) - Theme.Sp(26) - Theme.Sp(8);
             } else row.Conn.Visible = false;
-            row.Open.SetBounds(pad, btnY, openRight - pad, btnHtm);
+            row.Open.SetBounds(pad, btnY, openRight - pad, btnH);
         }
 
         // =================================================================
