@@ -825,13 +825,12 @@ namespace TorsaTor {
                 // Centered; the popup grows to fit longer messages.
                 toast.Show(this);
                 toast.Location = new Point(
-                    Scr_Left(wa) + (wa.Width - toast.Width) / 2,
+                    wa.Left + (wa.Width - toast.Width) / 2,
                     wa.Bottom - toast.Height - Theme.Sp(40));
                 // The timer is restarted so each toast gets the full 1.6 s, even when it replaces
                 // an earlier one.
                 toastTimer.Stop(); toastTimer.Start();
             } catch { }
         }
-        static int Scr_Left(Rectangle r) { return r.Left; }
     }
 }
