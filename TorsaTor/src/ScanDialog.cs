@@ -129,8 +129,8 @@ namespace TorsaTor
 
       ThreadPool.QueueUserWorkItem(delegate (object state)
       {
-        System.Collections.Generic.List<DiscoveredRouter> found
-          = new System.Collections.Generic.List<DiscoveredRouter>();
+        List<DiscoveredRouter> found
+          = new List<DiscoveredRouter>();
         // Runs on a pool thread for 9 seconds; Scan blocks for the whole timeout even when replies
         // arrive early.
         try { found = RouterScanner.Scan(9000); }
