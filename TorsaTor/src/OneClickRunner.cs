@@ -82,7 +82,7 @@ namespace TorsaTor {
 						// The route is recorded with REST port 87, matching UpdatedPort set after
 						// the template, since the router's addressing changes once
 						// ProvisionOneClick runs.
-						rec.Port = 87;
+						rec.Port = RouterProvision.WWW_PORT;
 						res.UpdatedRemote = RemoteProvision.Enable(router, rec, false);
 						remoteOk = true;
 						log("  – Remote: installed ✓");
@@ -105,7 +105,7 @@ namespace TorsaTor {
 				// The management host moves to the gateway of the new layout, which depends on
 				// whether VLANs were chosen.
 				res.UpdatedHost = RouterProvision.MgmtGateway(vlan);
-				res.UpdatedPort = 87;
+				res.UpdatedPort = RouterProvision.WWW_PORT;
 
 				step(100, "Done");
 				log("• Finished ✓");
