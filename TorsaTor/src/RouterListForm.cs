@@ -271,21 +271,21 @@ namespace TorsaTor {
             row.Status.SetBounds(cardW - pad - statusW, pad + Theme.Sp(12), statusW, Theme.Sp(18));
 
             int btnY = pad + Theme.Sp(42) + Theme.Sp(12);
-            int btnHtm = Theme.Sp(42);
+            int btnH = Theme.Sp(42);
             int deleteX = cardW - pad - Theme.Sp(42);
             int editX   = deleteX - Theme.Sp(10) - Theme.Sp(42);
-            row.Delete.SetBounds(deleteX, btnY, Theme.Sp(42), btnHtm);
-            row.Edit.SetBounds(editX, btnY, Theme.Sp(42), btnHtm);
+            row.Delete.SetBounds(deleteX, btnY, Theme.Sp(42), btnH);
+            row.Edit.SetBounds(editX, btnY, Theme.Sp(42), btnH);
 
             int openRight = editX - Theme.Sp(10);
             if (row.Busy) {
                 row.Conn.Visible = true;
                 // The 26-unit spinner is centred vertically in the button band and sits 8 units
                 // left of Edit, and Open's right edge moves left to make room for it.
-                row.Conn.SetBounds(editX - Theme.Sp(8) - Theme.Sp(26), btnY + (btnHtm - Theme.Sp(26)) / 2, Theme.Sp(26), Theme.Sp(26));
+                row.Conn.SetBounds(editX - Theme.Sp(8) - Theme.Sp(26), btnY + (btnH - Theme.Sp(26)) / 2, Theme.Sp(26), Theme.Sp(26));
                 openRight = editX - Theme.Sp(8) - Theme.Sp(26) - Theme.Sp(8);
             } else row.Conn.Visible = false;
-            row.Open.SetBounds(pad, btnY, openRight - pad, btnHtm);
+            row.Open.SetBounds(pad, btnY, openRight - pad, btnH);
         }
 
         // =================================================================
@@ -825,13 +825,12 @@ namespace TorsaTor {
                 // Centered; the popup grows to fit longer messages.
                 toast.Show(this);
                 toast.Location = new Point(
-                    Scr_Left(wa) + (wa.Width - toast.Width) / 2,
+                    wa.Left + (wa.Width - toast.Width) / 2,
                     wa.Bottom - toast.Height - Theme.Sp(40));
                 // The timer is restarted so each toast gets the full 1.6 s, even when it replaces
                 // an earlier one.
                 toastTimer.Stop(); toastTimer.Start();
             } catch { }
         }
-        static int Scr_Left(Rectangle r) { return r.Left; }
     }
 }
