@@ -171,12 +171,12 @@ namespace TorsaTor
         {
             try
             {
-                Rectangle wa = Screen.FromControl(this).Bounds;
+                Rectangle bounds = Screen.FromControl(this).Bounds;
                 // The ceiling is applied only when the monitor is at least as large as
                 // MinimumSize. A MaximumSize smaller than MinimumSize would conflict with it. Any
                 // failure leaves the window uncapped.
-                if (wa.Width > 0 && wa.Height > 0 && wa.Width >= MinimumSize.Width && wa.Height >= MinimumSize.Height)
-                    MaximumSize = new Size(wa.Width, wa.Height);
+                if (bounds.Width > 0 && bounds.Height > 0 && bounds.Width >= MinimumSize.Width && bounds.Height >= MinimumSize.Height)
+                    MaximumSize = new Size(bounds.Width, bounds.Height);
             }
             catch { }
         }
