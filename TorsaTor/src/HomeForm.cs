@@ -84,7 +84,7 @@ namespace TorsaTor
             header.Title = "Ticket Pro";
             header.Subtitle = router.Name + "   ·   " + router.Host + ":" + router.Port;
 
-            // Circular env icons — single flat row from header (prototype design).
+            // Circular env icons — single flat row from header.
             btnAccount = new IconCircleButton(Icons.Glyph.Person,
                 Color.FromArgb(46, 255, 255, 255), Theme.White);
             btnAccount.Round = true;
