@@ -204,7 +204,7 @@ namespace TorsaTor
             for (int i = 0; i < checks.Count; i++)
             {
                 Check ch = checks[i];
-                int ch2 = Theme.Sp(66);
+                int cardH = Theme.Sp(66);
 
                 var badge = new Panel();
                 badge.SetBounds(Theme.Sp(14), y + Theme.Sp(16), Theme.Sp(34), Theme.Sp(34));
@@ -226,10 +226,10 @@ namespace TorsaTor
                 list.Controls.Add(SUi.Label(ch.Label, Theme.FB(11f), Theme.Text, Theme.Sp(58), y + Theme.Sp(12), list.Width - Theme.Sp(80), Theme.Sp(20)));
                 list.Controls.Add(SUi.Label(ch.Detail, Theme.F(9.5f), okC ? Theme.Green : Theme.Red, Theme.Sp(58), y + Theme.Sp(36), list.Width - Theme.Sp(80), Theme.Sp(20)));
 
-                SUi.Card(list, new Rectangle(0, y, list.Width - Theme.Sp(20), ch2));
+                SUi.Card(list, new Rectangle(0, y, list.Width - Theme.Sp(20), cardH));
                 // Each card is a scaled 66 high with a 10 gap, and the panel's AutoScroll handles
                 // overflow.
-                y += ch2 + Theme.Sp(10);
+                y += cardH + Theme.Sp(10);
             }
         }
 
