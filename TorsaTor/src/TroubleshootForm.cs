@@ -269,8 +269,8 @@ namespace TorsaTor
                 // 3. The design.
                 try
                 {
-                    List<string> dirs = OneClickRunner.InstallPortal(c, router, PortalDesign.Load());
-                    report.Add("portal: " + dirs.Count + " file(s) uploaded");
+                    List<string> uploaded = OneClickRunner.InstallPortal(c, router, PortalDesign.Load());
+                    report.Add("portal: " + uploaded.Count + " file(s) uploaded");
                 }
                 catch (Exception ex) { report.Add("portal: " + ex.Message); }
 
