@@ -94,7 +94,7 @@ namespace TorsaTor
             Color titCol = it.Dim ? Theme.Text2 : Theme.Text;
 
             float chip = Theme.Sp(40);
-            RectangleF cr = new RectangleF((float)Theme.Sp(14), y + (rh - chip) / 2f, chip, chip);
+            RectangleF cr = new RectangleF(Theme.Sp(14), y + (rh - chip) / 2f, chip, chip);
             using (SolidBrush cb = new SolidBrush(chipIn)) Theme.FillRounded(g, cr, Theme.Spf(12), cb);
             // The glyph fills the middle 48% of the chip, leaving 26% on each side.
             Icons.Draw(g, it.Glyph, new RectangleF(cr.X + chip * 0.26f, cr.Y + chip * 0.26f, chip * 0.48f, chip * 0.48f), glCol);
