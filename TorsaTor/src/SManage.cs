@@ -219,18 +219,18 @@ namespace TorsaTor {
             int y = Theme.Sp(16);
 
             int btnH = Theme.Sp(46), gap = Theme.Sp(10);
-            int gW = Theme.Sp(118), uW = Theme.Sp(108);
+            int scanW = Theme.Sp(118), uW = Theme.Sp(108);
             // The add button takes whatever width is left after the two fixed-width soft buttons
             // and the two gaps, so the three buttons fill the row exactly.
-            int addW = w - gW - uW - gap - gap;
+            int addW = w - scanW - uW - gap - gap;
             var add = new PrimaryButton("+  Add binding");
             add.SetBounds(x, y, addW, btnH);
             add.Click += delegate { ShowAdd(null); };
             SBody.Controls.Add(add);
-            var gbtn = SUi.SoftBtn("Scan devices", x + addW + gap, y + Theme.Sp(2), gW, Theme.Sp(42));
-            gbtn.Click += delegate { Scan(); };
-            SBody.Controls.Add(gbtn);
-            var ubtn = SUi.SoftBtn("User Guide", x + addW + gap + gW + gap, y + Theme.Sp(2), uW, Theme.Sp(42));
+            var scanBtn = SUi.SoftBtn("Scan devices", x + addW + gap, y + Theme.Sp(2), scanW, Theme.Sp(42));
+            scanBtn.Click += delegate { Scan(); };
+            SBody.Controls.Add(scanBtn);
+            var ubtn = SUi.SoftBtn("User Guide", x + addW + gap + scanW + gap, y + Theme.Sp(2), uW, Theme.Sp(42));
             ubtn.Click += delegate { Guide(); };
             SBody.Controls.Add(ubtn);
             y += Theme.Sp(62);
