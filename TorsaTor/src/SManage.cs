@@ -294,8 +294,7 @@ namespace TorsaTor {
         }
 
         void ConfirmDelete(IpBinding b) {
-            DialogResult ok = MessageBox.Show(this, "Remove the binding for " + b.MacAddress + "?", "Ticket Pro", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
-            if (ok != DialogResult.OK) return;
+            if (MessageBox.Show(this, "Remove the binding for " + b.MacAddress + "?", "Ticket Pro", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             Bg(delegate {
                 // On failure the list is not reloaded; a successful delete triggers a fresh read
                 // from the router.
@@ -327,12 +326,11 @@ namespace TorsaTor {
                 // Copied out before the dialog is disposed at the end of the using block, because
                 // the background action runs later and reads these values.
                 string m = d.Mac, t = d.Type, c = d.Comment;
-                Action act = delegate {
+                Bg(delegate {
                     // The fourth argument is always an empty string here.
                     try { client.UpsertIpBinding(m, t, c, ""); } catch (Exception ex) { Ui(delegate { Fail(ex.Message); }); return; }
                     Ui(delegate { ShowComplete("Binding added", m + "  ·  " + t); Reload(); });
-                };
-                Bg(act);
+                });
             }
         }
 
