@@ -282,9 +282,7 @@ namespace TorsaTor {
                 list.Controls.Add(sublbl);
                 var del = SUi.SoftBtn("Delete", list.Width - Theme.Sp(100), y + Theme.Sp(16), Theme.Sp(84), Theme.Sp(34));
                 del.ForeColor = Theme.Red; del.BackColor = Color.FromArgb(253, 236, 236);
-                // Copied into a per-iteration local so each Delete handler keeps its own binding.
-                IpBinding bb = b;
-                del.Click += delegate { ConfirmDelete(bb); };
+                del.Click += delegate { ConfirmDelete(b); };
                 list.Controls.Add(del);
                 SUi.Card(list, new Rectangle(0, y, list.Width - Theme.Sp(20), rowH));
                 // Each row is 66 units tall with a 10-unit gap, so the third row starts at 152
