@@ -81,22 +81,20 @@ namespace TorsaTor
                 list.Controls.Add(SUi.Label(kb + " KB  ·  " + fi.LastWriteTime.ToString("dd MMM yyyy HH:mm"),
                     Theme.F(9f), Theme.Text2, Theme.Sp(14f), y + Theme.Sp(32f), list.Width - Theme.Sp(200f), Theme.Sp(18f)));
 
-                // Copied per iteration so each button's handler keeps its own path.
-                string p2 = path;
                 Button open = SUi.Btn("Open", false, list.Width - Theme.Sp(180f), y + Theme.Sp(13f), Theme.Sp(76f), Theme.Sp(34f));
-                open.Click += delegate { try { Process.Start(p2); } catch { MessageBox.Show(this, "No app can open this file", "Ticket Pro", MessageBoxButtons.OK, MessageBoxIcon.Warning); } };
+                open.Click += delegate { try { Process.Start(path); } catch { MessageBox.Show(this, "No app can open this file", "Ticket Pro", MessageBoxButtons.OK, MessageBoxIcon.Warning); } };
                 list.Controls.Add(open);
 
                 Button del = SUi.Btn("Delete", false, list.Width - Theme.Sp(96f), y + Theme.Sp(13f), Theme.Sp(76f), Theme.Sp(34f));
                 del.ForeColor = Theme.Red;
                 del.Click += delegate
                 {
-                    if (MessageBox.Show(this, "\"" + Path.GetFileName(p2) + "\" will be removed from this device.",
+                    if (MessageBox.Show(this, "\"" + Path.GetFileName(path) + "\" will be removed from this device.",
                             "Delete file?", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
                     {
                         // A failed delete is ignored; the re-render then still lists the file,
                         // which is the only sign it stayed.
-                        try { File.Delete(p2); } catch { }
+                        try { File.Delete(path); } catch { }
                         Render();
                     }
                 };
