@@ -55,7 +55,7 @@ namespace TorsaTor
             // A missing or unreadable folder is shown as an empty list instead of an error.
             try { files = Directory.GetFiles(Dir(), "*.pdf"); }
             catch { files = new string[0]; }
-            // Ordinal sort by full path, so rows follow file name order, not date.
+            // Culture-sensitive sort by full path, so rows follow file name order, not date.
             Array.Sort(files);
             count.Text = string.Concat(files.Length, " file(s)");
 
