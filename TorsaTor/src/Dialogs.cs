@@ -164,8 +164,7 @@ namespace TorsaTor
             // Keep the illustration usable on narrow cards. It can then overlap the countdown
             // ring, because the ring position does not move.
             if (artRect.Width < Theme.Spf(110)) artRect.Width = Theme.Spf(110);
-            float outAmount = PlugOutAmount();
-            DrawIllustration(g, artRect, outAmount);
+            DrawIllustration(g, artRect, PlugOutAmount());
             DrawRing(g, countdownLeft, countdownCy, countdownW);
             y += artH + Theme.Spf(6);
 
