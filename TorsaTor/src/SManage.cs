@@ -219,18 +219,18 @@ namespace TorsaTor {
             int y = Theme.Sp(16);
 
             int btnH = Theme.Sp(46), gap = Theme.Sp(10);
-            int gW = Theme.Sp(118), uW = Theme.Sp(108);
+            int scanW = Theme.Sp(118), uW = Theme.Sp(108);
             // The add button takes whatever width is left after the two fixed-width soft buttons
             // and the two gaps, so the three buttons fill the row exactly.
-            int addW = w - gW - uW - gap - gap;
+            int addW = w - scanW - uW - gap - gap;
             var add = new PrimaryButton("+  Add binding");
             add.SetBounds(x, y, addW, btnH);
             add.Click += delegate { ShowAdd(null); };
             SBody.Controls.Add(add);
-            var gbtn = SUi.SoftBtn("Scan devices", x + addW + gap, y + Theme.Sp(2), gW, Theme.Sp(42));
-            gbtn.Click += delegate { Scan(); };
-            SBody.Controls.Add(gbtn);
-            var ubtn = SUi.SoftBtn("User Guide", x + addW + gap + gW + gap, y + Theme.Sp(2), uW, Theme.Sp(42));
+            var scanBtn = SUi.SoftBtn("Scan devices", x + addW + gap, y + Theme.Sp(2), scanW, Theme.Sp(42));
+            scanBtn.Click += delegate { Scan(); };
+            SBody.Controls.Add(scanBtn);
+            var ubtn = SUi.SoftBtn("User Guide", x + addW + gap + scanW + gap, y + Theme.Sp(2), uW, Theme.Sp(42));
             ubtn.Click += delegate { Guide(); };
             SBody.Controls.Add(ubtn);
             y += Theme.Sp(62);
@@ -282,9 +282,7 @@ namespace TorsaTor {
                 list.Controls.Add(sublbl);
                 var del = SUi.SoftBtn("Delete", list.Width - Theme.Sp(100), y + Theme.Sp(16), Theme.Sp(84), Theme.Sp(34));
                 del.ForeColor = Theme.Red; del.BackColor = Color.FromArgb(253, 236, 236);
-                // Copied into a per-iteration local so each Delete handler keeps its own binding.
-                IpBinding bb = b;
-                del.Click += delegate { ConfirmDelete(bb); };
+                del.Click += delegate { ConfirmDelete(b); };
                 list.Controls.Add(del);
                 SUi.Card(list, new Rectangle(0, y, list.Width - Theme.Sp(20), rowH));
                 // Each row is 66 units tall with a 10-unit gap, so the third row starts at 152
@@ -294,8 +292,7 @@ namespace TorsaTor {
         }
 
         void ConfirmDelete(IpBinding b) {
-            DialogResult ok = MessageBox.Show(this, "Remove the binding for " + b.MacAddress + "?", "Ticket Pro", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
-            if (ok != DialogResult.OK) return;
+            if (MessageBox.Show(this, "Remove the binding for " + b.MacAddress + "?", "Ticket Pro", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             Bg(delegate {
                 // On failure the list is not reloaded; a successful delete triggers a fresh read
                 // from the router.
@@ -327,12 +324,11 @@ namespace TorsaTor {
                 // Copied out before the dialog is disposed at the end of the using block, because
                 // the background action runs later and reads these values.
                 string m = d.Mac, t = d.Type, c = d.Comment;
-                Action act = delegate {
+                Bg(delegate {
                     // The fourth argument is always an empty string here.
                     try { client.UpsertIpBinding(m, t, c, ""); } catch (Exception ex) { Ui(delegate { Fail(ex.Message); }); return; }
                     Ui(delegate { ShowComplete("Binding added", m + "  ·  " + t); Reload(); });
-                };
-                Bg(act);
+                });
             }
         }
 
