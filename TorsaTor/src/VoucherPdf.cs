@@ -39,7 +39,7 @@ namespace TorsaTor {
             // At 150 dpi the A4 page is 1240 x 1754 px (595*150/72 = 1239.6, 842*150/72 = 1754.2),
             // the bitmap and image size recorded in the PDF.
             int pw = (int)Math.Round(PageWpt * Dpi / 72.0);
-            int ph = (int)Math.Round((842.0 * Dpi / 72.0));
+            int ph = (int)Math.Round(PageHpt * Dpi / 72.0);
             List<byte[]> pages = new List<byte[]>();
 
             int idx = 0;
@@ -55,7 +55,7 @@ namespace TorsaTor {
                         g.Clear(Color.White);
                         // Scaling pixels back to points lets DrawSheet lay out in the same 595 x
                         // 842 space as the preview; the factor is about 2.08.
-                        g.ScaleTransform(pw / PageWpt, ph / 842f);   // px -> PDF point space
+                        g.ScaleTransform(pw / PageWpt, ph / PageHpt);   // px -> PDF point space
                         // DrawSheet returns the index after the last ticket it placed, so the next
                         // pass starts where this sheet stopped.
                         idx = DrawSheet(g, tickets, shopName, design, idx);
@@ -69,7 +69,7 @@ namespace TorsaTor {
 
             // Page size goes in as whole points (595 x 842) while the image keeps its pixel size;
             // the content stream stretches the image over the page.
-            WriteImagePdf(path, pages, (int)PageWpt, 842, pw, ph);
+            WriteImagePdf(path, pages, (int)PageWpt, (int)PageHpt, pw, ph);
             return path;
         }
 
@@ -81,8 +81,8 @@ namespace TorsaTor {
             // matches what callers compute.
             int cols = VoucherDesign.Clamp(design.A4Cols, 1, 8);
             int rows = VoucherDesign.Clamp(design.A4Rows, 1, 40);
-            float cellW = (595f - 2f * Margin) / cols;
-            float cellH = (842f - 2f * Margin) / rows;
+            float cellW = (PageWpt - 2f * Margin) / cols;
+            float cellH = (PageHpt - 2f * Margin) / rows;
             // Font sizes are multiplied by K when a Font is built and divided by it again in
             // Ascent/Desc, so design sizes act as points whatever DpiY the surface reports.
             float K = 72f / g.DpiY;                      // font size factor for THIS surface
