@@ -37,17 +37,17 @@ namespace TorsaTor {
 
             // One uniform fit factor keeps the A4 aspect ratio; the sheet is centred in the unused
             // space.
-            float fit = Math.Min(Width / VoucherPdf.PageWpt, Height / 842f);
+            float fit = Math.Min(Width / VoucherPdf.PageWpt, Height / VoucherPdf.PageHpt);
             if (fit <= 0) return;
             float ox = (Width - VoucherPdf.PageWpt * fit) / 2f;
-            float oy = (Height - 842f * fit) / 2f;
+            float oy = (Height - VoucherPdf.PageHpt * fit) / 2f;
 
             GraphicsState gs = g.Save();
             g.TranslateTransform(ox, oy);
             g.ScaleTransform(fit, fit);
             // The clip is in page points because it is set after the transform; drawing stops at
             // the page edge.
-            g.SetClip(new RectangleF(0, 0, VoucherPdf.PageWpt, 842));
+            g.SetClip(new RectangleF(0, 0, VoucherPdf.PageWpt, VoucherPdf.PageHpt));
             // Only the first sheet is previewed, starting at ticket 0.
             VoucherPdf.DrawSheet(g, Tickets, ShopName, Design, 0);
             g.Restore(gs);
