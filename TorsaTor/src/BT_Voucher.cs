@@ -24,7 +24,7 @@ namespace TorsaTor
             BackColor = Theme.Bg;
         }
 
-        public void Refresh2() { Invalidate(); }
+        public void Redraw() { Invalidate(); }
 
         /// <summary>
         /// Scale factor against a 470 px reference height, so the layout grows with the control.

@@ -522,12 +522,12 @@ namespace TorsaTor
             if (mode == 0)
             {
                 sheet.Design = d; sheet.ShopName = shop; sheet.Tickets = Samples();
-                sheet.Refresh2();
+                sheet.Redraw();
             }
             else
             {
                 receipt.Design = d; receipt.ShopName = shop; receipt.Tickets = BtSamples();
-                receipt.Refresh2();
+                receipt.Redraw();
             }
         }
 

@@ -21,7 +21,7 @@ namespace TorsaTor {
             BackColor = Theme.Bg;
         }
 
-        public void Refresh2() { Invalidate(); }
+        public void Redraw() { Invalidate(); }
 
         protected override void OnPaint(PaintEventArgs e) {
             Theme.SetAA(e.Graphics);
