@@ -87,7 +87,7 @@ namespace TorsaTor {
             // Ascent/Desc, so design sizes act as points whatever DpiY the surface reports.
             float K = 72f / g.DpiY;                      // font size factor for THIS surface
 
-            using (Pen sx = new Pen(Theme.Hex("#5F708E"), 0.5f))
+            using (Pen border = new Pen(Theme.Hex("#5F708E"), 0.5f))
             {
                 int idx = startIndex;
                 for (int r = 0; r < rows; r++) {
@@ -96,7 +96,7 @@ namespace TorsaTor {
                         float y = Margin + r * cellH;
                         float x2 = x + cellW;
                         float y2 = y + cellH;
-                        g.DrawRectangle(sx, x, y, cellW, cellH);
+                        g.DrawRectangle(border, x, y, cellW, cellH);
                         // Cells past the last ticket still get their border, so a partly filled
                         // sheet shows the full grid.
                         if (idx >= tickets.Count) continue;
