@@ -309,7 +309,7 @@ namespace TorsaTor
         /// Whole numbers are shown without decimals; other values keep up to two places, for
         /// example 7.5 becomes "7.5" and 12.0 becomes "12".
         /// </summary>
-        string Num(float f) { return f == (float)Math.Floor(f) ? ((int)f).ToString() : f.ToString("0.##"); }
+        string Num(float f) { return f == Math.Floor(f) ? ((int)f).ToString() : f.ToString("0.##"); }
 
         Label Section(string t, int x, int y)
         {
