@@ -116,16 +116,16 @@ namespace TorsaTor
             // The form column takes 48% of the width left after both paddings and the column gap;
             // for example, with a client width of 860 and scale 1, (860 - 32 - 18) * 48 / 100 =
             // 388.
-            int formWv = (cw - pad * 2 - colGap) * 48 / 100;
-            int col2X = formX + formWv + colGap;
+            int formColW = (cw - pad * 2 - colGap) * 48 / 100;
+            int col2X = formX + formColW + colGap;
             int totalW = cw - pad - col2X;
             colW = totalW;
             // Leaves room for the vertical scrollbar so the controls don't cause horizontal
             // scrolling.
-            formW = formWv - Theme.Sp(34); // inner width of the form column (less the scrollbar)
+            formW = formColW - Theme.Sp(34); // inner width of the form column (less the scrollbar)
 
             formHost = new Panel { BackColor = Theme.Bg, AutoScroll = true };
-            formHost.SetBounds(formX, formY, formWv, formH);
+            formHost.SetBounds(formX, formY, formColW, formH);
             SBody.Controls.Add(formHost);
 
             previewLabel = new Label { Text = "Live preview", Font = Theme.FB(10.5f), ForeColor = Theme.Text,
