@@ -271,8 +271,7 @@ namespace TorsaTor
                     // PaperSize is measured in hundredths of an inch, so this is a 3.15 in wide,
                     // 12 in long receipt page. Drivers may reject custom sizes, so a failure here
                     // keeps the driver's default paper.
-                    PaperSize ps = new PaperSize("Receipt", 315, 1200);
-                    pd.DefaultPageSettings.PaperSize = ps;
+                    pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt", 315, 1200);
                     pd.DefaultPageSettings.Margins = new Margins(8, 8, 8, 8);
                 }
                 catch { }
