@@ -44,8 +44,8 @@ namespace TorsaTor
 
             float sw = Theme.Sp(46), sh = Theme.Sp(26);
             float x = Width - sw;
-            float tt = (Height - sh) / 2f;
-            RectangleF track = new RectangleF(x, tt, sw, sh);
+            float trackTop = (Height - sh) / 2f;
+            RectangleF track = new RectangleF(x, trackTop, sw, sh);
             using (SolidBrush tb = new SolidBrush(Checked ? Theme.Blue : Theme.Line))
                 Theme.FillRounded(g, track, sh / 2f, tb);
 
@@ -54,7 +54,7 @@ namespace TorsaTor
             // current state.
             float cx = Checked ? x + sw - sh / 2f : x + sh / 2f;
             using (SolidBrush w = new SolidBrush(Color.White))
-                g.FillEllipse(w, cx - r, tt + sh / 2f - r, r * 2, r * 2);
+                g.FillEllipse(w, cx - r, trackTop + sh / 2f - r, r * 2, r * 2);
         }
     }
 
