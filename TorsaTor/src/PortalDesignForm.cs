@@ -506,8 +506,7 @@ namespace TorsaTor
                     // ahead.
                     try
                     {
-                        List<string> loginBy = client.EnsurePortalLoginBy();
-                        report.AddRange(loginBy);
+                        report.AddRange(client.EnsurePortalLoginBy());
                     }
                     catch (Exception lex) { report.Add("login-by: " + lex.Message); }
                     report.AddRange(TemplateInstaller.Upload(router, dirs, files));
@@ -591,7 +590,7 @@ namespace TorsaTor
             try
             {
                 if (IsHandleCreated && !IsDisposed)
-                    BeginInvoke((Delegate)invoke);
+                    BeginInvoke(invoke);
             }
             catch { }
         }
@@ -644,8 +643,7 @@ namespace TorsaTor
 
             private static Color Safe(string hex)
             {
-                string n = PortalDesign.NormHex(hex);
-                return Theme.Hex(n ?? "#027FB5");
+                return Theme.Hex(PortalDesign.NormHex(hex) ?? "#027FB5");
             }
 
             /// <summary>
