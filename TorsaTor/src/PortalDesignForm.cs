@@ -732,7 +732,7 @@ namespace TorsaTor
             public PortalTemplate Chosen;
             private string selectedId;
             private FlowLayoutPanel chips, grid;
-            private string category = "All";
+            private string category = PortalTemplates.CATEGORY_ALL;
             /// <summary>
             /// Thumbnails created by Fill are owned by this dialog and disposed with it, because
             /// the cards only borrow them.
@@ -877,7 +877,7 @@ namespace TorsaTor
                     int pad = Theme.Sp(8);
                     // The tile takes the card height minus 56 px of text area under it, with
                     // padding at the top.
-                    float tileH = Height - Theme.Sp(8) - Theme.Sp(56);
+                    float tileH = Height - pad - Theme.Sp(56);
                     RectangleF tile = new RectangleF(pad, pad, Width - pad * 2, tileH);
                     using (GraphicsPath clip = Theme.Rounded(tile, Theme.Sp(10)))
                     {
