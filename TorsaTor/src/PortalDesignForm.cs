@@ -35,7 +35,7 @@ namespace TorsaTor
         private string accent, buttonColor, pageColor;
         private string planListHtml = "";
         /// <summary>
-        /// Bottom of the input column, set by BuildLeft. BuildPreview must run afterwards because
+        /// Bottom of the input column, set by BuildInputs. BuildPreview must run afterwards because
         /// it stacks the preview below this point.
         /// </summary>
         private int colBottom;
@@ -51,7 +51,7 @@ namespace TorsaTor
             accent = d.AccentHex(); buttonColor = d.ButtonHex(); pageColor = d.PageHex();
             Font = Theme.F(9.75f);
             SBody.AutoScroll = true;
-            BuildLeft(SBody);
+            BuildInputs(SBody);
             BuildPreview(SBody);
             LoadIntoFields();
             // The first preview, the plan fetch and the status chip wait until the window is
@@ -59,7 +59,7 @@ namespace TorsaTor
             Shown += (s, e) => { SchedulePreview(true); LoadPlans(); RefreshChip(); };
         }
 
-        // ---------- right column: preview + actions ----------
+        // ---------- below the inputs: preview + actions ----------
 
         private void BuildPreview(Panel host)
         {
@@ -123,34 +123,34 @@ namespace TorsaTor
             host.Controls.Add(save);
             y += Theme.Sp(56);
 
-            // Both columns live in one scrolling panel, so its scroll height is the end of the
+            // Both blocks live in one scrolling panel, so its scroll height is the end of the
             // preview block.
             host.AutoScrollMinSize = new Size(0, y);
         }
 
-        // ---------- left column: inputs ----------
+        // ---------- inputs ----------
 
-        private void BuildLeft(Panel left)
+        private void BuildInputs(Panel host)
         {
             int pad = Theme.Sp(20);
             int x = pad;
             int w = Theme.Sp(480);
             int y = Theme.Sp(14);
 
-            Section(left, "Texts", ref y);
-            fBrand = TextField(left, x, ref y, w, "Brand");
-            fTitle = TextField(left, x, ref y, w, "Title");
-            fSubtitle = TextField(left, x, ref y, w, "Subtitle");
-            fButton = TextField(left, x, ref y, w, "Button text");
-            fFooter = TextField(left, x, ref y, w, "Footer");
+            Section(host, "Texts", ref y);
+            fBrand = TextField(host, x, ref y, w, "Brand");
+            fTitle = TextField(host, x, ref y, w, "Title");
+            fSubtitle = TextField(host, x, ref y, w, "Subtitle");
+            fButton = TextField(host, x, ref y, w, "Button text");
+            fFooter = TextField(host, x, ref y, w, "Footer");
 
-            Section(left, "Contact & notice", ref y);
-            fPhone = TextField(left, x, ref y, w, "Phone");
-            fTelegram = TextField(left, x, ref y, w, "Telegram");
-            fFacebook = TextField(left, x, ref y, w, "Facebook");
-            fNotice = TextField(left, x, ref y, w, "Notice line");
+            Section(host, "Contact & notice", ref y);
+            fPhone = TextField(host, x, ref y, w, "Phone");
+            fTelegram = TextField(host, x, ref y, w, "Telegram");
+            fFacebook = TextField(host, x, ref y, w, "Facebook");
+            fNotice = TextField(host, x, ref y, w, "Notice line");
 
-            Section(left, "Theme", ref y);
+            Section(host, "Theme", ref y);
             Panel chips = new Panel();
             chips.Location = new Point(x, y);
             chips.Height = Theme.Sp(40);
@@ -179,15 +179,15 @@ namespace TorsaTor
                 chips.Controls.Add(b);
                 cx += Theme.Sp(64);
             }
-            left.Controls.Add(chips);
+            host.Controls.Add(chips);
             y += Theme.Sp(46);
 
             swAccent = new ColorSwatch("Accent colour", accent);
-            Place(left, swAccent, x, y, w); y += Theme.Sp(50);
+            Place(host, swAccent, x, y, w); y += Theme.Sp(50);
             swButton = new ColorSwatch("Button colour", buttonColor);
-            Place(left, swButton, x, y, w); y += Theme.Sp(50);
+            Place(host, swButton, x, y, w); y += Theme.Sp(50);
             swPage = new ColorSwatch("Page colour", pageColor);
-            Place(left, swPage, x, y, w); y += Theme.Sp(50);
+            Place(host, swPage, x, y, w); y += Theme.Sp(50);
             // Each swatch opens the picker with its current hex. The callback runs only when the
             // dialog returns OK with a colour.
             swAccent.Click += (s, e) => PickColor("Accent", accent, delegate(string h) { accent = h; SyncSwatches(); SchedulePreview(false); });
@@ -196,7 +196,7 @@ namespace TorsaTor
 
             fLayout = new DropdownField("Layout");
             fLayout.SetItems(new string[] { "Card", "Glass", "Dark" });
-            Place(left, fLayout, x, y, w); y += Theme.Sp(62);
+            Place(host, fLayout, x, y, w); y += Theme.Sp(62);
             fLayout.SelectionChanged += (s, e) => SchedulePreview(false);
 
             cbPrices = new CheckBox();
@@ -207,19 +207,19 @@ namespace TorsaTor
             cbPrices.AutoSize = true;
             cbPrices.Location = new Point(x, y);
             cbPrices.Click += (s, e) => SchedulePreview(false);
-            left.Controls.Add(cbPrices);
+            host.Controls.Add(cbPrices);
             y += Theme.Sp(30);
 
-            Section(left, "Logo & background", ref y);
-            Button logo = SmallButton(left, x, y, "Choose logo\u2026");
+            Section(host, "Logo & background", ref y);
+            Button logo = SmallButton(host, x, y, "Choose logo\u2026");
             logo.Click += (s, e) => PickImage(false);
-            Button logoClr = SmallButton(left, x + Theme.Sp(140), y, "Clear");
+            Button logoClr = SmallButton(host, x + Theme.Sp(140), y, "Clear");
             // Clearing only changes the working design. The copied file stays on disk until Save.
             logoClr.Click += (s, e) => { d.LogoPath = null; SchedulePreview(false); };
             y += Theme.Sp(44);
-            Button bg = SmallButton(left, x, y, "Choose background\u2026");
+            Button bg = SmallButton(host, x, y, "Choose background\u2026");
             bg.Click += (s, e) => PickImage(true);
-            Button bgClr = SmallButton(left, x + Theme.Sp(180), y, "Clear");
+            Button bgClr = SmallButton(host, x + Theme.Sp(180), y, "Clear");
             bgClr.Click += (s, e) => { d.BgPath = null; SchedulePreview(false); };
             y += Theme.Sp(56);
 
@@ -308,7 +308,7 @@ namespace TorsaTor
             x.ShowPrices = cbPrices.Checked;
             x.Primary = accent; x.ButtonColor = buttonColor; x.PageColor = pageColor;
             // Index 0, or no selection, maps to "card". This must stay in step with the reverse
-            // mapping in LoadIntoFields and the item order in BuildLeft.
+            // mapping in LoadIntoFields and the item order in BuildInputs.
             x.Layout = fLayout.SelectedIndex == 1 ? "glass" : fLayout.SelectedIndex == 2 ? "dark" : "card";
             return x;
         }
