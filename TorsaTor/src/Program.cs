@@ -38,14 +38,14 @@ namespace TorsaTor {
             bool doHome = Array.IndexOf(args, "home") >= 0;
             bool doMockHome = Array.IndexOf(args, "mockhome") >= 0;     // like home, but against our own mock RouterOS
             bool doClickActive = Array.IndexOf(args, "clickactive") >= 0; // screenshot-test: opens the Active Users popup
-            int clickActiveN = 1;
+            int mockHomeTab = 1;
             { int ci = Array.IndexOf(args, "mockhome");
-              // The count is the integer after "mockhome", not after "clickactive". For example,
+              // The start tab is the integer after "mockhome", not after "clickactive". For example,
               // "mockhome 2 clickactive" gives 2. A missing or non-numeric value keeps 1.
-              int va; if (ci >= 0 && ci + 1 < args.Length && int.TryParse(args[ci+1], out va)) clickActiveN = va; }
+              int va; if (ci >= 0 && ci + 1 < args.Length && int.TryParse(args[ci+1], out va)) mockHomeTab = va; }
             bool doEmbed = Array.IndexOf(args, "embed") >= 0;           // preview: ⚙ opens the embedded router editor
-            int homeDevice = 0;
-            { int hi = Array.IndexOf(args, "home"); int hv; if (hi >= 0 && hi + 1 < args.Length && int.TryParse(args[hi+1], out hv)) homeDevice = hv; }
+            int homeTab = 0;
+            { int hi = Array.IndexOf(args, "home"); int hv; if (hi >= 0 && hi + 1 < args.Length && int.TryParse(args[hi+1], out hv)) homeTab = hv; }
             string licensePanel = null;
             { int li = Array.IndexOf(args, "license"); if (li >= 0 && li + 1 < args.Length) licensePanel = args[li+1]; }
             string sdPage = null;
@@ -140,7 +140,7 @@ namespace TorsaTor {
                 RouterConfig mc = new RouterConfig();
                 // A fixed local endpoint on port 8099 that the mockhome run connects to.
                 mc.Name = "Vvx (mock)"; mc.Host = "127.0.0.1"; mc.Port = 8099; mc.User = "admin"; mc.Password = "secret";
-                HomeForm mhf = new HomeForm(mc, clickActiveN);
+                HomeForm mhf = new HomeForm(mc, mockHomeTab);
                 if (doClickActive) {
                     System.Windows.Forms.Timer ct = new System.Windows.Forms.Timer();
                     ct.Interval = 2500;
@@ -173,8 +173,8 @@ namespace TorsaTor {
                 // With no saved router, or one without a host, fixed demo values are used so the
                 // form still has something to show.
                 if (String.IsNullOrEmpty(rc.Host)) { rc.Name = "Demo Router"; rc.Host = System.Configuration.ConfigurationManager.AppSettings["DemoRouterHost"] ?? "192.168.11.122"; rc.Port = 80; rc.User = "admin"; }
-                // Opening a settings page passes 3 instead of the device number from "home".
-                HomeForm hf = new HomeForm(rc, setPage != null ? 3 : homeDevice);
+                // Opening a settings page passes 3 instead of the tab number from "home".
+                HomeForm hf = new HomeForm(rc, setPage != null ? 3 : homeTab);
                 // The setting opens on Shown, after the form has a handle and is visible.
                 if (setPage != null) hf.Shown += delegate { hf.DebugOpenSetting(setPage); };
                 Application.Run(hf);
