@@ -110,7 +110,7 @@ namespace TorsaTor {
                         // Offsets step by 60 days, so i=0..4 gives 0, 60, 120, 180 and 240 days
                         // old. Against the 90-day cutoff, tickets T2, T3 and T4 are older, so olds
                         // should be 3 if they count as unused.
-                        t.CreatedAt = Mkt.NowMs() - (long)i * 60L * 86400000L;   // 0–4 months old
+                        t.CreatedAt = Mkt.NowMs() - i * 60L * 86400000L;   // 0–4 months old
                         tlist.Add(t);
                     }
                     sb.AppendLine("saveAll=" + LocalDb.SaveAll(uid, tlist));
@@ -267,17 +267,15 @@ namespace TorsaTor {
                 return;
             }
             // "signup" opens the form in sign-up mode and never auto-signs in.
-            bool fork = doSignup;
-            EventHandler onShown = null;
-            LoginForm f = new LoginForm(fork);
+            LoginForm f = new LoginForm(doSignup);
             // Already signed in on a plain launch → sign in automatically with the login form hidden.
-            if (!fork && AccountStore.IsSignedIn())
+            if (!doSignup && AccountStore.IsSignedIn())
             {
                 // The form stays invisible and off the taskbar, but it remains the main form, so
                 // closing it ends the app.
                 f.Opacity = 0; f.ShowInTaskbar = false;
                 // Signing in runs on Shown, once the form's handle exists.
-                f.Shown += onShown = delegate { f.AutoSignIn(); };
+                f.Shown += delegate { f.AutoSignIn(); };
             }
             Application.Run(f);
         }
