@@ -52,7 +52,7 @@ namespace TorsaTor {
             float r = Theme.Spf(24);
             RectangleF grad = new RectangleF(0, 0, Width, Height + r);
             using (var path = Theme.BottomRounded(new RectangleF(0, 0, Width, Height + r), r))
-            using (var br = new LinearGradientBrush(grad, Theme.Hex("#0A6E9C"), Theme.Blue, LinearGradientMode.Vertical)) g.FillPath(br, path);
+            using (var br = new LinearGradientBrush(grad, Theme.BlueDark, Theme.Blue, LinearGradientMode.Vertical)) g.FillPath(br, path);
             // controls
             for (int i = 0; ShowControls && i < 3; i++) {
                 var c = BtnRect(i); bool h = _hoverBtn == i;

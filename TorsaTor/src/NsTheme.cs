@@ -64,7 +64,7 @@ namespace TorsaTor
             b.ForeColor = fore;
             // The hover colour is fixed whatever fill is passed, so a red danger button still
             // hovers in this colour.
-            b.FlatAppearance.MouseOverBackColor = Theme.Hex("#0A6E9C");
+            b.FlatAppearance.MouseOverBackColor = Theme.BlueDark;
             return b;
         }
     }

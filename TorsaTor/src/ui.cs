@@ -62,7 +62,7 @@ namespace TorsaTor {
       // 24 lies outside the client area.
       RectangleF rect = new RectangleF(0, 0, Width, Height + 24f);
       using (GraphicsPath path = Theme.BottomRounded(rect, 24f))
-      using (LinearGradientBrush gr = new LinearGradientBrush(new Rectangle(0,0, Math.Max(1,Width), Math.Max(1, Height)), Theme.Hex("#0A6E9C"), Theme.Blue, LinearGradientMode.Horizontal)) g.FillPath(gr, path);
+      using (LinearGradientBrush gr = new LinearGradientBrush(new Rectangle(0,0, Math.Max(1,Width), Math.Max(1, Height)), Theme.BlueDark, Theme.Blue, LinearGradientMode.Horizontal)) g.FillPath(gr, path);
       int x = Theme.Sp(20);
       int iconSize = Theme.Sp(44);
       int iy = Theme.Sp(18);
