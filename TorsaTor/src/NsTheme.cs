@@ -25,7 +25,7 @@ namespace TorsaTor
                 if (r.Width <= 0 || r.Height <= 0) { return; }
                 // An angle of 0 runs the gradient left to right, from BlueDark on the left edge to
                 // Blue on the right.
-                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(0, 0, r.Width, r.Height), Theme.BlueDark, Theme.Blue, (float)0))
+                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(0, 0, r.Width, r.Height), Theme.BlueDark, Theme.Blue, 0f))
                 {
                     e.Graphics.FillRectangle(br, r);
                 }
