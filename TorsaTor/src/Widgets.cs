@@ -359,7 +359,7 @@ namespace TorsaTor
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            RectangleF box = FieldBox.Paint(g, this, _label, _focus);
+            FieldBox.Paint(g, this, _label, _focus);
             if (_suffix.Length > 0)
                 using (Font f = Theme.F(10f))
                 using (SolidBrush b = new SolidBrush(Theme.Text3))
