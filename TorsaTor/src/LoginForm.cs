@@ -492,7 +492,6 @@ namespace TorsaTor {
         /// is left out.
         /// </summary>
         void Reflow() {
-            float s = Theme.Scale;
             int W = ClientSize.Width;
             int cardW = Theme.Sp(400);
             // The card is centred horizontally but never closer than 24 scaled px to the left
