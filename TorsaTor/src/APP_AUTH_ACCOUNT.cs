@@ -555,8 +555,7 @@ namespace TorsaTor
                 using (SolidBrush b = new SolidBrush(Theme.Blue)) Theme.FillRounded(e.Graphics, r, Theme.Spf(20), b);
             };
             row.Controls.Add(avatar);
-            Label em2 = Mk(string.IsNullOrEmpty(em) ? "—" : em, Theme.FB(11.5f), Theme.Text, Theme.Sp(52), Theme.Sp(9), w - Theme.Sp(64), Theme.Sp(20));
-            row.Controls.Add(em2);
+            row.Controls.Add(Mk(string.IsNullOrEmpty(em) ? "—" : em, Theme.FB(11.5f), Theme.Text, Theme.Sp(52), Theme.Sp(9), w - Theme.Sp(64), Theme.Sp(20)));
             row.Controls.Add(Mk("Signed in now", Theme.F(9.5f), Theme.Blue, Theme.Sp(52), Theme.Sp(30), w - Theme.Sp(64), Theme.Sp(18)));
             y += row.Height + Theme.Sp(6);
 
