@@ -123,7 +123,7 @@ namespace TorsaTor
             // Profile card
             NstpCard card = new NstpCard();
             card.SetBounds(pad, y, inner, Theme.Sp(172));
-            int cp = Theme.Sp(16), ci = inner - Theme.Sp(16) * 2;
+            int cp = Theme.Sp(16), ci = inner - cp * 2;
             card.Controls.Add(MkLabel("Signed in as", Theme.F(11f), Theme.Text2, cp, Theme.Sp(14), ci, Theme.Sp(16)));
             lblEmail = MkLabel("", Theme.FB(15f), Theme.Text, cp, Theme.Sp(32), ci, Theme.Sp(24));
             card.Controls.Add(lblEmail);
