@@ -25,7 +25,7 @@ namespace TorsaTor
                 if (r.Width <= 0 || r.Height <= 0) { return; }
                 // An angle of 0 runs the gradient left to right, from BlueDark on the left edge to
                 // Blue on the right.
-                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(0, 0, r.Width, r.Height), Theme.BlueDark, Theme.Blue, (float)0))
+                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(0, 0, r.Width, r.Height), Theme.BlueDark, Theme.Blue, 0f))
                 {
                     e.Graphics.FillRectangle(br, r);
                 }
@@ -64,7 +64,7 @@ namespace TorsaTor
             b.ForeColor = fore;
             // The hover colour is fixed whatever fill is passed, so a red danger button still
             // hovers in this colour.
-            b.FlatAppearance.MouseOverBackColor = Theme.Hex("#0A6E9C");
+            b.FlatAppearance.MouseOverBackColor = Theme.BlueDark;
             return b;
         }
     }
