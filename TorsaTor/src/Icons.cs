@@ -385,8 +385,8 @@ namespace TorsaTor
         public static void Globe(Graphics g, RectangleF r, Color c)
         {
             Theme.SetAA(g);
-            float s2 = Stroke(r);
-            using (Pen p = new Pen(c, s2))
+            float s = Stroke(r);
+            using (Pen p = new Pen(c, s))
             {
                 // The circle is 82% of the shorter side and centred, so it stays round in a
                 // non-square box.
