@@ -470,7 +470,7 @@ namespace TorsaTor
                 // Yarım daire (anahtar ağzı)
                 float d = r.Width * 0.42f;
                 // The arc starts at 40° and sweeps 250°, leaving a gap that forms the jaw opening.
-                // The shaft starts at 0.42, which is where the arc's bounding box ends.
+                // The shaft starts at 0.42, near the arc's 40° end; the arc's bounding box ends at 0.48.
                 g.DrawArc(p, r.X + r.Width * 0.06f, r.Y + r.Height * 0.04f, d, d, 40f, 250f);
                 // İniş
                 g.DrawLine(p, r.X + r.Width * 0.42f, r.Y + r.Height * 0.42f, r.X + r.Width * 0.86f, r.Y + r.Height * 0.86f);
