@@ -450,10 +450,10 @@ namespace TorsaTor
             Panel head = NsTheme.Header("Virtual Voucher", planName + "  ·  " + tickets.Count + (tickets.Count == 1 ? " code" : " codes"), 74);
             f.Controls.Add(head);
             // The popup has no border, so dragging the header is the only way to move it.
-            Point vd = Point.Empty; bool vdrag = false;
-            head.MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { vdrag = true; vd = e.Location; } };
-            head.MouseMove += delegate(object s, MouseEventArgs e) { if (vdrag) { f.Left += e.X - vd.X; f.Top += e.Y - vd.Y; } };
-            head.MouseUp += delegate { vdrag = false; };
+            Point down = Point.Empty; bool drag = false;
+            head.MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { drag = true; down = e.Location; } };
+            head.MouseMove += delegate(object s, MouseEventArgs e) { if (drag) { f.Left += e.X - down.X; f.Top += e.Y - down.Y; } };
+            head.MouseUp += delegate { drag = false; };
 
             try
             {
