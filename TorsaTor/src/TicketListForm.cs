@@ -518,9 +518,9 @@ namespace TorsaTor
             if (w < Theme.Sp(200)) w = Theme.Sp(200);
             // This is the width of each of two columns. If it falls below 300 scaled px, a single
             // full-width column is used instead.
-            int cols = (w - gap) / 2;
-            bool twoCol = cols >= Theme.Sp(300);
-            if (!twoCol) cols = w;
+            int colW = (w - gap) / 2;
+            bool twoCol = colW >= Theme.Sp(300);
+            if (!twoCol) colW = w;
             // Child bounds are client coordinates, which move with the scroll, so the offset of a
             // scrolled list is added to keep every card at its place in the whole list.
             int oy = listPanel.AutoScrollPosition.Y;
@@ -537,7 +537,7 @@ namespace TorsaTor
             {
                 Control c = listPanel.Controls[i];
                 if (ReferenceEquals(c, emptyLabel) || ReferenceEquals(c, moreBtn)) continue;
-                c.SetBounds(pad + col * (cols + gap), y, cols, c.Height);
+                c.SetBounds(pad + col * (colW + gap), y, colW, c.Height);
                 if (c.Bottom > maxBottom) maxBottom = c.Bottom;
                 col++;
                 // Rows advance by the height of the card that closes the row. All cards are the
