@@ -646,10 +646,10 @@ namespace TorsaTor
 
                 // For unused vouchers the expiry is not shown, since the countdown has not
                 // started. ExpireAt of 0 means no expiry.
-                string createdStr = t.NotUsed ? "Not started"
+                string expiryStr = t.NotUsed ? "Not started"
                     : (t.ExpireAt > 0 ? ("Expires " + Mkt.FmtDate(t.ExpireAt)) : "No limit");
                 var meta = new Label();
-                meta.Text = createdStr + "   ·   " + t.RemainingText;
+                meta.Text = expiryStr + "   ·   " + t.RemainingText;
                 meta.Font = Theme.F(9f);
                 meta.ForeColor = Theme.Text3;
                 meta.AutoSize = true;
