@@ -399,12 +399,12 @@ namespace TorsaTor
                 for (int done = 0; done < total; done += chunk)
                 {
                     int now = Math.Min(total, done + chunk);
-                    // The long cast keeps step * 100 from overflowing int on very large counts.
+                    // The long cast keeps now * 100 from overflowing int on very large counts.
                     // The last pass has now == total, so the ring always ends at 100%.
-                    int step = now, pct = (int)((long)step * 100L / total);
+                    int pct = (int)((long)now * 100L / total);
                     Ui(delegate
                     {
-                        ShowWaitPct(pct, step + " / " + total + " vouchers");
+                        ShowWaitPct(pct, now + " / " + total + " vouchers");
                     });
                     // This only paces the progress ring. The cache was fully read before the loop,
                     // so the sleep adds up to about 2.5 s of visible progress.
