@@ -298,7 +298,7 @@ namespace TorsaTor {
         /// </summary>
         void Ui(Action a) {
             MethodInvoker mi = null;
-            try { if (IsHandleCreated && !IsDisposed) { if (mi == null) mi = delegate { a(); }; BeginInvoke(mi); } } catch { }
+            try { if (IsHandleCreated && !IsDisposed) { mi = delegate { a(); }; BeginInvoke(mi); } } catch { }
         }
 
         class NumField : OutlinedField {
