@@ -347,7 +347,7 @@ namespace TorsaTor
             try
             {
                 if (this.IsHandleCreated && !this.IsDisposed)
-                    this.BeginInvoke((Delegate)mi);
+                    this.BeginInvoke(mi);
             }
             catch { }
         }
