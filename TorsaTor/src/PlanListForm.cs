@@ -82,8 +82,7 @@ namespace TorsaTor
             tools.Controls.Add(statusPill);
             tools.Resize += (s, e) =>
             {
-                int w = statusPill.Width;
-                statusPill.Location = new Point(tools.ClientSize.Width - Theme.Sp(24) - w, Theme.Sp(13));
+                statusPill.Location = new Point(tools.ClientSize.Width - Theme.Sp(24) - statusPill.Width, Theme.Sp(13));
             };
 
             listPanel = new BuffPanel();
