@@ -399,12 +399,12 @@ namespace TorsaTor
                 for (int done = 0; done < total; done += chunk)
                 {
                     int now = Math.Min(total, done + chunk);
-                    // The long cast keeps step * 100 from overflowing int on very large counts.
+                    // The long cast keeps now * 100 from overflowing int on very large counts.
                     // The last pass has now == total, so the ring always ends at 100%.
-                    int step = now, pct = (int)((long)step * 100L / total);
+                    int pct = (int)((long)now * 100L / total);
                     Ui(delegate
                     {
-                        ShowWaitPct(pct, step + " / " + total + " vouchers");
+                        ShowWaitPct(pct, now + " / " + total + " vouchers");
                     });
                     // This only paces the progress ring. The cache was fully read before the loop,
                     // so the sleep adds up to about 2.5 s of visible progress.
@@ -518,9 +518,9 @@ namespace TorsaTor
             if (w < Theme.Sp(200)) w = Theme.Sp(200);
             // This is the width of each of two columns. If it falls below 300 scaled px, a single
             // full-width column is used instead.
-            int cols = (w - gap) / 2;
-            bool twoCol = cols >= Theme.Sp(300);
-            if (!twoCol) cols = w;
+            int colW = (w - gap) / 2;
+            bool twoCol = colW >= Theme.Sp(300);
+            if (!twoCol) colW = w;
             // Child bounds are client coordinates, which move with the scroll, so the offset of a
             // scrolled list is added to keep every card at its place in the whole list.
             int oy = listPanel.AutoScrollPosition.Y;
@@ -537,7 +537,7 @@ namespace TorsaTor
             {
                 Control c = listPanel.Controls[i];
                 if (ReferenceEquals(c, emptyLabel) || ReferenceEquals(c, moreBtn)) continue;
-                c.SetBounds(pad + col * (cols + gap), y, cols, c.Height);
+                c.SetBounds(pad + col * (colW + gap), y, colW, c.Height);
                 if (c.Bottom > maxBottom) maxBottom = c.Bottom;
                 col++;
                 // Rows advance by the height of the card that closes the row. All cards are the
@@ -646,10 +646,10 @@ namespace TorsaTor
 
                 // For unused vouchers the expiry is not shown, since the countdown has not
                 // started. ExpireAt of 0 means no expiry.
-                string createdStr = t.NotUsed ? "Not started"
+                string expiryStr = t.NotUsed ? "Not started"
                     : (t.ExpireAt > 0 ? ("Expires " + Mkt.FmtDate(t.ExpireAt)) : "No limit");
                 var meta = new Label();
-                meta.Text = createdStr + "   ·   " + t.RemainingText;
+                meta.Text = expiryStr + "   ·   " + t.RemainingText;
                 meta.Font = Theme.F(9f);
                 meta.ForeColor = Theme.Text3;
                 meta.AutoSize = true;
