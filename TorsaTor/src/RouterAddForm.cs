@@ -870,14 +870,14 @@ namespace TorsaTor
                 {
                     // The log callback runs on the job's thread while the UI thread reads the
                     // list, so both sides lock the same list object.
-                    Monitor.Enter(runLines); try { runLines.Add(line); } finally { Monitor.Exit(runLines); }
+                    lock (runLines) runLines.Add(line);
                     Ui(delegate
                     {
                         if (runLog != null)
                         {
                             // The whole log is rebuilt on each line, so the text box always
                             // matches the list even when several posted callbacks run together.
-                            Monitor.Enter(runLines); try { runLog.Text = string.Join("\r\n", runLines.ToArray()); } finally { Monitor.Exit(runLines); }
+                            lock (runLines) runLog.Text = string.Join("\r\n", runLines.ToArray());
                             runLog.SelectionStart = runLog.TextLength;
                             runLog.ScrollToCaret();
                         }
