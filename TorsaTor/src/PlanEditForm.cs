@@ -297,8 +297,7 @@ namespace TorsaTor {
         /// closes, the result of the save is discarded.
         /// </summary>
         void Ui(Action a) {
-            MethodInvoker mi = null;
-            try { if (IsHandleCreated && !IsDisposed) { mi = delegate { a(); }; BeginInvoke(mi); } } catch { }
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke((MethodInvoker)delegate { a(); }); } catch { }
         }
 
         class NumField : OutlinedField {
