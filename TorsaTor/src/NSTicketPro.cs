@@ -31,7 +31,7 @@ public class Ticket {
     public bool Synced = true;
 
     private static readonly System.Globalization.CultureInfo US = System.Globalization.CultureInfo.InvariantCulture;
-    public string PriceText { get { return Price.ToString("N0", US).Replace(",", ",") + " Ks"; } }
+    public string PriceText { get { return Price.ToString("N0", US) + " Ks"; } }
     public int ValiditySeconds { get { return ValidityMinutes * 60; } }
 
     // real expiry: explicit, else activation + validity
