@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace TorsaTor {
     /// <summary>
-    /// Borderless carousel of promo slides. All geometry is computed once in LayoutControls and reused by
+    /// Borderless carousel of promo slides. All geometry is computed once in LayoutCard and reused by
     /// painting and hit-testing, so the two always agree.
     /// </summary>
     public class PromoForm : Form {
@@ -46,7 +46,7 @@ namespace TorsaTor {
             DoubleBuffered = true;
             KeyPreview = true;
 
-            LayoutControls();
+            LayoutCard();
 
             // The first image is requested only once the form is shown, because BeginInvoke from
             // the loader thread needs a window handle.
@@ -78,7 +78,7 @@ namespace TorsaTor {
         /// Sizes the card for the tallest description of all slides, so the window keeps one height
         /// while slides change.
         /// </summary>
-        void LayoutControls() {
+        void LayoutCard() {
             gutter = Theme.Sp(14);
             int w = Theme.Sp(DW);
             int maxNeed = 0;
@@ -276,14 +276,14 @@ namespace TorsaTor {
                     g.DrawString(title, f, b, x, y);
             }
             // The title advances y by a fixed amount even when it is empty, so the layout stays
-            // the same as in LayoutControls.
+            // the same as in LayoutCard.
             y += Theme.Sp(22) + Theme.Sp(8);
 
             // description (natural height)
             string desc = ad.Desc ?? "";
             if (desc.Length > 0) {
                 // The text is drawn into a tall box, but y advances by the measured wrapped
-                // height, the same measurement LayoutControls uses.
+                // height, the same measurement LayoutCard uses.
                 Rectangle tr = new Rectangle(x, y, InnerW(), Theme.Sp(200));
                 using (Font fd = fDesc()) {
                     TextRenderer.DrawText(g, desc, fd, tr, Theme.Text2,
