@@ -465,7 +465,7 @@ namespace TorsaTor
                 Theme.DrawRounded(e.Graphics, new RectangleF(r.X - 0.5f, r.Y - 0.5f, r.Width + 1, r.Height + 1), Theme.Spf(16), pen);
         }
 
-        // ----------------- Setting (inline n.styled list) -----------------
+        // ----------------- Setting list -----------------
 
         Panel BuildSettingList()
         {
