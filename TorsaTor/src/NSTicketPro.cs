@@ -30,8 +30,8 @@ public class Ticket {
     public bool Disabled = false;     // router-disabled hotspot user
     public bool Synced = true;
 
-    private static readonly System.Globalization.CultureInfo US = System.Globalization.CultureInfo.InvariantCulture;
-    public string PriceText { get { return Price.ToString("N0", US) + " Ks"; } }
+    private static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
+    public string PriceText { get { return Price.ToString("N0", Invariant) + " Ks"; } }
     public int ValiditySeconds { get { return ValidityMinutes * 60; } }
 
     // real expiry: explicit, else activation + validity
@@ -192,7 +192,7 @@ public class Plan {
     public bool MacBinding = true;
     public bool Active = true;
 
-    private static readonly System.Globalization.CultureInfo US = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
     // total minutes from the Days/Hours/Minutes formula (the profile's uptime)
     public int TotalMinutes { get { return Days * 24 * 60 + Hours * 60 + Minutes; } }
     public string DurationText {
@@ -214,7 +214,7 @@ public class Plan {
             return DataLimitMb + " MB";
         }
     }
-    public string PriceText { get { return Price.ToString("N0", US) + " Ks"; } }
+    public string PriceText { get { return Price.ToString("N0", Invariant) + " Ks"; } }
     // RouterOS profile name
     public string Profile { get { return Mkt.ProfileName(this); } }
     /// <summary>

@@ -464,7 +464,7 @@ namespace TorsaTor
         public static int RouterOffsetSeconds = 0;
 
         private const string DATE_FMT = "yyyy-MM-dd HH:mm:ss";
-        private static readonly CultureInfo US = CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         private static readonly Regex DcRx = new Regex("-dc:(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})");
         private static readonly Regex DaRx = new Regex("-da:(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})");
         private static readonly Regex ExDateRx = new Regex("-ex:(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})");
@@ -486,9 +486,8 @@ namespace TorsaTor
 
         public static long ToEpochMs(DateTime dt)
         {
-            long ms = (long)(dt.ToUniversalTime() -
+            return (long)(dt.ToUniversalTime() -
                 new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-            return ms;
         }
 
         /// <summary>
@@ -502,14 +501,14 @@ namespace TorsaTor
         // Local date/time "yyyy-MM-dd HH:mm:ss" for the comment date fields.
         public static string FmtDate(long epochMs)
         {
-            return FromEpochMs(epochMs).ToString(DATE_FMT, US);
+            return FromEpochMs(epochMs).ToString(DATE_FMT, Invariant);
         }
 
         private static long ParseDateMs(string s)
         {
             if (string.IsNullOrEmpty(s)) return 0L;
             DateTime dt;
-            if (!DateTime.TryParseExact(s, DATE_FMT, US, DateTimeStyles.None, out dt)) return 0L;
+            if (!DateTime.TryParseExact(s, DATE_FMT, Invariant, DateTimeStyles.None, out dt)) return 0L;
             return ToEpochMs(dt);
         }
 
@@ -521,14 +520,14 @@ namespace TorsaTor
             if (md.Success)
             {
                 DateTime dt;
-                if (!DateTime.TryParseExact(md.Groups[1].Value, DATE_FMT, US,
+                if (!DateTime.TryParseExact(md.Groups[1].Value, DATE_FMT, Invariant,
                         DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out dt))
                     return 0L;
                 return (long)(dt - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             }
             Match m = ExRx.Match(comment);
             long v;
-            if (m.Success && long.TryParse(m.Groups[1].Value, NumberStyles.Integer, US, out v)) return v;
+            if (m.Success && long.TryParse(m.Groups[1].Value, NumberStyles.Integer, Invariant, out v)) return v;
             return 0L;
         }
 
@@ -544,8 +543,8 @@ namespace TorsaTor
             if (nm.Length == 0) nm = "PLAN";
             string ut = RosDuration(totalMinutes);
             // A free plan is written as "0.0".
-            string co = price <= 0 ? "0.0" : price.ToString(US);
-            string bt = dataMb > 0 ? dataMb.ToString(US) : "-";
+            string co = price <= 0 ? "0.0" : price.ToString(Invariant);
+            string bt = dataMb > 0 ? dataMb.ToString(Invariant) : "-";
             var sb = new System.Text.StringBuilder();
             sb.Append(PROFILE_PREFIX).Append(nm);
             sb.Append("-se:");
@@ -555,7 +554,7 @@ namespace TorsaTor
             sb.Append("-ut:").Append(ut);
             sb.Append("-bt:").Append(bt);
             sb.Append("-kt:false-nu:true-np:true-tp:2");
-            sb.Append("-cl:").Append(codeLen.ToString(US));
+            sb.Append("-cl:").Append(codeLen.ToString(Invariant));
             sb.Append("-ct:").Append(codeType.Short);
             // Per-profile MAC-binding mode.
             sb.Append("-mb:").Append(macBinding ? "1" : "0");
@@ -652,8 +651,8 @@ namespace TorsaTor
             string pn = t.PlanName == null ? "" : t.PlanName.Trim().Replace('-', '_');
             if (pn.Length > 0) sb.Append("-pn:").Append(pn);
             sb.Append("-dc:").Append(FmtDate(t.CreatedAt));
-            sb.Append("-ot:").Append("1");
-            sb.Append("-em:").Append("0");
+            sb.Append("-ot:").Append(ORDER_TYPE);
+            sb.Append("-em:").Append(AGENT);
             sb.Append("-po:").Append(t.PrintOutput.Short);
             return sb.ToString();
         }
@@ -743,7 +742,7 @@ namespace TorsaTor
         public static string RosDuration(int totalMinutes)
         {
             int m = totalMinutes < 0 ? 0 : totalMinutes;
-            return string.Format(US, "{0}d {1:00}:{2:00}:00", m / 1440, (m % 1440) / 60, m % 60);
+            return string.Format(Invariant, "{0}d {1:00}:{2:00}:00", m / 1440, (m % 1440) / 60, m % 60);
         }
 
         /// <summary>
@@ -802,14 +801,14 @@ namespace TorsaTor
         private static int ToIntOr(string s, int def)
         {
             int v;
-            if (!int.TryParse(s, NumberStyles.Any, US, out v)) return def;
+            if (!int.TryParse(s, NumberStyles.Any, Invariant, out v)) return def;
             return v;
         }
 
         private static long ToLongOr(string s, long def)
         {
             long v;
-            if (!long.TryParse(s, NumberStyles.Any, US, out v)) return def;
+            if (!long.TryParse(s, NumberStyles.Any, Invariant, out v)) return def;
             return v;
         }
     }
