@@ -254,14 +254,14 @@ namespace TorsaTor {
                         resp = (HttpWebResponse)req.GetResponse();
                         // Any 2xx counts as up. A 401 or 403 arrives as a WebException and is
                         // handled below, so a wrong password still counts as reachable here.
-                        int code0 = (int)resp.StatusCode;
-                        if (code0 >= 200 && code0 <= 299) return true;
+                        int code = (int)resp.StatusCode;
+                        if (code >= 200 && code <= 299) return true;
                     } catch (WebException e) {
                         HttpWebResponse er = e.Response as HttpWebResponse;
                         if (er != null) {
-                            int code1 = (int)er.StatusCode;
+                            int code = (int)er.StatusCode;
                             er.Close();
-                            if (code1 == 401 || code1 == 403) return true;
+                            if (code == 401 || code == 403) return true;
                         }
                     } catch { }
                 } finally {
@@ -549,20 +549,20 @@ namespace TorsaTor {
               // Placeholder tokens are replaced before escaping. If agentToken is null or empty,
               // its token becomes empty and the summary reports local-only mode.
               string src = source.Replace("__SUPA_URL__", supabaseUrl).Replace("__SUPA_KEY__", supabaseKey).Replace("__AGENT_TOKEN__", agentToken);
-              UpsertByName("/system/script", "tp-expire", "\"source\":\"" + Json.Escape(src) + "\",\"policy\":\"read,write,policy,test\"");
+              UpsertByName("/system/script", EXPIRE_SCRIPT, "\"source\":\"" + Json.Escape(src) + "\",\"policy\":\"read,write,policy,test\"");
               done.Add(string.IsNullOrEmpty(agentToken) ? "Reaper installed (no account token — local only)" : "Reaper + income push installed");
             } catch (Exception e) { done.Add("Script: " + e.Message); }
             // A 30 s interval. The on-event text is escaped as a whole because it is itself a
             // router command.
-            try { UpsertByName("/system/scheduler", "tp-expire", "\"interval\":\"00:00:30\",\"on-event\":\"" + Json.Escape("/system script run " + EXPIRE_SCRIPT) + "\",\"disabled\":\"false\""); done.Add("Scheduler every 30 s (idle-gated)"); }
+            try { UpsertByName("/system/scheduler", EXPIRE_SCHEDULER, "\"interval\":\"00:00:30\",\"on-event\":\"" + Json.Escape("/system script run " + EXPIRE_SCRIPT) + "\",\"disabled\":\"false\""); done.Add("Scheduler every 30 s (idle-gated)"); }
             catch (Exception e) { done.Add("Scheduler: " + e.Message); }
             // remove any leftover separate push script/scheduler from older installs
             try {
                 // Old separate push objects are deleted because the expiry script now does the
                 // push. Leaving them would run the push twice.
-                string s = IdByProp("/system/scheduler", "name", "tp-push");
+                string s = IdByProp("/system/scheduler", "name", PUSH_SCHEDULER);
                 if (!string.IsNullOrEmpty(s)) Request("DELETE", "/system/scheduler/" + s, null, 15000, 45000);
-                string r = IdByProp("/system/script", "name", "tp-push");
+                string r = IdByProp("/system/script", "name", PUSH_SCRIPT);
                 if (!string.IsNullOrEmpty(r)) Request("DELETE", "/system/script/" + r, null, 15000, 45000);
                 done.Add("Push merged into the reaper");
             } catch (Exception e) { done.Add("Push cleanup: " + e.Message); }
@@ -588,7 +588,7 @@ namespace TorsaTor {
                     // Besides the caller's plans, every router profile named profile_ is bound
                     // too, so plans made elsewhere also get the hook. The names are de-duplicated,
                     // so each profile is patched once.
-                    if (n.StartsWith("profile_") && !names.Contains(n)) names.Add(n);
+                    if (n.StartsWith(Mkt.PROFILE_PREFIX) && !names.Contains(n)) names.Add(n);
                 }
                 int pn = 0;
                 foreach (string nm in names) {
@@ -710,7 +710,7 @@ namespace TorsaTor {
                     int slash = nm.IndexOf('/');
                     // File names are a fallback when no profile names a directory. The first
                     // hotspot or template file inside a folder gives that folder as the prefix.
-                    if (slash > 0 && (nm.Contains("hotspot") || nm.Contains("TicketProTemplate"))) {
+                    if (slash > 0 && (nm.Contains("hotspot") || nm.Contains(RouterProvision.PORTAL_DIR))) {
                         return nm.Substring(0, slash + 1);
                     }
                     // A top-level "flash" entry alone means the device stores files under flash/,
@@ -724,12 +724,12 @@ namespace TorsaTor {
 
         public bool UsesFlashPrefix() { return StoragePrefix() == "flash/"; }
 
-        public string PortalDir() { return StoragePrefix() + "TicketProTemplate"; }
+        public string PortalDir() { return StoragePrefix() + RouterProvision.PORTAL_DIR; }
 
         // Anchor on one consistent directory for hotspot profiles + uploads.
-        // Repoints non-compliant profiles; returns candidate list (always just the cset dir).
+        // Repoints non-compliant profiles; returns candidate list (always just the portal dir).
         public List<string> PreparePortalDir() {
-            string cset = PortalDir();                                 // configured directory
+            string portalDir = PortalDir();                            // configured directory
             List<object> profiles = new List<object>();
             try { profiles = Arr("/ip/hotspot/profile"); } catch { }
             for (int i = 0; i < profiles.Count; i++) {
@@ -738,11 +738,11 @@ namespace TorsaTor {
                 // Profiles without an .id, and profiles already pointing at the directory, are
                 // left untouched. Patch failures are ignored so one locked profile does not stop
                 // the rest.
-                if (id.Length == 0 || d == cset) continue;
-                try { Request("PATCH", "/ip/hotspot/profile/" + id, "{\"html-directory\":\"" + Json.Escape(cset) + "\"}", 15000, 45000); }
+                if (id.Length == 0 || d == portalDir) continue;
+                try { Request("PATCH", "/ip/hotspot/profile/" + id, "{\"html-directory\":\"" + Json.Escape(portalDir) + "\"}", 15000, 45000); }
                 catch { }
             }
-            return new List<string> { cset };
+            return new List<string> { portalDir };
         }
 
         /// <summary>RouterOS menu listing; [] on error or absence.</summary>
@@ -794,8 +794,8 @@ namespace TorsaTor {
                 Request("PUT", "/interface/wireguard", "{\"name\":\"" + Json.Escape(name) + "\",\"listen-port\":" + listenPort +
                         ",\"comment\":\"tp-remote\"}", 15000, 45000);
             } catch { }
-            object e2 = FindWgInterface(name);
-            if (e2 != null) return Json.S(e2, "public-key", "");
+            object created = FindWgInterface(name);
+            if (created != null) return Json.S(created, "public-key", "");
             return "";
         }
 
@@ -1223,7 +1223,7 @@ namespace TorsaTor {
                 string cm = Json.S(users[i], "comment", "");
                 // Only vouchers whose comment carries one of the product tags are touched. An
                 // "-da:" tag marks one already in use, and its limits are kept.
-                bool hot = cm.IndexOf("TicketPro", System.StringComparison.Ordinal) >= 0 || cm.IndexOf("Mikroticket", System.StringComparison.Ordinal) >= 0;
+                bool hot = cm.IndexOf(Mkt.COMMENT_MARK, System.StringComparison.Ordinal) >= 0 || cm.IndexOf(Mkt.LEGACY_MARK, System.StringComparison.Ordinal) >= 0;
                 if (!hot || cm.IndexOf("-da:", System.StringComparison.Ordinal) >= 0) continue;
                 // Megabytes become bytes in 64-bit math, e.g. 500 MB = 524288000. A value of 0
                 // sends "0", which clears the limit.
