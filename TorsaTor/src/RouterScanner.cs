@@ -30,10 +30,10 @@ namespace TorsaTor
 
     // Broadcast for `timeoutMs` and return every distinct router that answered,
     // sorted by identity. Never throws — an unreachable network yields empty list.
-    public static System.Collections.Generic.List<DiscoveredRouter> Scan(int timeoutMs)
+    public static List<DiscoveredRouter> Scan(int timeoutMs)
     {
-      System.Collections.Generic.Dictionary<string, DiscoveredRouter> byMac
-        = new System.Collections.Generic.Dictionary<string, DiscoveredRouter>(StringComparer.OrdinalIgnoreCase);
+      Dictionary<string, DiscoveredRouter> byMac
+        = new Dictionary<string, DiscoveredRouter>(StringComparer.OrdinalIgnoreCase);
 
       UdpClient udp = null;
       try
@@ -47,7 +47,7 @@ namespace TorsaTor
         // above the 600 ms resend interval or probes go out every pass.
         try { udp.Client.ReceiveTimeout = 700; } catch { }
 
-        System.Collections.Generic.List<IPAddress> targets = BroadcastTargets();
+        List<IPAddress> targets = BroadcastTargets();
         long deadline = NowMs() + timeoutMs;
         // Starting at zero makes the first pass send immediately, since now minus zero always
         // exceeds 600.
@@ -94,7 +94,7 @@ namespace TorsaTor
         try { if (udp != null) udp.Close(); } catch { }
       }
 
-      System.Collections.Generic.List<DiscoveredRouter> list = new System.Collections.Generic.List<DiscoveredRouter>(byMac.Values);
+      List<DiscoveredRouter> list = new List<DiscoveredRouter>(byMac.Values);
       // Identity is never empty for parsed routers because it falls back to the MAC, so every
       // entry has a sort key.
       list.Sort(delegate(DiscoveredRouter a, DiscoveredRouter b) { return string.Compare(a.Identity, b.Identity, StringComparison.OrdinalIgnoreCase); });
@@ -110,9 +110,9 @@ namespace TorsaTor
 
     // The limited broadcast plus every directly-connected IPv4 network's
     // directed broadcast address.
-    private static System.Collections.Generic.List<IPAddress> BroadcastTargets()
+    private static List<IPAddress> BroadcastTargets()
     {
-      System.Collections.Generic.List<IPAddress> targets = new System.Collections.Generic.List<IPAddress>();
+      List<IPAddress> targets = new List<IPAddress>();
       try { targets.Add(IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["ScanBroadcast"] ?? "255.255.255.255")); } catch { }
 
       try
@@ -178,8 +178,8 @@ namespace TorsaTor
       int off = macAnchor;
       while (off + 4 <= len)
       {
-        int type = ((data[off] & 0xFF) << 8) | (data[off + 1] & 0xFF);
-        int tlen = ((data[off + 2] & 0xFF) << 8) | (data[off + 3] & 0xFF);
+        int type = (data[off] << 8) | data[off + 1];
+        int tlen = (data[off + 2] << 8) | data[off + 3];
         off += 4;
         // A length running past the datagram ends parsing but keeps fields already read; tlen is
         // at most 65535 and never negative here.
@@ -256,24 +256,24 @@ namespace TorsaTor
       for (int i = 0; i < v.Length; i++)
       {
         if (i > 0) sb.Append(':');
-        sb.Append(((int)v[i] & 0xFF).ToString("X2"));
+        sb.Append(v[i].ToString("X2"));
       }
       return sb.ToString();
     }
 
     private static string Ipv4(byte[] v)
     {
-      return ((int)v[0] & 0xFF) + "." + ((int)v[1] & 0xFF) + "." + ((int)v[2] & 0xFF) + "." + ((int)v[3] & 0xFF);
+      return v[0] + "." + v[1] + "." + v[2] + "." + v[3];
     }
 
     // A 4-byte little-endian unsigned integer (MNDP encodes uptime that way).
     private static long LeU32(byte[] v)
     {
       // Example: bytes 10 0E 00 00 give 0x0E10 = 3600 seconds.
-      return ((long)v[0] & 0xFF)
-           | (((long)v[1] & 0xFF) << 8)
-           | (((long)v[2] & 0xFF) << 16)
-           | (((long)v[3] & 0xFF) << 24);
+      return (long)v[0]
+           | ((long)v[1] << 8)
+           | ((long)v[2] << 16)
+           | ((long)v[3] << 24);
     }
   }
 }
